@@ -1,0 +1,241 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Intel.GALDETRO.Services.I2C;
+using Intel.GALDETRO.Services.HostInterface;
+using System.IO;
+using System.Threading;
+
+
+namespace Intel.GALDETRO.Hardware.EEproms {
+    public class PlatformEEprom : BaseEEprom {
+        private SetProgressBar i_SetProgressMax;
+        public event SetProgressBar e_SetProgressMax {
+            add {
+                SetProgressBar handler = this.i_SetProgressMax;
+                SetProgressBar newHandler;
+                do {
+                    newHandler = handler;
+                    SetProgressBar processedHandler = (SetProgressBar)Delegate.Combine(newHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<SetProgressBar>(ref this.i_SetProgressMax, processedHandler, newHandler);
+                }
+                while (handler != newHandler);
+            }
+            remove {
+                SetProgressBar handler = this.i_SetProgressMax;
+                SetProgressBar newHandler;
+                do {
+                    newHandler = handler;
+                    var processedHandler = (SetProgressBar)Delegate.Remove(newHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<SetProgressBar>(ref this.i_SetProgressMax, processedHandler, newHandler);
+                }
+                while (handler != newHandler);
+            }
+        }
+
+        private UpdateProgressBar i_UpdateProgressVal;
+        public event UpdateProgressBar e_UpdateProgressVal {
+            add {
+                UpdateProgressBar handler = this.i_UpdateProgressVal;
+                UpdateProgressBar newHandler;
+                do {
+                    newHandler = handler;
+                    UpdateProgressBar processedHandler = (UpdateProgressBar)Delegate.Combine(newHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UpdateProgressBar>(ref this.i_UpdateProgressVal, processedHandler, newHandler);
+                }
+                while (handler != newHandler);
+            }
+            remove {
+                UpdateProgressBar handler = this.i_UpdateProgressVal;
+                UpdateProgressBar newHandler;
+                do {
+                    newHandler = handler;
+                    UpdateProgressBar processedHandler = (UpdateProgressBar)Delegate.Remove(newHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<UpdateProgressBar>(ref this.i_UpdateProgressVal, processedHandler, newHandler);
+                }
+                while (handler != newHandler);
+            }
+        }
+
+        private SendMessage i_SendMessage;
+        public event SendMessage e_SendMessage {
+            add {
+                SendMessage handler = this.i_SendMessage;
+                SendMessage newHandler;
+                do {
+                    newHandler = handler;
+                    SendMessage processedHandler = (SendMessage) Delegate.Combine(newHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<SendMessage>(ref this.i_SendMessage, processedHandler, newHandler);
+                }
+                while (handler != newHandler);
+            }
+            remove {
+                SendMessage handler = this.i_SendMessage;
+                SendMessage newHandler;
+                do {
+                    newHandler = handler;
+                    SendMessage processedHandler = (SendMessage)Delegate.Remove(newHandler, value);
+                    handler = System.Threading.Interlocked.CompareExchange<SendMessage>(ref this.i_SendMessage, processedHandler, newHandler);
+                }
+                while (handler != newHandler);
+            }
+        }
+        private byte firstEEpromAddress;
+        private byte secondEEpromAddress;
+        EEprom_AT24C256 eep;
+        I2CInterface connector;
+        private IHostInterface hif;
+        
+        IDictionary<uint, int> addressesSkipList = new Dictionary<uint, int>();
+
+
+        public PlatformEEprom(I2CInterface connector,IHostInterface hif,params byte[] eepromAddresses) {
+            try {
+                this.connector = connector;
+                this.hif = hif;
+                if (eepromAddresses.Length == 1) {
+                    firstEEpromAddress = eepromAddresses[0];
+                } else {
+                    if (eepromAddresses.Length == 2) {
+                        firstEEpromAddress = eepromAddresses[0];
+                        secondEEpromAddress = eepromAddresses[1];
+                    }
+                }
+                hif.HTwriteUint(0x1890, 0x00000001);
+                eep = new EEprom_AT24C256(firstEEpromAddress, connector);
+            } catch (Exception e) {
+                throw e;
+            }
+        }
+        /// <summary>
+        /// Add address to skip list.
+        /// </summary>
+        /// <param name="address"></param>
+        /// <param name="len"></param>
+        public void AddToSkipList(uint address, int len) {
+            if (!addressesSkipList.ContainsKey(address)) {
+                addressesSkipList.Add(address, len);
+            }
+        }
+        /// <summary>
+        /// Remove address from skip list.
+        /// </summary>
+        /// <param name="address"></param>
+        public void RemoveFromSkipList(uint address) {
+            if (addressesSkipList.ContainsKey(address)) {
+                addressesSkipList.Remove(address);
+            }
+        }
+
+        private int GetSkipLenFromAddress(uint address) {
+            if (addressesSkipList.ContainsKey(address)) {
+                return addressesSkipList[address];
+            }
+            return -1;
+        }
+
+        public override void BurnEEprom(string path) {
+            int skipCounter = 10;
+            FileStream fs=null;
+            try {
+                if (!File.Exists(path)) {
+                    throw new Exception(string.Format("File:{0} is not exist", path));
+                }
+                fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+                byte[] fileArray = new byte[fs.Length];
+                fs.Read(fileArray, 0, (int)fs.Length);
+                if (fs != null) {
+                    fs.Close();
+                }
+                if  (i_SendMessage != null) {
+                    i_SendMessage("Starting burn platfrom EEprom");
+                }
+                if (i_SetProgressMax != null) {
+                    i_SetProgressMax(fileArray.Length / skipCounter);
+                }
+                
+                for (int i = 0; i < fileArray.Length; i++)
+				{
+					if (i % skipCounter == 0)
+					{
+						if (i_UpdateProgressVal != null)
+						{
+							i_UpdateProgressVal(i / skipCounter);
+						}
+					}
+
+                    int skipLen = GetSkipLenFromAddress((uint) i);
+
+                    if (skipLen!=-1)
+                    {
+                        i += skipLen;
+                    }
+                    
+                    eep.WriteByte((uint)i, fileArray[i]);
+                    Thread.Sleep(5);
+                }
+
+                if (i_UpdateProgressVal != null) {
+                    i_UpdateProgressVal(fileArray.Length / skipCounter);
+                }
+                if  (i_SendMessage != null) {
+                    i_SendMessage("Verification");
+                }
+                if (i_SetProgressMax != null) {
+                    i_SetProgressMax(fileArray.Length / skipCounter);
+                }
+                byte readedByte=0;
+                for (int i = 0; i < fileArray.Length; i++) {
+                    if (i % skipCounter == 0) {
+                        if (i_UpdateProgressVal != null) {
+                            i_UpdateProgressVal(i / skipCounter);
+                        }
+                    }
+
+                    int skipLen = GetSkipLenFromAddress((uint)i);
+
+                    if (skipLen != -1) {
+                        i += skipLen;
+                    }
+
+                    readedByte = eep.ReadByte((uint) i);
+
+                    if (readedByte != fileArray[i]) {
+                        throw new Exception(string.Format("Verification failed: Address: {0:x8} ," +
+                            "Expected data: {1:x8} ,Read data {2:x8} ", i, fileArray[i],readedByte));
+                    }
+                }
+
+                if (i_SendMessage != null) {
+                    i_SendMessage("Verification PASSED!");
+                }
+                if (i_UpdateProgressVal != null) {
+                    i_UpdateProgressVal(fileArray.Length / skipCounter);
+                }
+            } catch (Exception e) {
+                throw e;
+            } finally {
+                if (fs!=null)
+                {
+                    fs.Close();
+                }
+            }
+        }
+
+        public void WriteByte(uint address, byte data) {
+            try {
+                eep.WriteByte(address, data);
+            } catch (Exception e) {
+                throw e;
+            }
+        }
+
+        public byte ReadByte(uint address) {
+            try {
+               return eep.ReadByte(address);
+            } catch (Exception e) {
+                throw e;
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace Intel.GALDETRO.Hardware.EEproms
+{
+    public class Factory<T>
+    {
+        private Factory()
+        {
+        }
+        static public T Create<Tderived>(params object[] args)
+            where Tderived : T
+        {
+            Type typeToConstruct = typeof(Tderived);
+            T instance = (T)Activator.CreateInstance(typeToConstruct, args);
+
+            return instance;
+        }
+    }
+}
