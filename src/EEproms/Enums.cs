@@ -12,7 +12,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
     {
         I2C = 0,
         SMBUS_SEC_MCUCARD_PROXY,
-        PRIMARY_SMBUS
+        PRIMARY_SMBUS,
+        NONE
     }
 
     public enum DdrVr_AcessType

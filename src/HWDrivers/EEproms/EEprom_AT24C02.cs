@@ -336,7 +336,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         public override void BurnEEprom(String path)
         {
             FileStream fstream = new FileStream(path, FileMode.Open, FileAccess.Read);
-            BinaryReader breader = new BinaryReader(fstream, System.Text.Encoding.Default);
+            BinaryReader breader = new BinaryReader(fstream, System.Text.Encoding.Latin1);
             ArrayList arrList = new ArrayList();
             int divider = 10;               //For update progress bar
 

@@ -8,7 +8,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 {
     public class SxpFlash : BaseEEprom, IDisposable
     {
-        string progBinaryFolder = Path.Combine(native.Paths.CurrentDirectory, "sxp\\programming"); 
+        string progBinaryFolder = Path.Combine(native.Paths.CurrentDirectory, "sxp", "programming"); 
         string progFile;         
         string verifyFile; 
 

@@ -4,12 +4,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
     using System.IO;
     using System.Text.RegularExpressions;
     using Intel.GALDETRO.Services.Jtag;
-    public delegate void SetProgressBar(int val);
-
-    public delegate void UpdateProgressBar(int val);
-
-    public delegate void SendMessage(string message);
-
     public class SVFburner
     {
         /// <summary>

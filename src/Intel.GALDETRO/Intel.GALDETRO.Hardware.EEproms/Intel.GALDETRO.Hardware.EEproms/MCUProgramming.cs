@@ -210,7 +210,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             dataToSend = GetEmptyLine();
                             Buffer.BlockCopy(raddress, 0, byteToSend, 0, raddress.Length - 1);
                             Buffer.BlockCopy(dataToSend, 0, byteToSend, raddress.Length - 1, BYTES_IN_LINE);
-                            SendCommandToMCU((byte)MCU_BASEADDRESS_RAMP_MODE, MCU_COMMANDS.DATAA, byteToSend, (BYTES_IN_LINE + raddress.Length - 1));
+                            SendCommandToMCU((byte)MCU_BASEADDRESS_RAMP_MODE, MCU_COMMANDS.MCU_WR_CMD, byteToSend, (BYTES_IN_LINE + raddress.Length - 1));
                         }
                         
                             break;
@@ -223,7 +223,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         byteToSend = new byte[BYTES_IN_LINE + raddress.Length];
                         Buffer.BlockCopy(raddress, 0, byteToSend, 0, raddress.Length - 1);
                         Buffer.BlockCopy(dataToSend, 0, byteToSend, raddress.Length - 1, BYTES_IN_LINE);
-                        SendCommandToMCU((byte)MCU_BASEADDRESS_RAMP_MODE, MCU_COMMANDS.DATAA, byteToSend, (BYTES_IN_LINE + raddress.Length - 1));
+                        SendCommandToMCU((byte)MCU_BASEADDRESS_RAMP_MODE, MCU_COMMANDS.MCU_WR_CMD, byteToSend, (BYTES_IN_LINE + raddress.Length - 1));
                     }
 
 
@@ -556,7 +556,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             pathToFile = Path.GetFileName(pathToFile);
 
             FileStream fs = new System.IO.FileStream(pathToFile, FileMode.Open);
-            BinaryReader br = new BinaryReader(fs, Encoding.Default);
+            BinaryReader br = new BinaryReader(fs, Encoding.Latin1);
             List<Byte> streamList = new List<Byte>();
             try
             {
@@ -591,7 +591,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         private void CreateBufferSinaiMcuBootLoader()
         {
 
-            string pathToSinaiMcuBootLoader = Path.Combine(Paths.CurrentDirectory, @"files\SinaiMcu_loader.bin");
+            string pathToSinaiMcuBootLoader = Path.Combine(Paths.CurrentDirectory, "files", "SinaiMcu_loader.bin");
             byte[] byteToSend = null;
             FileStream file1 = null;
             FileStream file2 = null;

@@ -30,6 +30,11 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             DEVICE_TYPE = 0xEE,
         }
 
+        public enum inteDevicelType : uint
+        {
+            INETC_PDU_DEVICE_TYPE_MAIN = 3
+        }
+
         private IntecDevice deviceInfo;
         private IIntecDevice intecInterface;
         private IntelHex hexFile;

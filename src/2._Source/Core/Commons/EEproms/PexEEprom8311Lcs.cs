@@ -258,7 +258,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
       int modifier = 2;
 
       FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-      BinaryReader br = new BinaryReader(fs, Encoding.BigEndianUnicode);
+      BinaryReader br = new BinaryReader(fs, Encoding.Latin1);
       UInt32 b;
       ArrayList data32 = new ArrayList();
       try

@@ -295,7 +295,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
     public override void BurnEEprom(string path)
     {
       FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
-      BinaryReader br = new BinaryReader(fs, Encoding.BigEndianUnicode);
+      BinaryReader br = new BinaryReader(fs, Encoding.Latin1);
       UInt16 b;
       ArrayList data16 = new ArrayList();
       int modifier = 10;

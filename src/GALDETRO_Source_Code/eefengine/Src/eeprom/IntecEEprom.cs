@@ -191,7 +191,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
         public void BurnEEprom(string path)
         {
             FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            BinaryReader binReader = new System.IO.BinaryReader(fs, System.Text.Encoding.Default);
+            BinaryReader binReader = new System.IO.BinaryReader(fs, System.Text.Encoding.Latin1);
             ArrayList array = new ArrayList();
             int progressStep = 10;
             int max_retry_cnt = 10;

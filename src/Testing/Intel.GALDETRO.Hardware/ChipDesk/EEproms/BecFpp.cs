@@ -379,7 +379,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
 
                 read_fs = new FileStream(pathToFile, FileMode.Open, FileAccess.Read);
-                read_br = new BinaryReader(read_fs, System.Text.Encoding.Default);
+                read_br = new BinaryReader(read_fs, System.Text.Encoding.Latin1);
                 do
                 {
                     write_buffer.Add(read_br.ReadUInt32());

@@ -1,0 +1,51 @@
+// Stand-in for a serial EEPROM on the wire: a memory with a 1- or 2-byte offset that auto-increments.
+using System;
+
+namespace Intel.GALDETRO.Services.I2C
+{
+    public class MemoryEeprom : IWireDevice
+    {
+        private readonly int offsetBytes;
+        private int pointer;
+
+        public MemoryEeprom(int size, int offsetBytes)
+        {
+            this.offsetBytes = offsetBytes;
+            Memory = new byte[size];
+            Array.Fill(Memory, (byte)0xFF);
+        }
+
+        public byte[] Memory { get; private set; }
+
+        /// <summary>The first offsetBytes bytes set the offset (high byte first); the rest are stored from there.</summary>
+        public void Write(byte[] bytes)
+        {
+            if (bytes.Length < offsetBytes)
+            {
+                return;
+            }
+            pointer = 0;
+            for (int i = 0; i < offsetBytes; i++)
+            {
+                pointer = pointer << 8 | bytes[i];
+            }
+            pointer %= Memory.Length;
+            for (int i = offsetBytes; i < bytes.Length; i++)
+            {
+                Memory[pointer] = bytes[i];
+                pointer = (pointer + 1) % Memory.Length;
+            }
+        }
+
+        public byte[] Read(int count)
+        {
+            byte[] bytes = new byte[count];
+            for (int i = 0; i < count; i++)
+            {
+                bytes[i] = Memory[pointer];
+                pointer = (pointer + 1) % Memory.Length;
+            }
+            return bytes;
+        }
+    }
+}
