@@ -16,8 +16,9 @@ namespace Intel.GALDETRO.Services.Jtag
     public interface IJtagInterface
     {
         JtagInterfaceType GetInterfaceType();
-        void GetShiftDetails(out TDO_SHIFT_MODE shiftMode, out uint bytesWritten);
-        void TdoShift(TDO_SHIFT_MODE shiftMode, uint bytesWritten);
+        /// <summary>The TDO shift in force: in SHIFT mode the first shiftBits TDO bits of a scan are dropped.</summary>
+        void GetShiftDetails(out TDO_SHIFT_MODE shiftMode, out uint shiftBits);
+        void TdoShift(TDO_SHIFT_MODE shiftMode, uint shiftBits);
         /// <summary>Shifts sizeInBits bits of tdi into the IR (isIR) or the DR, ending in endState.</summary>
         void JtagWrite(bool isIR, byte[] tdi, int sizeInBits, uint endState);
         /// <summary>As JtagWrite, and returns the TDO bits shifted out.</summary>
