@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Intel.GALDETRO.Hardware.EEproms;
+using Intel.GALDETRO.Services.HostInterface;
 using Intel.GALDETRO.Services.I2C;
 using Xunit;
 
@@ -28,6 +29,57 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             Assert.Contains("Verification PASSED!", messages);
             Assert.Equal(image, eeprom.ReadBuffer(0, image.Length));
             File.Delete(path);
+        }
+
+        [Theory]
+        [InlineData(AT24C02_AcessType.EDOM_HERMON_SMBUS)]
+        [InlineData(AT24C02_AcessType.PRIMARY_SMBUS)]
+        public void BurnEEprom_OverSmbus_VerifiesAndReadsWhatWasWritten(AT24C02_AcessType type)
+        {
+            MemoryEeprom device = new MemoryEeprom(256, 1);
+            MemoryHost host = new MemoryHost();
+            EEprom_AT24C02 eeprom;
+            if (type == AT24C02_AcessType.EDOM_HERMON_SMBUS)
+            {
+                WireBus behindBridge = new WireBus();
+                behindBridge.Attach(0xA0, device);
+                host.Smbus.Attach(0xF0, new SmbusBridge(behindBridge));
+                eeprom = (EEprom_AT24C02)EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, host);
+            }
+            else
+            {
+                host.Smbus.Attach(0xA0, device);
+                eeprom = new EEprom_AT24C02(0xA0, host) { AccessType = type };
+            }
+
+            EEpromChecks.AssertBurns(handler => eeprom.e_SendMessage += handler, eeprom.BurnEEprom, device.Memory);
+            EEpromChecks.AssertReadsWhatWasWritten(eeprom, 0x40);
+            Assert.Equal(0x5A, device.Memory[0x40]);
+        }
+
+        [Fact]
+        public void ReadCalls_OverI2C_ReturnWhatWriteCallsWrote()
+        {
+            WireBus bus = new WireBus();
+            MemoryEeprom device = new MemoryEeprom(256, 1);
+            bus.Attach(0xA0, device);
+
+            EEpromChecks.AssertReadsWhatWasWritten(EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, new I2CInterface(bus)), 0x40);
+            Assert.Equal(0x5A, device.Memory[0x40]);
+        }
+
+        [Fact]
+        public void BurnEEprom_ReadBackDiffers_ThrowsVerificationFailed()
+        {
+            WireBus bus = new WireBus();
+            bus.Attach(0xA0, new MemoryEeprom(16, 1));
+            string path;
+            EEpromChecks.TempImage(24, out path);
+
+            Exception error = Assert.Throws<Exception>(() => new EEprom_AT24C02(0xA0, new I2CInterface(bus)).BurnEEprom(path));
+            File.Delete(path);
+
+            Assert.StartsWith("Verification failed: Address: 00000000", error.Message);
         }
     }
 }

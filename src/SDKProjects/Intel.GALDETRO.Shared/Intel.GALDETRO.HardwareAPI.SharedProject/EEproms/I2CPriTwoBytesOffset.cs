@@ -68,7 +68,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 for (int i = 0; i < writeBytes.Length; i++)
                 {
-                    i2cInterface.Write(deviceAddress, (byte)((offset & 0x0000FF00) >> 8), (byte)(offset & 0x00000000FF), (uint)writeBytes[i]);
+                    i2cInterface.Write(deviceAddress, (byte)(((offset + i) & 0x0000FF00) >> 8), (byte)((offset + i) & 0x00000000FF), (uint)writeBytes[i]);
                 }
             }
             else

@@ -85,7 +85,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 for (int i = 0; i < writeBytes.Length; i++)
                 {
-                    smbusInterface.WordDataW(deviceAddress, (byte)((offset & 0x0000FF00) >> 8), (byte)(offset & 0x00000000FF), writeBytes[i]);
+                    smbusInterface.WordDataW(deviceAddress, (byte)(((offset + i) & 0x0000FF00) >> 8), (byte)((offset + i) & 0x00000000FF), writeBytes[i]);
                 }
             }
             else
