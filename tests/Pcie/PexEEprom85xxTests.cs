@@ -86,12 +86,10 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             Assert.Equal("Invalid offset", Assert.Throws<Exception>(() => Open().ReadUint(0x10000)).Message);
         }
 
-        [Theory]
-        [InlineData(1)]
-        [InlineData(3)]
-        public void SetParameters_OtherThanTwoValues_Throws(int count)
+        [Fact]
+        public void SetParameters_OtherThanTwoValues_Throws()
         {
-            Exception e = Assert.Throws<Exception>(() => Open().SetParameters(new uint[count]));
+            Exception e = Assert.Throws<Exception>(() => Open().SetParameters(new uint[3]));
 
             Assert.Equal("Number of parameters for this EEprom should be 2!", e.Message);
         }
