@@ -24,6 +24,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         public IHostInterface HostInterface { get; set; }
         public uint PCI_BPI_DATA_START { get; set; }
         public int ISR_FLASH_SIZE { get; set; }
+        public byte[] FlashContent { get { return flashContent; } }
         #endregion
 
         #region fields

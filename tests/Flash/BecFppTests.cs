@@ -1,0 +1,56 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Intel.GALDETRO.Hardware.EEproms;
+using Intel.GALDETRO.Services.HostInterface;
+using Xunit;
+
+namespace Intel.GALDETRO.Hardware.EEproms.Tests
+{
+    public class BecFppTests
+    {
+        private const ulong Base = 0x1000000;
+
+        [Fact]
+        public void BurnEEprom_ProgramsAndVerifiesTheDwords()
+        {
+            MemoryHost host = new MemoryHost();
+            Fcu2Controller fcu2 = new Fcu2Controller(host, Base);
+            byte[] image = new byte[300 * 4];
+            new Random(14).NextBytes(image);
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, image);
+            List<string> messages = new List<string>();
+
+            BecFpp fpp = new BecFpp(host, Base);
+            fpp.e_SendMessage += messages.Add;
+            fpp.BurnEEprom(path);
+
+            Assert.Contains("Verification PASSED!", messages);
+            for (int i = 0; i < image.Length / 2; i++)
+            {
+                Assert.Equal(BitConverter.ToUInt16(image, 2 * i), fcu2.Flash.Words[i]);
+            }
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void Constructor_HostNotBar0_Throws()
+        {
+            Exception ex = Assert.Throws<Exception>(() => new BecFpp(new MemoryHost(HostInterfaceType.P4_KIT), Base));
+
+            Assert.Equal("Sonora Flash can be programmed only through Kfir host interface!", ex.Message);
+        }
+
+        [Fact]
+        public void BurnEEprom_MissingFile_Throws()
+        {
+            MemoryHost host = new MemoryHost();
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+
+            Exception ex = Assert.Throws<Exception>(() => new BecFpp(host, Base).BurnEEprom(path));
+
+            Assert.Equal(string.Format("File:{0} does not exist", path), ex.Message);
+        }
+    }
+}
