@@ -119,6 +119,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
         private void BlockRead(string data0, string expectedString)
         {
+            byte[] expected = Converter.HexStringToByteArray(Converter.Remove0x(expectedString));
+            byte register = byte.Parse(Converter.Remove0x(data0), NumberStyles.HexNumber);
+            byte[] bArr = Connector.ReadBuffer((byte)(Address << 1), expected.Length, new byte[] { register });
+            Array.Reverse(bArr);
+            if (Convert.ToHexString(bArr) != Convert.ToHexString(expected))
+            {
+                throw new Exception(string.Format("BlockRead: register {0} holds 0x{1}, expected {2}", data0, Convert.ToHexString(bArr), expectedString));
+            }
         }
 
         private void BlockWrite(string data0, string data1, string buffer)

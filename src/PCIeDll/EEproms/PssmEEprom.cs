@@ -296,8 +296,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 {
                     if (dataBuffer.Length - i < EEPROM_PAGE_SIZE)
                     {
-                        byte addressHi = (byte)((i & 0xff00) >> 8);
-                        byte addressLo = (byte)(i & 0xff);
+                        byte addressHi = (byte)(((offset + i) & 0xff00) >> 8);
+                        byte addressLo = (byte)((offset + i) & 0xff);
 
                         byte[] tempArray = new byte[4];
                         tempArray[0] = deviceAddress;
@@ -319,7 +319,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     }
                     else
                     {
-                        WritePage(dataBuffer.Skip((int) i).Take(EEPROM_PAGE_SIZE).ToArray(), i);
+                        WritePage(dataBuffer.Skip((int) i).Take(EEPROM_PAGE_SIZE).ToArray(), (ushort)(offset + i));
                     }
                 }
             }

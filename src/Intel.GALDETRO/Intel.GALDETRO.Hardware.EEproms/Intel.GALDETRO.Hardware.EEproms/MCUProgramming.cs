@@ -102,6 +102,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             this._hif = _hif;
             _programmingMode = ProgrammingMode.EDOM_MCU_SMBUS;
             sinaiMcu = new VcdI2Cdevice(_hif);
+            this.smbInterface = SmbusInterfaceFactory.OpenInterface(this._hif);
         }
 
         public MCUProgramming(string pathToFile, IHostInterface _hif, ProgrammingMode _programmingMode):this(pathToFile,_hif)
@@ -114,7 +115,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
 
             sinaiMcu = new VcdI2Cdevice(_hif);
-            this.smbInterface = SmbusInterfaceFactory.OpenInterface(this._hif);
         
         
         }

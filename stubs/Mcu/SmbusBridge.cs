@@ -1,0 +1,47 @@
+// Stand-in for the SMBus bridge at 0xF0/0xF1: [target, count, bytes] writes the bytes to target behind it, [target, 0x11, register] reads two bytes of that register.
+using System;
+
+namespace Intel.GALDETRO.Services.I2C
+{
+    public class SmbusBridge : IWireDevice
+    {
+        private const byte READ_REQUEST = 0x11;
+
+        private byte[] answer = new byte[0];
+        private int answerIndex;
+
+        /// <summary>A bridge to the devices on behind.</summary>
+        public SmbusBridge(WireBus behind)
+        {
+            Behind = behind;
+        }
+
+        public WireBus Behind { get; private set; }
+
+        public void Write(byte[] bytes)
+        {
+            answerIndex = 0;
+            if (bytes.Length == 3 && bytes[1] == READ_REQUEST)
+            {
+                Behind.Write(bytes[0], bytes[2]);
+                answer = Behind.Read(bytes[0], 2);
+                return;
+            }
+            if (bytes.Length < 2 || bytes.Length != bytes[1] + 2)
+            {
+                throw new Exception("SMBus bridge: the byte count does not match");
+            }
+            byte[] payload = new byte[bytes[1]];
+            Array.Copy(bytes, 2, payload, 0, payload.Length);
+            Behind.Write(bytes[0], payload);
+        }
+
+        public byte[] Read(int count)
+        {
+            byte[] bytes = new byte[count];
+            Array.Copy(answer, answerIndex, bytes, 0, Math.Max(0, Math.Min(count, answer.Length - answerIndex)));
+            answerIndex += count;
+            return bytes;
+        }
+    }
+}
