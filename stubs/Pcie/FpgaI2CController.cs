@@ -1,12 +1,14 @@
-// Stand-in for the FPGA I2C controller registers (command, data write, status, data read, ready) in front of an I2C bus.
+// Stand-in for a host FPGA's I2C controller registers (command, data write, status, data read, ready) in front of an I2C bus.
 using System;
+using System.Collections.Generic;
 using Intel.GALDETRO.Services.I2C;
 
 namespace Intel.GALDETRO.Services.HostInterface
 {
     public class FpgaI2CController : IRegisterDevice
     {
-        private const uint NO_ACKNOWLEDGE = 0x800;
+        /// <summary>The status bit of a transfer that no device acknowledged.</summary>
+        public const uint NACK = 0x800;
 
         private readonly ulong baseAddress;
         private readonly uint command;
@@ -15,8 +17,8 @@ namespace Intel.GALDETRO.Services.HostInterface
         private readonly uint dataRead;
         private readonly uint ready;
         private readonly WireBus bus;
-        private uint dataWriteValue;
-        private uint dataReadValue;
+        private readonly List<byte> writeFifo = new List<byte>();
+        private readonly List<byte> readFifo = new List<byte>();
         private uint statusValue;
 
         /// <summary>The registers are at baseAddress plus the given offsets; transfers go to the devices on bus.</summary>
@@ -40,59 +42,61 @@ namespace Intel.GALDETRO.Services.HostInterface
             }
         }
 
-        /// <summary>Ready is 1 (transfers end at once); status holds the error bits of the last transfer.</summary>
+        /// <summary>Ready is 1 (transfers end at once); status holds the error bits of the last transfer;
+        /// data read pops the next 4 bytes read.</summary>
         public uint Read(ulong address, int size)
         {
-            uint offset = (uint)(address - baseAddress);
-            if (offset == ready)
+            ulong register = address - baseAddress;
+            if (register == ready)
             {
                 return 1;
             }
-            if (offset == status)
+            if (register == status)
             {
                 return statusValue;
             }
-            if (offset == dataRead)
+            if (register == dataRead)
             {
-                return dataReadValue;
+                byte[] word = new byte[4];
+                int count = Math.Min(4, readFifo.Count);
+                readFifo.CopyTo(0, word, 0, count);
+                readFifo.RemoveRange(0, count);
+                return BitConverter.ToUInt32(word, 0);
             }
-            return offset == dataWrite ? dataWriteValue : 0;
+            return 0;
         }
 
-        /// <summary>A command (I2C address in bits 24-31, byte count in bits 0-3) writes the count low bytes of
-        /// data write, or reads count bytes into data read when the address has its read bit.</summary>
+        /// <summary>A data-write dword queues its 4 bytes; a command (I2C address in bits 24-31, byte count in the low
+        /// byte) sends up to count queued bytes, or reads count bytes when the address has its read bit.</summary>
         public void Write(ulong address, uint value, int size)
         {
-            uint offset = (uint)(address - baseAddress);
-            if (offset == dataWrite)
+            ulong register = address - baseAddress;
+            if (register == dataWrite)
             {
-                dataWriteValue = value;
+                writeFifo.AddRange(BitConverter.GetBytes(value));
             }
-            if (offset != command)
+            else if (register == command)
             {
-                return;
-            }
-            byte i2cAddress = (byte)(value >> 24);
-            int count = (int)(value & 0x0F);
-            statusValue = 0;
-            try
-            {
-                if ((i2cAddress & 1) == 0)
+                byte device = (byte)(value >> 24);
+                int count = (int)(value & 0xFF);
+                statusValue = 0;
+                try
                 {
-                    byte[] bytes = new byte[Math.Min(count, 4)];
-                    Array.Copy(BitConverter.GetBytes(dataWriteValue), bytes, bytes.Length);
-                    bus.Write(i2cAddress, bytes);
+                    if ((device & 1) == 0)
+                    {
+                        bus.Write(device, writeFifo.GetRange(0, Math.Min(count, writeFifo.Count)).ToArray());
+                    }
+                    else
+                    {
+                        readFifo.Clear();
+                        readFifo.AddRange(bus.Read(device, count));
+                    }
                 }
-                else
+                catch (Exception)
                 {
-                    byte[] bytes = new byte[4];
-                    Array.Copy(bus.Read(i2cAddress, count), bytes, Math.Min(count, 4));
-                    dataReadValue = BitConverter.ToUInt32(bytes, 0);
+                    statusValue = NACK;
                 }
-            }
-            catch (Exception)
-            {
-                statusValue = NO_ACKNOWLEDGE;
+                writeFifo.Clear();
             }
         }
     }

@@ -42,10 +42,10 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [Fact]
         public void BurnMCU_SinaiPcie_WritesTheImageThroughTheFpgaI2CController()
         {
-            FpgaI2cController fpga = new FpgaI2cController(0x1000, 0x0, 0x4, 0x8, 0xC, 0x10);
-            host.Map(0x1000, 0x20, fpga);
+            WireBus bus = new WireBus();
+            new FpgaI2CController(0x1000, 0x0, 0x4, 0x8, 0xC, 0x10, bus).MapOn(host);
             host.Map(0x1040, 4, mcu);
-            fpga.Bus.Attach(0xF2, mcu);
+            bus.Attach(0xF2, mcu);
             string path = Path.GetTempFileName();
             MCUProgramming p = new MCUProgramming(path, host, ProgrammingMode.SINAI_MCU_PCIE);
             p._SinaiBaseAddress = 0x1000;

@@ -1,4 +1,4 @@
-// Stand-in for the SMBus bridge at 0xF0/0xF1: [target, count, bytes] writes the bytes to target behind it, [target, 0x11, register] reads two bytes of that register.
+// Stand-in for the SMBus bridge at 0xF0/0xF1: [target, count, bytes] writes the bytes to target behind it (with target's read bit, the answer is [1, target's next byte]); [target, 0x11, register] reads two bytes of that register.
 using System;
 
 namespace Intel.GALDETRO.Services.I2C
@@ -34,6 +34,10 @@ namespace Intel.GALDETRO.Services.I2C
             byte[] payload = new byte[bytes[1]];
             Array.Copy(bytes, 2, payload, 0, payload.Length);
             Behind.Write(bytes[0], payload);
+            if ((bytes[0] & 1) == 1)
+            {
+                answer = new byte[] { 1, Behind.Read(bytes[0], 1)[0] };
+            }
         }
 
         public byte[] Read(int count)
