@@ -20,22 +20,13 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             return new BpiV6(host, Base, 0x0, 0x1000, 0x1004, 0x1008, 0x100C, 0x1010, 0x1014);
         }
 
-        private static string ImageFile(int length, out byte[] image)
-        {
-            image = new byte[length];
-            new Random(6).NextBytes(image);
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, image);
-            return path;
-        }
-
         [Fact]
         public void BurnEEprom_UnlocksErasesAndProgramsEveryChunk()
         {
             MemoryHost host = new MemoryHost();
             BpiV6Programmer programmer = new BpiV6Programmer(host, Base, 0x0, 0x1000, 0x1004, 0x1008, 0x2000, 2);
-            byte[] image;
-            string path = ImageFile(10001, out image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(10001, out path);
             List<string> messages = new List<string>();
 
             BpiV6 bpi = Burner(host, 0x2000, 2, 0x00050005);
@@ -53,8 +44,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         {
             MemoryHost host = new MemoryHost();
             new BpiV6Programmer(host, Base, 0x0, 0x1000, 0x1004, 0x1008, 0x1000, 2);
-            byte[] image;
-            string path = ImageFile(0x2000, out image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(0x2000, out path);
 
             Exception ex = Assert.Throws<Exception>(() => Burner(host, 0x1000, 1, 0x00050005).BurnEEprom(path));
 
@@ -72,8 +63,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         {
             MemoryHost host = new MemoryHost();
             new BpiV6Programmer(host, Base, 0x0, 0x1000, 0x1004, 0x1008, 0x2000, 2);
-            byte[] image;
-            string path = ImageFile(64, out image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(64, out path);
 
             Exception ex = Assert.Throws<Exception>(() => Burner(host, blockSize, blocks, timeouts).BurnEEprom(path));
 

@@ -28,10 +28,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         /// <summary>Burns a random image of size bytes from a temp file; returns the image.</summary>
         private static byte[] Burn(int size, Action<string> burn)
         {
-            byte[] image = new byte[size];
-            new Random(size).NextBytes(image);
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(size, out path);
             burn(path);
             File.Delete(path);
             return image;

@@ -35,28 +35,16 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         private static string[] WriteHex(string path, int dataRecords)
         {
             Random random = new Random(5);
-            List<string> lines = new List<string> { Line(4, 0, new byte[] { 0x1D, 0x00 }) };
+            List<string> lines = new List<string> { HexText.Record(0, 4, new byte[] { 0x1D, 0x00 }) };
             for (int i = 0; i < dataRecords; i++)
             {
                 byte[] data = new byte[16];
                 random.NextBytes(data);
-                lines.Add(Line(0, i * 16, data));
+                lines.Add(HexText.Record(i * 16, 0, data));
             }
-            lines.Add(Line(1, 0, new byte[0]));
+            lines.Add(HexText.Record(0, 1, new byte[0]));
             File.WriteAllLines(path, lines);
             return lines.ToArray();
-        }
-
-        private static string Line(byte type, int address, byte[] data)
-        {
-            byte[] record = new byte[data.Length + 5];
-            record[0] = (byte)data.Length;
-            record[1] = (byte)(address >> 8);
-            record[2] = (byte)address;
-            record[3] = type;
-            data.CopyTo(record, 4);
-            record[record.Length - 1] = (byte)-record.Sum(b => b);
-            return ":" + Convert.ToHexString(record);
         }
 
         [Theory]

@@ -32,7 +32,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         {
             byte[] firmware = new byte[200];
             new Random(16).NextBytes(firmware);
-            string hex = HexImage.Write(firmware, 0);
+            string hex = HexText.WriteImage(firmware, 0);
 
             Open(programOverSmbus, hex).ProgamMcu();
 
@@ -48,10 +48,10 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         {
             byte[] firmware = new byte[128];
             new Random(17).NextBytes(firmware);
-            string hex = HexImage.Write(firmware, 0);
+            string hex = HexText.WriteImage(firmware, 0);
             Open(true, hex).ProgamMcu();
             firmware[100] ^= 1;
-            string other = HexImage.Write(firmware, 0);
+            string other = HexText.WriteImage(firmware, 0);
 
             Exception e = Assert.Throws<Exception>(() => Open(true, other).VerifyMcu());
 
@@ -63,7 +63,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [Fact]
         public void ProgamMcu_OfMoreThan0xD00Bytes_Fails()
         {
-            string hex = HexImage.Write(new byte[0xD40], 0);
+            string hex = HexText.WriteImage(new byte[0xD40], 0);
 
             Exception e = Assert.Throws<Exception>(() => Open(false, hex).ProgamMcu());
 

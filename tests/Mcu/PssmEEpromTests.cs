@@ -27,7 +27,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             byte[] old = new byte[0x400];
             new Random(7).NextBytes(old);
             Array.Copy(old, 0, device.Memory, 0xF800, old.Length);
-            string path = HexImage.Write(image, 0xF800);
+            string path = HexText.WriteImage(image, 0xF800);
 
             eeprom.BurnEEprom(path);
 

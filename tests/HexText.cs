@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text;
 
 namespace Intel.GALDETRO.Hardware.EEproms.Tests
 {
@@ -20,6 +22,22 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             }
             bytes[bytes.Length - 1] = (byte)-sum;
             return ":" + Convert.ToHexString(bytes);
+        }
+
+        /// <summary>Writes data as a temp Intel HEX file of 16-byte records from address on; returns its path.</summary>
+        public static string WriteImage(byte[] data, int address)
+        {
+            StringBuilder text = new StringBuilder();
+            for (int i = 0; i < data.Length; i += 16)
+            {
+                byte[] record = new byte[Math.Min(16, data.Length - i)];
+                Array.Copy(data, i, record, 0, record.Length);
+                text.AppendLine(Record(address + i, 0, record));
+            }
+            text.AppendLine(Record(0, 1, new byte[0]));
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, text.ToString());
+            return path;
         }
     }
 }
