@@ -1,4 +1,4 @@
-// Stand-in for the SMBus bridge at 0xF0/0xF1: [target, count, bytes] writes the bytes to target behind it (with target's read bit, the answer is [1, target's next byte]); [target, 0x11, register] reads two bytes of that register.
+// Stand-in for the SMBus bridge at 0xF0/0xF1: [target, count, bytes] writes the bytes to target behind it (with target's read bit, the answer is [1, target's next byte]); [target, 0x11, register] reads two bytes of that register, [target without read bit, 1, register] one byte.
 using System;
 
 namespace Intel.GALDETRO.Services.I2C
@@ -6,6 +6,7 @@ namespace Intel.GALDETRO.Services.I2C
     public class SmbusBridge : IWireDevice
     {
         private const byte READ_REQUEST = 0x11;
+        private const byte READ_BYTE_REQUEST = 1;
 
         private byte[] answer = new byte[0];
         private int answerIndex;
@@ -21,10 +22,10 @@ namespace Intel.GALDETRO.Services.I2C
         public void Write(byte[] bytes)
         {
             answerIndex = 0;
-            if (bytes.Length == 3 && bytes[1] == READ_REQUEST)
+            if (bytes.Length == 3 && (bytes[1] == READ_REQUEST || bytes[1] == READ_BYTE_REQUEST && (bytes[0] & 1) == 0))
             {
                 Behind.Write(bytes[0], bytes[2]);
-                answer = Behind.Read(bytes[0], 2);
+                answer = Behind.Read(bytes[0], bytes[1] == READ_REQUEST ? 2 : 1);
                 return;
             }
             if (bytes.Length < 2 || bytes.Length != bytes[1] + 2)

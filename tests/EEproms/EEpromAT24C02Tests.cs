@@ -34,6 +34,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [Theory]
         [InlineData(AT24C02_AcessType.EDOM_HERMON_SMBUS)]
         [InlineData(AT24C02_AcessType.PRIMARY_SMBUS)]
+        [InlineData(AT24C02_AcessType.SMBUS_SEC_MCUCARD)]
         public void BurnEEprom_OverSmbus_VerifiesAndReadsWhatWasWritten(AT24C02_AcessType type)
         {
             MemoryEeprom device = new MemoryEeprom(256, 1);
@@ -45,6 +46,14 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
                 behindBridge.Attach(0xA0, device);
                 host.Smbus.Attach(0xF0, new SmbusBridge(behindBridge));
                 eeprom = (EEprom_AT24C02)EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, host);
+            }
+            else if (type == AT24C02_AcessType.SMBUS_SEC_MCUCARD)
+            {
+                WireBus cardBus = new WireBus();
+                cardBus.Attach(0xA0, device);
+                host.Smbus.Attach(0x40, new McuCardProxy(cardBus));
+                host.Smbus.Attach(0xF0, new SmbusBridge(cardBus));
+                eeprom = new EEprom_AT24C02(0x40, 0xF0, 0xA0, host);
             }
             else
             {

@@ -52,11 +52,14 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             eeprom.WriteBytes(0xFE, 1, 2, 3, 4);
             byte[] across = eeprom.ReadBytes(0xFE, 4);
             byte[] page1 = eeprom.ReadBytes(0x101, 1);
+            eeprom.WriteBytes(0x1C0, 5);
+            eeprom.WriteBytes(0x20, 6, 7);
             eeprom.Close();
 
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, spd.Memory[0xFE..0x102]);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, across);
             Assert.Equal(new byte[] { 4 }, page1);
+            Assert.Equal(new byte[] { 5, 6, 7 }, new[] { spd.Memory[0x1C0], spd.Memory[0x20], spd.Memory[0x21] });
         }
 
         [Theory]

@@ -63,6 +63,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             Assert.Equal(0xA1B2C3D4u, eeprom.ReadUint(0x120));
             Assert.Equal(0x0807060504030201UL, eeprom.ReadUlong(0x240));
             Assert.Equal(6, eeprom.ReadByte(0x245));
+            Assert.Equal(bytes, eeprom.ReadBuffer(0x240, 8));
+            Assert.Equal(bytes[..7], eeprom.ReadBuffer(0x240, 7));
         }
 
         [Fact]

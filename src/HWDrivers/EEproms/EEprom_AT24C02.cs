@@ -125,7 +125,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                                                 (byte)0
                                             });
 
-                                    return_array = smbInterface.BlockProcess(deviceAddress, (byte)0x0B, new byte[] { return_array[2] });
+                                    return_array = smbInterface.BlockProcess(mcuAddress, (byte)0x0B, new byte[] { return_array[2] });
 
                                     if (return_array[1] != 0) throw new Exception("Can not write to EEprom AT24C02 method: SMBUS_SEC_MCUCARD_PROXY");
 

@@ -179,6 +179,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 throw new Exception("SmbusPriOneByteOffset::WriteBytes -> Call 'Open' function prior to 'WriteBytes'");
             }
 
+            this.SetPage(0);
             if (writeBytes.Length > 0)
             {
                 for (int i = 0; i < writeBytes.Length; i++)

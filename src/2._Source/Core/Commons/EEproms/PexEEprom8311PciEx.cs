@@ -407,11 +407,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
         byte[] data8 = new byte[size];
         for (int i = 0; i < len16; i++)
         {
-          data32 = Plx8111_EepromReadByOffset_16((uint)(address + i)); //we need in increment in 1 because it is 16bit offset space
-          data8[i] = (byte)(data32 & 0x00FF);
-          if (size % 2 != 0) // for odd values, in order to avoid catching data index exception
+          data32 = Plx8111_EepromReadByOffset_16((uint)(address + 2 * i)); //we need in increment in 1 because it is 16bit offset space
+          data8[2 * i] = (byte)(data32 & 0x00FF);
+          if (2 * i + 1 == size) // for odd values, in order to avoid catching data index exception
             break;
-          data8[i+1] = (byte)((data32 & 0xFF00)>>8);
+          data8[2 * i + 1] = (byte)((data32 & 0xFF00)>>8);
         }
         return data8;
       }

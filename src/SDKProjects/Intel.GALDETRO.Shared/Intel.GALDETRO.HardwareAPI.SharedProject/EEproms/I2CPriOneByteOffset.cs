@@ -171,6 +171,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         /// </summary>
         public override void WriteBytes(uint offset, params byte[] writeBytes)
         {
+            this.SetPage(0);
             if (writeBytes.Length > 0)
             {
                 for (int i = 0; i < writeBytes.Length; i++)
