@@ -309,6 +309,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 this.WaitForReady();
 
                 this.WriteRegister(this.data_write, tmp);
+                if (size > 2)
+                {
+                    this.WriteRegister(this.data_write, data >> 16);
+                }
                 this.WriteRegister(this.command, (UInt32)(((i2c_baseAddress & 0xFF) * 0x1000000) + 2 + (size & 0x0F)));
 
                 if (!this.CheckReadyAndStatus())
@@ -537,7 +541,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 for (int i = 0; i < dataBuffer.Length; i++)
                 {
-                    this.EepromWriteByOffset(dataBuffer[i], address + (UInt32)(i * 4), 4);
+                    this.EepromWriteByOffset(dataBuffer[i], address + (UInt32)(i * 4), (Byte)Math.Min(4, size - i * 4));
                 }
             }
             catch (Exception e)

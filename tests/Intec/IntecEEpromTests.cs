@@ -57,10 +57,12 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
 
             eeprom.WriteByte(0x1234, 0x5A);
             eeprom.WriteBuffer(0x100, eight, 0, eight.Length);
+            eeprom.WriteBuffer(0x200, eight, 2, 4);
             eeprom.Write(0x2FE, new BitsData(four));
 
             Assert.Equal(0x5A, eeprom.ReadByte(0x1234));
             Assert.Equal(eight, eeprom.ReadBuffer(0x100, 8));
+            Assert.Equal(eight[2..6], eeprom.ReadBuffer(0x200, 4));
             Assert.Equal(BitConverter.ToUInt64(eight, 0), eeprom.ReadUlong(0x100));
             Assert.Equal(BitConverter.ToUInt32(four, 0), eeprom.ReadUint(0x2FE));
             Assert.Equal(four, eeprom.Read(0x2FE, 4).Data);

@@ -74,13 +74,12 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             u5g.WriteUint(0x10, 0x11223344);
             u5g.WriteByte(0x20, 0x5A);
             u5g.WriteBuffer(0x30, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 0, 8);
+            u5g.WriteByte(0x31, 0xA5);
 
             Assert.Equal(0x11223344u, u5g.ReadUint(0x10));
             Assert.Equal(new byte[] { 0x44, 0x33, 0x22, 0x11 }, u5g.ReadBuffer(0x10, 4));
             Assert.Equal(0x5A, u5g.ReadByte(0x20));
-            // Each dword of WriteBuffer reaches the EEPROM with its low 16 bits only (U5G shifts it into the 32-bit data register).
-            Assert.Equal(new byte[] { 1, 2 }, memory.Memory.AsSpan(0x30, 2).ToArray());
-            Assert.Equal(new byte[] { 5, 6 }, memory.Memory.AsSpan(0x34, 2).ToArray());
+            Assert.Equal(new byte[] { 1, 0xA5, 3, 4, 5, 6, 7, 8 }, memory.Memory.AsSpan(0x30, 8).ToArray());
         }
 
         [Fact]

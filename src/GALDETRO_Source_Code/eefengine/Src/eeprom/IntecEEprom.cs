@@ -147,7 +147,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
 
         public void WriteBuffer(uint offset, byte[] buffer, int startIndex, int size)
         {
-            byte[] wrBuffer = new byte[4 + buffer.Length];
+            byte[] wrBuffer = new byte[4 + size];
 
             try
             {
@@ -156,7 +156,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                 wrBuffer[1] = (byte)((offset & 0xFF00) >> 8);
                 wrBuffer[2] = (byte)(offset & 0xFF);
                 wrBuffer[3] = (byte)size;
-                Buffer.BlockCopy(buffer, 0, wrBuffer, 4, buffer.Length);
+                Buffer.BlockCopy(buffer, startIndex, wrBuffer, 4, size);
                 this.intecInterface.WriteDeviceByAddress((uint)(1 << (deviceIndex + 16) | 0xF00), wrBuffer);
                 Thread.Sleep(40);
             }
