@@ -8,7 +8,7 @@ namespace Intel.GALDETRO.Services.HostInterface
     /// Word-addressed; mapped on a host it takes byte addresses from baseAddress. Blocks start locked, holding zeros.
     /// 0x60/0xD0 unlocks the block, 0x20/0xD0 erases it to 0xFFFF, programCommand, count - 1, the words, 0xD0 programs
     /// them (bits only go from 1 to 0), 0x70 reads the status, 0x50 clears it, 0x90 reads the block's lock bit,
-    /// 0xFF reads the array. The read after a command answers it (status, or lock bit after 0x90), later reads the array.
+    /// 0xFF reads the array. After any other command, reads answer it (status, or lock bit after 0x90) until 0xFF is written.
     /// A locked block answers erase and program with error bits; ready status is 0x80.
     /// </summary>
     public class CommandFlash : IRegisterDevice
@@ -53,13 +53,11 @@ namespace Intel.GALDETRO.Services.HostInterface
 
         public ushort ReadWord(uint address)
         {
-            ushort command = readCommand;
-            readCommand = 0xFF;
-            if (command == 0x70)
+            if (readCommand == 0x70)
             {
                 return status;
             }
-            if (command == 0x90)
+            if (readCommand == 0x90)
             {
                 return (ushort)(locked[BlockOf(address)] ? 1 : 0);
             }

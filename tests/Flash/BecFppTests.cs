@@ -31,6 +31,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             {
                 Assert.Equal(BitConverter.ToUInt16(image, 2 * i), fcu2.Flash.Words[i]);
             }
+            Assert.Equal(new uint[] { 0xFF, 0xFE, 0xFE, 0x00, 0x06 }, // ADV, CE, OE, WE, SAMPLE after the verify
+                Array.ConvertAll(new ulong[] { 0x80A020, 0x80A024, 0x80A028, 0x80A02C, 0x80A030 }, r => host.HTreadUint(Base + r)));
             File.Delete(path);
         }
 

@@ -106,6 +106,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 for (uint i = 0; i < ISR_FLASH_SIZE; i = i + 2) // two bytes are read by every iteration, due to 16 bit width bus
                 {
 
+                    if (i % ISR_BLOCK_SIZE == 0)
+                        FlashWriteWord(i, 0xFF); // read array mode at every block's base
                     ushort readWord = (ushort)FlashReadWord(i);
                     flashContent[i] = (byte)((readWord) & 0xff);
                     flashContent[i + 1] = (byte)(((readWord) & 0xFF00) >> 8);

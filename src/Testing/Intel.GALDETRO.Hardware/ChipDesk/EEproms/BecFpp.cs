@@ -351,14 +351,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
             write_data = 0xFF;
             hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
             write_data = 0xFE;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint((ulong)(baseAddress + FCU2_CE_TIMING), write_data);
             write_data = 0xFE;
 
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint((ulong)(baseAddress + FCU2_OE_TIMING), write_data);
             write_data = 0x00;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint((ulong)(baseAddress + FCU2_WE_TIMING), write_data);
             write_data = 0x06;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint((ulong)(baseAddress + FCU2_SAMPLE_TIMING), write_data);
             // STEP  1 -
         }
 
