@@ -13,7 +13,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             saver.T_Size = 3;
             saver.TdiBuffer[0] = 0x01;
 
-            // H: 2 bits "01" at 3-4, S: A5 under SMASK 0F at 5-12, T: 1 bit at 13; expected TDO 3C under MASK F0.
+            // H: 2 bits "01" at 3-4, S: A5 under SMASK 0F at 5-12, T: 1 bit at 13; expected TDO 3C under MASK F0 (scan bits 4-7).
             saver = Utility.CombineBuffers(new byte[] { 0x01 }, new byte[] { 0xFF }, 2,
                                            new byte[] { 0xA5 }, new byte[] { 0x0F }, 8,
                                            new byte[] { 0x01 }, new byte[] { 0xFF }, 1,
@@ -26,12 +26,14 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             Assert.Equal(new byte[] { 0xA9, 0xE0, 0x03 }, saver.TdiBuffer[0..3]);
             Assert.Equal(new byte[] { 0x00, 0x20, 0x02 }, saver.TmsBuffer[0..3]);
             Assert.Equal(new byte[] { 0x00, 0x06, 0x00 }, saver.TdoBuffer[0..3]);
-            Assert.Equal(new object[] { 5, 4 }, saver.TdoLocationsAndSize.ToArray());
+            Assert.Equal(new object[] { 9, 4 }, saver.TdoLocationsAndSize.ToArray());
             Assert.Equal(18, saver.T_Size);
             FtdiDataStructure scan = saver.FtdiDataStructureList[0];
             Assert.Equal(11, scan.SizeInBits);
             Assert.Equal(new byte[] { 0x15, 0x04 }, scan.TdiBuffer);
-            Assert.Equal(new byte[] { 0x30 }, scan.TdoBuffer);
+            // FTDI TDO and MASK sit after the header, as the TDI does: scan bits 4-7 are bits 6-9.
+            Assert.Equal(new byte[] { 0xC0, 0x00 }, scan.TdoBuffer);
+            Assert.Equal(new byte[] { 0xC0, 0x03 }, scan.TdoMask);
             Assert.Equal(4, scan.TdoSizeInBits);
             Assert.Equal(4, scan.FirstSetBitLocation);
             Assert.Equal(0, saver.FtdiDataStructureList[1].TdoSizeInBits);
@@ -88,11 +90,14 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         [Fact]
-        public void TdoIndexer_GivesIndexesInOrderThenMinusOne()
+        public void TdoIndexer_GivesIndexesInOrderThenMinusOne_ThrowsWhenFull()
         {
-            TDOindexer indexer = new TDOindexer(4);
+            TDOindexer indexer = new TDOindexer(2);
             indexer.SetNewTdoIndex(7);
             indexer.SetNewTdoIndex(9);
+
+            Exception ex = Assert.Throws<Exception>(() => indexer.SetNewTdoIndex(11));
+            Assert.Equal("No enough memory alocated for TDO index buffer", ex.Message);
 
             Assert.Equal(new[] { 7, 9, -1 },
                 new[] { indexer.GetNextTdoIndexFromBuffer(), indexer.GetNextTdoIndexFromBuffer(), indexer.GetNextTdoIndexFromBuffer() });

@@ -10,11 +10,12 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
     public class SVFburnerTests
     {
         // Two devices: each scan's TDO is its TDI two bits later. The IR scan is HIR 1 + SIR 8 + TIR 1 = 0x14B,
-        // read back as 0x52C (low 8 bits 2C); the DR scan is HDR 1 + SDR 16 + TDR 1 = 0x22468, read back 0x091A0.
+        // read back as 0x12C, whose SIR bits (1-8) are 96; the DR scan is HDR 1 + SDR 16 + TDR 1 = 0x22468,
+        // read back as 0x091A0, whose SDR bits (1-16) are 48D0.
         private const string FtdiSvf =
-            "// set up\r\nSTATE RESET;\nENDIR IDLE;\nENDDR DRPAUSE;\nHIR 1 TDI(1);\nTIR 1 TDI(0);\nHDR 1 TDI(0);\nTDR 1 TDI(1);\n" +
-            "SIR 8 TDI(A5) SMASK(FF) TDO(2C) MASK(FF);\nRUNTEST IDLE 100 TCK ENDSTATE IDLE;\n" +
-            "SDR 16 TDI(1234)\n  TDO(91A0) MASK(FFFF);\nSTATE IDLE;\n";
+            "// set up\nSTATE RESET;\nENDIR IDLE;\nENDDR DRPAUSE;\nHIR 1 TDI(1);\nTIR 1 TDI(0);\nHDR 1 TDI(0);\nTDR 1 TDI(1);\n" +
+            "! IR scan\nSIR 8 TDI(A5) SMASK(FF) TDO(96) MASK(FF);\nRUNTEST IDLE 100 TCK ENDSTATE IDLE;\n" +
+            "SDR 16 TDI(1234)\n  TDO(48D0) MASK(FFFF);\nSTATE IDLE;\n";
 
         private static List<string> Run(IJtagInterface chain, string extension, string svf)
         {
@@ -35,17 +36,19 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         // An FPGA stream of two 2 KB blocks: a SIR in the first block, a SDR after 17000 RUNTEST clocks in the second.
-        private static string FpgaSvf(string sirTdo, string sdrTdo)
+        private static string FpgaSvf(string sirTdo, string sdrTdo, string sirMask = "FF")
         {
-            return "STATE RESET;\nSIR 8 TDI(A5) TDO(" + sirTdo + ");\nRUNTEST 17000 TCK;\nSDR 8 TDI(3C) TDO(" + sdrTdo + ");\n";
+            return "STATE RESET;\nSIR 8 TDI(A5) TDO(" + sirTdo + ") MASK(" + sirMask + ");\nRUNTEST 17000 TCK;\nSDR 8 TDI(3C) TDO(" + sdrTdo + ");\n";
         }
 
-        [Fact]
-        public void ProgramSvfFile_OverFtdi_CountsChainReadsIdsAndSendsEveryScanInOrder()
+        [Theory]
+        [InlineData("\n")]
+        [InlineData("\r\n")]
+        public void ProgramSvfFile_OverFtdi_CountsChainReadsIdsAndSendsEveryScanInOrder(string lineEnd)
         {
             JtagChain chain = new JtagChain(JtagInterfaceType.FTDI_JTAG, 0x1234ABCD, 0x0BADF00D);
 
-            List<string> messages = Run(chain, ".svf", FtdiSvf);
+            List<string> messages = Run(chain, ".svf", FtdiSvf.Replace("\n", lineEnd));
 
             Assert.Contains("Detected 2 device on chain", messages);
             Assert.Contains("Device1: 0x1234abcd", messages);
@@ -59,9 +62,9 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         {
             JtagChain chain = new JtagChain(JtagInterfaceType.FTDI_JTAG, 0x1234ABCD, 0x0BADF00D);
 
-            Exception ex = Assert.Throws<Exception>(() => Run(chain, ".svf", FtdiSvf.Replace("TDO(2C)", "TDO(A5)")));
+            Exception ex = Assert.Throws<Exception>(() => Run(chain, ".svf", FtdiSvf.Replace("TDO(96)", "TDO(A5)")));
 
-            Assert.StartsWith("Wrong TDO data! expected: 10100101 read: 00101100", ex.Message);
+            Assert.StartsWith("Wrong TDO data! expected: 10100101 read: 10010110", ex.Message);
         }
 
         [Fact]
@@ -76,14 +79,15 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         [Theory]
-        [InlineData(".svf", "94", "00", false)]
-        [InlineData(".svf", "00", "F0", true)]
-        [InlineData(".vsvf", "94", "00", true)]
-        public void ProgramSvfFile_OverFpga_ChecksFirstBlockAndInVsvfModeAll(string extension, string sirTdo, string sdrTdo, bool fails)
+        [InlineData(".svf", "94", "FF", "00", false)]
+        [InlineData(".svf", "90", "F0", "00", false)]
+        [InlineData(".svf", "00", "FF", "F0", true)]
+        [InlineData(".vsvf", "94", "FF", "00", true)]
+        public void ProgramSvfFile_OverFpga_ChecksFirstBlockAndInVsvfModeAll(string extension, string sirTdo, string sirMask, string sdrTdo, bool fails)
         {
             JtagChain chain = new JtagChain(JtagInterfaceType.FPGA_JTAG, 1, 2);
 
-            Exception ex = Record.Exception(() => Run(chain, extension, FpgaSvf(sirTdo, sdrTdo)));
+            Exception ex = Record.Exception(() => Run(chain, extension, FpgaSvf(sirTdo, sdrTdo, sirMask)));
 
             if (fails)
             {

@@ -173,16 +173,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             if (STdo != null) 
             {
-                bufferSaver.TdoLocationsAndSize.Add(bufferSaver.T_Size);
-                ftdiDataStruct.AllocateTdoBuffer(STdo.Length);
-                ftdiDataStruct.AllocateTdoBuffer(STdoMask.Length);
+                ftdiDataStruct.AllocateTdoBuffer((H_size + S_size + 7) / 8);
+                ftdiDataStruct.AllocateTdoMaskBuffer((H_size + S_size + 7) / 8);
 
                 GetNumberOfSetBitsAndFirstBitLocation(STdoMask,
                                                       ref FirstSetBitLocation,
                                                       ref TdoSizeInBits);
+                bufferSaver.TdoLocationsAndSize.Add(bufferSaver.T_Size + FirstSetBitLocation);
                 ftdiDataStruct.TdoSizeInBits = TdoSizeInBits;
                 ftdiDataStruct.FirstSetBitLocation = FirstSetBitLocation;
-                ftdiDataStruct.TdoMask = STdoMask;
 
 
                 bufferSaver.TdoLocationsAndSize.Add(TdoSizeInBits);
@@ -220,7 +219,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if ((bitValue & tdoValue) == bitValue)
                     {
                         bufferSaver.TdoBuffer[posn / 8] |= (byte)(1 << (posn % 8));
-                        ftdiDataStruct.TdoBuffer[n / 8] |= (byte)(1 << (n % 8));
+                        ftdiDataStruct.TdoBuffer[(n + H_size) / 8] |= (byte)(1 << ((n + H_size) % 8));
+                    }
+                    if ((bitValue & STdoMask[hpos]) == bitValue)
+                    {
+                        ftdiDataStruct.TdoMask[(n + H_size) / 8] |= (byte)(1 << ((n + H_size) % 8));
                     }
                 }
                 bitpos++;

@@ -26,7 +26,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                if (len == BUFFER_SIZE)
+                if (len == idxBuffer.Length)
                 {
                     throw new Exception("No enough memory alocated for TDO index buffer");    
                 }

@@ -1230,7 +1230,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             StreamReader streamReader = null;
             char[] wsChars = { ' ' };
             string[] strArray, svfLines;
-            string pattern = @"(\!.*\r)|(//(.*?)\r?\n)";
+            string pattern = @"(\!.*)|(//(.*?)\r?\n)";
             string emptylines = @"^\s*$[\r\n]*";
 
             try
