@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Intel.GALDETRO.Hardware.EEproms;
 using Intel.GALDETRO.Services.HostInterface;
@@ -10,49 +9,31 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
 {
     public class EEpromAT24C02Tests
     {
-        [Fact]
-        public void BurnEEprom_OverI2C_VerifiesAndReadsBackTheImage()
-        {
-            WireBus bus = new WireBus();
-            MemoryEeprom device = new MemoryEeprom(256, 1);
-            bus.Attach(0xA0, device);
-            byte[] image = new byte[40];
-            new Random(2).NextBytes(image);
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, image);
-            List<string> messages = new List<string>();
-
-            EEprom_AT24C02 eeprom = (EEprom_AT24C02)EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, new I2CInterface(bus));
-            eeprom.e_SendMessage += messages.Add;
-            eeprom.BurnEEprom(path);
-
-            Assert.Contains("Verification PASSED!", messages);
-            Assert.Equal(image, eeprom.ReadBuffer(0, image.Length));
-            File.Delete(path);
-        }
-
         [Theory]
+        [InlineData(AT24C02_AcessType.I2C)]
         [InlineData(AT24C02_AcessType.EDOM_HERMON_SMBUS)]
         [InlineData(AT24C02_AcessType.PRIMARY_SMBUS)]
         [InlineData(AT24C02_AcessType.SMBUS_SEC_MCUCARD)]
-        public void BurnEEprom_OverSmbus_VerifiesAndReadsWhatWasWritten(AT24C02_AcessType type)
+        public void BurnEEprom_VerifiesAndReadsWhatWasWritten(AT24C02_AcessType type)
         {
             MemoryEeprom device = new MemoryEeprom(256, 1);
+            WireBus bus = new WireBus();
+            bus.Attach(0xA0, device);
             MemoryHost host = new MemoryHost();
             EEprom_AT24C02 eeprom;
-            if (type == AT24C02_AcessType.EDOM_HERMON_SMBUS)
+            if (type == AT24C02_AcessType.I2C)
             {
-                WireBus behindBridge = new WireBus();
-                behindBridge.Attach(0xA0, device);
-                host.Smbus.Attach(0xF0, new SmbusBridge(behindBridge));
+                eeprom = (EEprom_AT24C02)EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, new I2CInterface(bus));
+            }
+            else if (type == AT24C02_AcessType.EDOM_HERMON_SMBUS)
+            {
+                host.Smbus.Attach(0xF0, new SmbusBridge(bus));
                 eeprom = (EEprom_AT24C02)EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, host);
             }
             else if (type == AT24C02_AcessType.SMBUS_SEC_MCUCARD)
             {
-                WireBus cardBus = new WireBus();
-                cardBus.Attach(0xA0, device);
-                host.Smbus.Attach(0x40, new McuCardProxy(cardBus));
-                host.Smbus.Attach(0xF0, new SmbusBridge(cardBus));
+                host.Smbus.Attach(0x40, new McuCardProxy(bus));
+                host.Smbus.Attach(0xF0, new SmbusBridge(bus));
                 eeprom = new EEprom_AT24C02(0x40, 0xF0, 0xA0, host);
             }
             else
@@ -63,17 +44,6 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
 
             EEpromChecks.AssertBurns(handler => eeprom.e_SendMessage += handler, eeprom.BurnEEprom, device.Memory);
             EEpromChecks.AssertReadsWhatWasWritten(eeprom, 0x40);
-            Assert.Equal(0x5A, device.Memory[0x40]);
-        }
-
-        [Fact]
-        public void ReadCalls_OverI2C_ReturnWhatWriteCallsWrote()
-        {
-            WireBus bus = new WireBus();
-            MemoryEeprom device = new MemoryEeprom(256, 1);
-            bus.Attach(0xA0, device);
-
-            EEpromChecks.AssertReadsWhatWasWritten(EEpromInterfaceAccess.OpenInterfaceAT24C02(0xA0, new I2CInterface(bus)), 0x40);
             Assert.Equal(0x5A, device.Memory[0x40]);
         }
 

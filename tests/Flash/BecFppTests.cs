@@ -16,10 +16,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         {
             MemoryHost host = new MemoryHost();
             Fcu2Controller fcu2 = new Fcu2Controller(host, Base);
-            byte[] image = new byte[300 * 4];
-            new Random(14).NextBytes(image);
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(300 * 4, out path);
             List<string> messages = new List<string>();
 
             BecFpp fpp = new BecFpp(host, Base);

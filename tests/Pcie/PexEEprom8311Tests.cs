@@ -13,13 +13,6 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         private readonly MemoryHost host = new MemoryHost();
         private readonly List<string> messages = new List<string>();
 
-        private static string TempImage(byte[] image)
-        {
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, image);
-            return path;
-        }
-
         private PexEEprom8311PciEx OpenPciEx(Plx8311EepromPort port)
         {
             host.Map(Base + 0x1004, 4, port);
@@ -39,9 +32,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [Fact]
         public void PciExBurnEEprom_WritesAndVerifiesTheWords()
         {
-            byte[] image = new byte[40];
-            new Random(8).NextBytes(image);
-            string path = TempImage(image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(40, out path);
             Plx8311EepromPort port = new Plx8311EepromPort(0x1000);
 
             OpenPciEx(port).BurnEEprom(path);
@@ -70,9 +62,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [Fact]
         public void LcsBurnEEprom_WritesAndVerifiesTheDwords()
         {
-            byte[] image = new byte[16];
-            new Random(9).NextBytes(image);
-            string path = TempImage(image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(16, out path);
             Plx8311LcsEeprom lcs = new Plx8311LcsEeprom();
 
             OpenLcs(lcs).BurnEEprom(path);
@@ -105,7 +96,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [Fact]
         public void LcsBurnEEprom_WithoutEEprom_Throws()
         {
-            string path = TempImage(new byte[8]);
+            string path;
+            EEpromChecks.TempImage(8, out path);
             Plx8311LcsEeprom lcs = new Plx8311LcsEeprom();
             lcs.Present = false;
 

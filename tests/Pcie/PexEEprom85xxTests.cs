@@ -28,10 +28,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         [InlineData(true)]
         public void BurnEEprom_WritesEveryDwordInItsEncodingAndVerifies(bool littleEndian)
         {
-            byte[] image = new byte[40];
-            new Random(6).NextBytes(image);
-            string path = Path.GetTempFileName();
-            File.WriteAllBytes(path, image);
+            string path;
+            byte[] image = EEpromChecks.TempImage(40, out path);
             List<string> messages = new List<string>();
 
             PexEEprom85xx eeprom = Open();
