@@ -44,7 +44,7 @@ namespace Intel.GALDETRO.Hardware.Intec
     /// <summary>
     /// Addresses: bits 16-31 pick the sub-device (bit index + 16) of the current device for 0xF00 and 0x608-0x60B;
     /// 0x220 is the current device's own; 0xB0/0x10105 (write) and 0xB1/0x10104 (read) carry boot loader frames
-    /// of the current sub-device.
+    /// of the current sub-device. A read at 0xF00 gives at most the size asked of the bytes the last read command got.
     /// </summary>
     public class IntecUsbDevice : IIntecDevice
     {
@@ -200,7 +200,7 @@ namespace Intel.GALDETRO.Hardware.Intec
                     Unit(address);
                     byte[] data = answer;
                     answer = new byte[0];
-                    return data;
+                    return (address & 0xFFFF) == 0xF00 ? data.AsSpan(0, Math.Min(size, data.Length)).ToArray() : data;
                 default:
                     throw new Exception(String.Format("Intec stand-in: no register to read at 0x{0:X}", address));
             }

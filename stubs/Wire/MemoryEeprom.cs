@@ -1,4 +1,4 @@
-// Stand-in for a serial EEPROM on the wire: a memory with a 1- or 2-byte offset that auto-increments.
+// Stand-in for a serial EEPROM on the wire: a memory with a 1- or 2-byte offset that auto-increments (within a page on a write, when it has pages).
 using System;
 
 namespace Intel.GALDETRO.Services.I2C
@@ -6,18 +6,21 @@ namespace Intel.GALDETRO.Services.I2C
     public class MemoryEeprom : IWireDevice
     {
         private readonly int offsetBytes;
+        private readonly int pageSize;
         private int pointer;
 
-        public MemoryEeprom(int size, int offsetBytes)
+        /// <summary>A memory of size bytes; pageSize, when not 0, is the page a write wraps within.</summary>
+        public MemoryEeprom(int size, int offsetBytes, int pageSize = 0)
         {
             this.offsetBytes = offsetBytes;
+            this.pageSize = pageSize == 0 ? size : pageSize;
             Memory = new byte[size];
             Array.Fill(Memory, (byte)0xFF);
         }
 
         public byte[] Memory { get; private set; }
 
-        /// <summary>The first offsetBytes bytes set the offset (high byte first); the rest are stored from there.</summary>
+        /// <summary>The first offsetBytes bytes set the offset (high byte first); the rest are stored from there, wrapping within the page.</summary>
         public void Write(byte[] bytes)
         {
             if (bytes.Length < offsetBytes)
@@ -33,7 +36,7 @@ namespace Intel.GALDETRO.Services.I2C
             for (int i = offsetBytes; i < bytes.Length; i++)
             {
                 Memory[pointer] = bytes[i];
-                pointer = (pointer + 1) % Memory.Length;
+                pointer = pointer - pointer % pageSize + (pointer + 1) % pageSize;
             }
         }
 

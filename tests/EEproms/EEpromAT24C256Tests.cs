@@ -1,4 +1,5 @@
 using System;
+using Intel.GALDETRO.Common.Data;
 using Intel.GALDETRO.Hardware.EEproms;
 using Intel.GALDETRO.Services.HostInterface;
 using Intel.GALDETRO.Services.I2C;
@@ -20,6 +21,23 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             EEpromChecks.AssertBurns(handler => eeprom.e_SendMessage += handler, eeprom.BurnEEprom, device.Memory);
             EEpromChecks.AssertReadsWhatWasWritten(eeprom, 0x1234);
             Assert.Equal(0x5A, device.Memory[0x1234]);
+        }
+
+        [Fact]
+        public void I2CWritesAcrossPages_StoreEveryByteInPlace()
+        {
+            MemoryEeprom device = new MemoryEeprom(0x8000, 2, 64);
+            EEprom_AT24C256 eeprom = Open(AT24C256_AcessType.I2C, device);
+            byte[] data = new byte[150];
+            new Random(1).NextBytes(data);
+
+            eeprom.WriteBuffer(0x30, data, 10, 140);
+            eeprom.Write(0x1F0, new BitsData(data));
+            eeprom.WriteUint(0x3FE, 0x12345678);
+
+            Assert.Equal(data[10..], device.Memory[0x30..0xBC]);
+            Assert.Equal(data, eeprom.ReadBuffer(0x1F0, 150));
+            Assert.Equal(0x12345678u, eeprom.ReadUint(0x3FE));
         }
 
         [Fact]

@@ -23,6 +23,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             eeprom.AddToSkipList(4, 3);
             eeprom.AddToSkipList(10, 2);
             eeprom.RemoveFromSkipList(10);
+            eeprom.AddToSkipList(17, 3);
 
             eeprom.BurnEEprom(path);
             File.Delete(path);
@@ -30,6 +31,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
 
             byte[] expected = (byte[])image.Clone();
             Array.Fill(expected, (byte)0xFF, 4, 3);
+            Array.Fill(expected, (byte)0xFF, 17, 3);
             Assert.Equal(1u, host.HTreadUint(0x1890));
             Assert.Contains("Verification PASSED!", messages);
             Assert.Equal(expected, device.Memory[..20]);

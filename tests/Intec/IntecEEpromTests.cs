@@ -42,7 +42,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             List<string> messages = new List<string>();
             eeprom.e_SendMessage += messages.Add;
 
-            byte[] image = Burn(12, eeprom.BurnEEprom);
+            byte[] image = Burn(257, eeprom.BurnEEprom);
 
             Assert.Contains("Verification PASSED!", messages);
             Assert.Equal(image, board.Eeprom.Memory.AsSpan(0, image.Length).ToArray());

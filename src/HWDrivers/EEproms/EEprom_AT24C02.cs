@@ -343,11 +343,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             try
             {
-                do
+                while (breader.PeekChar() != -1)
                 {
                     arrList.Add(breader.ReadByte());
 
-                } while (breader.PeekChar() != -1);
+                }
 
                 if (fstream != null) fstream.Close();
                 if (breader != null) breader.Close();
@@ -380,7 +380,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if ((readValue & 0xff) != ((byte)arrList[i] & 0xff))
                     {
                         throw new Exception(string.Format("Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} "
-                            , i * 2, arrList[i], readValue));
+                            , i, arrList[i], readValue));
                     }
                 }
 

@@ -169,6 +169,10 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                     if (skipLen!=-1)
                     {
                         i += skipLen;
+                        if (i >= fileArray.Length)
+                        {
+                            break;
+                        }
                     }
                     
                     eep.WriteByte((uint)i, fileArray[i]);
@@ -196,6 +200,9 @@ namespace Intel.GALDETRO.Hardware.EEproms {
 
                     if (skipLen != -1) {
                         i += skipLen;
+                        if (i >= fileArray.Length) {
+                            break;
+                        }
                     }
 
                     readedByte = eep.ReadByte((uint) i);

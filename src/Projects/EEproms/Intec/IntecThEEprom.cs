@@ -68,9 +68,9 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                 Thread.Sleep(10);
 
                 index++;
-            } while (index != 5);
+            } while (index != maxRetries);
 
-            if (index == 5)
+            if (index == maxRetries)
                 throw new Exception("TH EEprom timeout...");
         }
 

@@ -614,7 +614,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         byte[] wrBuffer = new byte[memOffset.Length + sizeof(uint)];
                         System.Buffer.BlockCopy(memOffset, 0, wrBuffer, 0, memOffset.Length);
                         System.Buffer.BlockCopy(System.BitConverter.GetBytes(data), 0, wrBuffer, 2, sizeof(uint));
-                        this.connector.Write(this.deviceAddress, wrBuffer);
+                        this.WriteBuffer(offset, wrBuffer, 2, sizeof(uint));
                         break;
                     case AT24C256_AcessType.SMBUS_SEC_MCUCARD_PROXY:
                         foreach (byte val in System.BitConverter.GetBytes(data))
@@ -658,12 +658,19 @@ namespace Intel.GALDETRO.Hardware.EEproms
             switch (this.accessType)
             {
                 case AT24C256_AcessType.I2C:
+                    // A page write wraps within its 64-byte page: the bytes past this page go in a write of their own.
+                    int chunk = System.Math.Min(size, 64 - (int)(offset % 64));
                     memOffset[0] = (byte)((offset & 0xFF00) >> 8);
                     memOffset[1] = (byte)((offset & 0xFF));
-                    byte[] wrBuffer = new byte[memOffset.Length + size];
+                    byte[] wrBuffer = new byte[memOffset.Length + chunk];
                     System.Buffer.BlockCopy(memOffset, 0, wrBuffer, 0, memOffset.Length);
-                    System.Buffer.BlockCopy(buffer, startIndex, wrBuffer, 2, size);
+                    System.Buffer.BlockCopy(buffer, startIndex, wrBuffer, 2, chunk);
                     this.connector.Write(this.deviceAddress, wrBuffer);
+                    if (size > chunk)
+                    {
+                        Thread.Sleep(5);
+                        this.WriteBuffer(offset + (uint)chunk, buffer, startIndex + chunk, size - chunk);
+                    }
                     break;
                 case AT24C256_AcessType.SMBUS_SEC_MCUCARD_PROXY:
                     for (int i = startIndex; i < startIndex + size; i++)
@@ -747,7 +754,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     data = this.ReadByte((uint)offset);
                     if (data != array[offset])
                     {
-                        throw new System.Exception(string.Format("Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", offset * 2, array[offset], data));
+                        throw new System.Exception(string.Format("Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", offset, array[offset], data));
                     }
                 }
 

@@ -56,7 +56,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                 }; //1 ofssset 2 size
                 this.intecInterface.WriteDeviceByAddress((uint)(1 << (deviceIndex + 16) | 0xF00), wrData);
                 System.Threading.Thread.Sleep(20);
-                data = this.intecInterface.ReadDeviceByAddress((uint)(1 << (deviceIndex + 16) | 0xF00), 1);
+                data = this.intecInterface.ReadDeviceByAddress((uint)(1 << (deviceIndex + 16) | 0xF00), size);
                 System.Threading.Thread.Sleep(20);
                 return data;
             }
@@ -198,11 +198,10 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
 
             try
             {
-                do
+                while (binReader.PeekChar() != -1)
                 {
                     array.Add(binReader.ReadByte());
                 }
-                while (binReader.PeekChar() != -1);
 
                 if (fs != null)
                 {
@@ -232,7 +231,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                         this.e_UpdateProgressVal(offset / progressStep);
                     }
 
-                    WriteByte((byte)offset, (byte)((byte)array[offset] & 0xFF));
+                    WriteByte((uint)offset, (byte)((byte)array[offset] & 0xFF));
                 }
 
                 if (this.e_UpdateProgressVal != null)
@@ -263,7 +262,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                     retries_cnt = 0;
                     do
                     {
-                        data = this.ReadByte((byte)offset);
+                        data = this.ReadByte((uint)offset);
                         if ((data & 0xFF) == ((byte)array[offset] & 0xFF))
                         {
                             break;

@@ -142,7 +142,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
             finally
             {
-                reader.Close();
+                if (reader != null)
+                    reader.Close();
             }
         }
 
