@@ -232,14 +232,22 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                     if (read_data != (UInt32)data[i])
                     {
-                        this.e_SendMessage(string.Format("Error: Verification error! line number: {0} , Read: {1:x8} , Expected: {2:x8}",
-                                                        ((i + 1) / this.data_row), read_data, data[i]));
+                        string message = string.Format("Error: Verification error! line number: {0} , Read: {1:x8} , Expected: {2:x8}",
+                                                        (i / (this.data_row / 2) + 1), read_data, data[i]);
+                        if (this.e_SendMessage == null)
+                        {
+                            throw new Exception(message);
+                        }
+                        this.e_SendMessage(message);
                         return;
                     }
 
                     read_address = read_address + 4;
                 }
-                this.e_SendMessage("Verify passed!");
+                if (this.e_SendMessage != null)
+                {
+                    this.e_SendMessage("Verify passed!");
+                }
             }
             catch (Exception e)
             {
@@ -337,7 +345,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 this.WriteRegister(this.command, ((i2c_baseAddress & 0xFF) * 0x1000000) + 2);
 
 
-                this.WaitForReady();
+                if (!this.WaitForReady())
+                {
+                    throw new Exception("U5G I2C device error !");
+                }
 
                 this.WriteRegister(this.command, (UInt32)((((i2c_baseAddress + 0x1) & 0xFF) * 0x1000000) + (size & 0x0F)));
 
@@ -457,13 +468,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 }
 
                 UInt32[] tmpData=new UInt32[size4Read];
-                Byte[] ret = new Byte[size4Read * 4];
+                Byte[] ret = new Byte[size];
 
 
                 for (int i = 0; i < size4Read; i++)
                 {
                     tmpData[i] = EepromReadByOffset((UInt32)(address + (i * 4)), 4);
-                    Buffer.BlockCopy(BitConverter.GetBytes(tmpData[i]), 0, ret, i * 4, 4);
+                    Buffer.BlockCopy(BitConverter.GetBytes(tmpData[i]), 0, ret, i * 4, Math.Min(4, size - i * 4));
                 }
                 return ret;
             }

@@ -19,10 +19,12 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             eeprom = new PssmEEprom(0xAA, new I2CInterface(bus));
         }
 
-        [Fact]
-        public void BurnEEprom_ErasesAndWritesEveryPageButTheReservedOnes_AndVerifies()
+        [Theory]
+        [InlineData(0x400)]
+        [InlineData(0x30)]
+        public void BurnEEprom_ErasesAndWritesEveryPageButTheReservedOnes_AndVerifies(int length)
         {
-            byte[] image = new byte[0x400];
+            byte[] image = new byte[length];
             new Random(6).NextBytes(image);
             byte[] old = new byte[0x400];
             new Random(7).NextBytes(old);
@@ -31,7 +33,9 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
 
             eeprom.BurnEEprom(path);
 
-            byte[] expected = (byte[])image.Clone();
+            byte[] expected = new byte[0x400];
+            Array.Fill(expected, (byte)0xFF);
+            image.CopyTo(expected, 0);
             Array.Copy(old, 0xA0, expected, 0xA0, 0x60);
             Assert.Equal(expected, device.Memory[0xF800..0xFC00]);
             Assert.Equal(0x00, device.Registers[0x93]);

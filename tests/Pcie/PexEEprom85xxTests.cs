@@ -79,9 +79,13 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         [Fact]
-        public void ReadUint_PastTheDwordSpace_ThrowsInvalidOffset()
+        public void ReadAndWrite_PastTheDwordSpace_ThrowInvalidOffset()
         {
-            Assert.Equal("Invalid offset", Assert.Throws<Exception>(() => Open().ReadUint(0x10000)).Message);
+            PexEEprom85xx eeprom = Open();
+
+            Assert.Equal("Invalid offset", Assert.Throws<Exception>(() => eeprom.ReadUint(0x10000)).Message);
+            Assert.Equal("Invalid offset", Assert.Throws<Exception>(() => eeprom.WriteUint(0x10000, 0)).Message);
+            Assert.Equal(0xFFFFFFFFu, device.Memory[0]);
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             u5g.BurnEEprom(path);
             File.Delete(path);
 
-            Assert.Contains("Error: Verification error! line number: 0 , Read: 99aabbcc , Expected: 11223344", messages);
+            Assert.Contains("Error: Verification error! line number: 1 , Read: 99aabbcc , Expected: 11223344", messages);
             Assert.DoesNotContain("Verify passed!", messages);
         }
 

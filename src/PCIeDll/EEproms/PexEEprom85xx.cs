@@ -238,6 +238,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
+                if (address >= 0x4000)
+                {
+                    throw new Exception("Invalid offset");
+                }
+
                 if (!Plx8000_EepromWaitIdle())
                 {
                     throw new Exception("Timeout. The EEprom is not ready");
@@ -248,12 +253,18 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 ee_cntr_reg &= 0xFFFFFFFF - 0x1FFF - 0x100000;
 
 
-                Plx8000_EepromSendCommand(ee_cntr_reg | (PLX8000_EE_CMD_WRITE_ENABLE << 13));
+                if (!Plx8000_EepromSendCommand(ee_cntr_reg | (PLX8000_EE_CMD_WRITE_ENABLE << 13)))
+                {
+                    throw new Exception("Timeout. The EEprom is not ready");
+                }
                 FillWriteBuffer(data);
 
                 ee_cntr_reg |= (address & 0x1fff) | (((address >> 13) & 0x1) << 20) | (PLX8000_EE_CMD_WRITE << 13);
 
-                Plx8000_EepromSendCommand(ee_cntr_reg);
+                if (!Plx8000_EepromSendCommand(ee_cntr_reg))
+                {
+                    throw new Exception("Timeout. The EEprom is not ready");
+                }
                 
             }
             catch (Exception e)
@@ -285,7 +296,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 ee_cntr_reg &= 0xFFFFFFFF - 0x1FFF - 0x100000;
 
                 ee_cntr_reg |= ((address & 0x1fff) & 0xffffffff) | ((((address >> 13) & 0x1) << 20) & 0xffffffff) | (PLX8000_EE_CMD_READ << 13);
-                Plx8000_EepromSendCommand(ee_cntr_reg);
+                if (!Plx8000_EepromSendCommand(ee_cntr_reg))
+                {
+                    throw new Exception("Timeout. The EEprom is not ready");
+                }
                 data=ReadFromBuffer();
 
                 return data; 
@@ -434,12 +448,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
 			{
                 int roundSize = size % 4 == 0 ? size / 4 : size / 4 + 1; 
 				uint[] tempUintArr = new uint[roundSize];
-				byte[] tempBytes = new byte[roundSize*4];
+				byte[] tempBytes = new byte[size];
 				for (int i = 0; i < roundSize; i++)
 				{
 					tempUintArr[i] = Plx8000_EepromReadByOffset((uint) (address+(i*4))/4);
 					Buffer.BlockCopy(BitConverter.GetBytes(tempUintArr[i]), 0, tempBytes, i*4, 
-						sizeof(uint));
+						Math.Min(sizeof(uint), size - i*4));
 				}
 
 				return tempBytes;

@@ -395,7 +395,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 byte[] eepromBuffer = this.ReadEEprom();
 
-                for (int i = 0; i < eepromBuffer.Length; i++)
+                for (int i = 0; i < Math.Min(buffer.Length, eepromBuffer.Length); i++)
                 {
                     if (buffer[i] != eepromBuffer[i])
                     {
@@ -563,7 +563,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 tempArray = new byte[buffer.Length + 4];
                 tempArray[0] = this.deviceAddress;
                 tempArray[2] = CODE_BLOCK_WRITE;
-                tempArray[3] = (byte)EEPROM_PAGE_SIZE;
+                tempArray[3] = (byte)buffer.Length;
 
                 for (int i = 0; i < buffer.Length; i++)
                 {

@@ -369,12 +369,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
       {
         int len32 = (size % 4 == 0 ? size / 4 : size / 4 + 1);
         uint[] temp32 = new uint[len32];
-        byte[] temp8 = new byte[len32 * 4];
+        byte[] temp8 = new byte[size];
         for (int i = 0; i < len32; i++)
         {
           temp32[i] = EepromReadByOffset((uint)(address + i * 4)); //we need in increment in 4 because it is a 32 bit offset space
 
-          Buffer.BlockCopy(BitConverter.GetBytes(temp32[i]), 0, temp8, i * 4, 4);
+          Buffer.BlockCopy(BitConverter.GetBytes(temp32[i]), 0, temp8, i * 4, Math.Min(4, size - i * 4));
         }
         return temp8;
       }

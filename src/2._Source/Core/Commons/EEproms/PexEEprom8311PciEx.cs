@@ -149,6 +149,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
           temp = hfi.HTreadUint((ulong)(baseAddress + offset));
           value = (byte)(temp >> 8);
         }
+        else
+          throw new Exception("Timeout. The eeprom is not ready");
         return value;
       }
       catch (Exception ee)
