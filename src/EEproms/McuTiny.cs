@@ -131,7 +131,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             UpdateProgress(j);
                         }
 
-                        stat = connector.ReadBuffer(deviceAddress, 5);
+                        stat = connector.ReadBuffer(deviceAddress, 5, new byte[] { 0x0D });
                         connector.Write(deviceAddress, 0x10, 4, (uint)0xB0A2);
                         break;
                     default:

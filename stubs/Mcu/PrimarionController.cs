@@ -1,4 +1,4 @@
-// Stand-in for a Primarion VRM 12.5 controller: an 8-bit register file, written only after the unlock codes in 0xFE, with an NVM stored and restored through 0xFE.
+// Stand-in for a Primarion VRM 12.5 controller: an 8-bit register file, written only after the unlock codes in 0xFE, with an NVM stored and restored (and locked again) through 0xFE.
 using System;
 
 namespace Intel.GALDETRO.Services.I2C
@@ -15,12 +15,20 @@ namespace Intel.GALDETRO.Services.I2C
 
         public byte[] Nvm { get; } = new byte[256];
 
+        /// <summary>A register whose writes fail with a bus error (-1: none).</summary>
+        public int FailingRegister { get; set; } = -1;
+
         /// <summary>
         /// [reg, bytes] writes from reg on (while locked only the window register 0x00 takes a write); [0xFE, 3 bytes] is a
-        /// command: D1 7C B3 then CF B2 8A unlock, D0 D7 EF stores the registers into NVM, D0 00 00 restores them from it.
+        /// command: D1 7C B3 then CF B2 8A unlock, D0 D7 EF stores the registers into NVM, D0 00 00 restores them from it
+        /// and locks the controller again.
         /// </summary>
         public void Write(byte[] bytes)
         {
+            if (bytes[0] == FailingRegister)
+            {
+                throw new Exception(String.Format("Primarion: bus error writing register 0x{0:X2}", bytes[0]));
+            }
             pointer = bytes[0];
             if (bytes[0] == COMMAND_REGISTER && bytes.Length == 4)
             {
@@ -66,6 +74,7 @@ namespace Intel.GALDETRO.Services.I2C
                     break;
                 case 0xD00000:
                     Array.Copy(Nvm, Registers, Registers.Length);
+                    unlockStep = 0;
                     break;
             }
         }

@@ -1,4 +1,4 @@
-// Stand-in for an ATtiny boot loader: register 0x10 mode (1 verify, 2 program, 0xB0A2 leave), 0x03 word count, 0x04 data word, status after a count byte.
+// Stand-in for an ATtiny boot loader: register 0x10 mode (1 verify, 2 program, 0xB0A2 leave), 0x03 word count, 0x04 data word, status (0x0D) after a count byte.
 using System;
 
 namespace Intel.GALDETRO.Services.I2C
@@ -17,6 +17,8 @@ namespace Intel.GALDETRO.Services.I2C
         private int index;
         private uint status;
         private int answerIndex;
+        private bool statusSelected;
+        private uint lastValue;
 
         public TinyBootLoader()
         {
@@ -33,7 +35,8 @@ namespace Intel.GALDETRO.Services.I2C
         public void Write(byte[] bytes)
         {
             answerIndex = 0;
-            if (bytes.Length == 1 && bytes[0] == 0x0D)
+            statusSelected = bytes.Length == 1 && bytes[0] == 0x0D;
+            if (statusSelected)
             {
                 return;
             }
@@ -42,6 +45,7 @@ namespace Intel.GALDETRO.Services.I2C
                 throw new Exception("ATtiny boot loader: unknown command");
             }
             uint value = BitConverter.ToUInt32(bytes, 2);
+            lastValue = value;
             switch (bytes[0])
             {
                 case 0x10:
@@ -74,12 +78,15 @@ namespace Intel.GALDETRO.Services.I2C
             }
         }
 
-        /// <summary>The status block: count byte 4, then the status dword (0 when every counted word was taken and matched).</summary>
+        /// <summary>
+        /// Once 0x0D was selected, the status block: count byte 4, then the status dword (0 when every counted word was
+        /// taken and matched); else count byte 4, then the dword last written.
+        /// </summary>
         public byte[] Read(int count)
         {
             byte[] block = new byte[5];
             block[0] = 4;
-            Array.Copy(BitConverter.GetBytes(status | (index != wordCount ? STATUS_MISSING_WORDS : 0)), 0, block, 1, 4);
+            Array.Copy(BitConverter.GetBytes(statusSelected ? status | (index != wordCount ? STATUS_MISSING_WORDS : 0) : lastValue), 0, block, 1, 4);
             byte[] bytes = new byte[count];
             Array.Copy(block, answerIndex, bytes, 0, Math.Max(0, Math.Min(count, block.Length - answerIndex)));
             answerIndex += count;

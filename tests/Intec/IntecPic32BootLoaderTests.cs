@@ -47,17 +47,19 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             return lines.ToArray();
         }
 
+        /// <summary>The last row sends all 62 records in one frame of more than 1024 bytes.</summary>
         [Theory]
-        [InlineData(false, IntecUsbDeviceType.Pic32)]
-        [InlineData(true, IntecUsbDeviceType.FX2LP)]
-        [InlineData(true, IntecUsbDeviceType.FX1)]
-        public void BootLoaderCommands_ProgramTheHexFileRecords(bool isSubDevice, IntecUsbDeviceType type)
+        [InlineData(false, IntecUsbDeviceType.Pic32, 7, 3)]
+        [InlineData(true, IntecUsbDeviceType.FX2LP, 7, 3)]
+        [InlineData(true, IntecUsbDeviceType.FX1, 7, 3)]
+        [InlineData(false, IntecUsbDeviceType.Pic32, 60, 100)]
+        public void BootLoaderCommands_ProgramTheHexFileRecords(bool isSubDevice, IntecUsbDeviceType type, int dataRecords, int recordsPerPacket)
         {
             string path = Path.GetTempFileName();
-            string[] lines = WriteHex(path, 7);
+            string[] lines = WriteHex(path, dataRecords);
             Pic32BootLoader loader = new Pic32BootLoader(0xD3, 2, 7);
             IntecPic32BootLoader boot = Open(loader, isSubDevice, type, path);
-            boot.NumRecordsToSend = 3;
+            boot.NumRecordsToSend = recordsPerPacket;
 
             Assert.Equal("2.7", boot.ReadBootInfo(3, 10));
             Assert.Equal(IntecUsbDeviceType.FT2232H, boot.ReadDeviceType(3, 10));

@@ -39,15 +39,24 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             return firmware;
         }
 
-        [Fact]
-        public void BurnMCU_SinaiPcie_WritesTheImageThroughTheFpgaI2CController()
+        /// <summary>setUpByProperties: the parameterless constructor, then the properties, with a file in the working directory.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void BurnMCU_SinaiPcie_WritesTheImageThroughTheFpgaI2CController(bool setUpByProperties)
         {
             WireBus bus = new WireBus();
             new FpgaI2CController(0x1000, 0x0, 0x4, 0x8, 0xC, 0x10, bus).MapOn(host);
             host.Map(0x1040, 4, mcu);
             bus.Attach(0xF2, mcu);
-            string path = Path.GetTempFileName();
-            MCUProgramming p = new MCUProgramming(path, host, ProgrammingMode.SINAI_MCU_PCIE);
+            string path = setUpByProperties ? Path.GetRandomFileName() : Path.GetTempFileName();
+            MCUProgramming p = setUpByProperties ? new MCUProgramming() : new MCUProgramming(path, host, ProgrammingMode.SINAI_MCU_PCIE);
+            if (setUpByProperties)
+            {
+                p.PathToFile = path;
+                p.HostInterfaceHandle = host;
+                p.PProgrammingMode = ProgrammingMode.SINAI_MCU_PCIE;
+            }
             p._SinaiBaseAddress = 0x1000;
             p.Eeprom_burn = 0x40;
             p._I2C_Cmd = 0x0;
@@ -68,10 +77,10 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         [Fact]
-        public void BurnMCU_OverSmbus_WritesTheImageAndResetsTheBoard()
+        public void BurnMCU_OverSmbus_OfAFileInTheWorkingDirectory_WritesTheImageAndResetsTheBoard()
         {
             AttachBehindBridge(host.Smbus, mcu);
-            string path = Path.GetTempFileName();
+            string path = Path.GetRandomFileName();
 
             byte[] firmware = Burn(new MCUProgramming(path, host), path, 0x1130, messages);
 

@@ -79,6 +79,35 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         [Fact]
+        public void WriteRegisters_AfterAFailedUnlockAndAfterAStoredSession_UnlocksAgain()
+        {
+            Vrm125Primarion vrm = Open(CONTROLLER_ACCESS.USB_TO_I2C_SEC);
+            controller.FailingRegister = 0xFE;
+            Assert.Throws<Exception>(() => vrm.Unlock());
+            controller.FailingRegister = -1;
+
+            foreach (byte value in new byte[] { 0x35, 0x77 })
+            {
+                vrm.WriteRegisters(new List<ushort> { 0x10 }, new List<BitsData> { new BitsData(new byte[] { value }) });
+                Assert.Equal(value, controller.Nvm[0x10]);
+            }
+        }
+
+        [Fact]
+        public void WriteRegisters_WhenARegisterWriteFails_ThrowsItsErrorAndStoresNothing()
+        {
+            string path;
+            List<VrmOffsetData> data = Report(out path).GetOffsetsAndData();
+            controller.FailingRegister = 0x21;
+
+            Exception e = Assert.Throws<Exception>(() => Open(CONTROLLER_ACCESS.USB_TO_I2C_SEC).WriteRegisters(data));
+
+            Assert.Equal("Primarion: bus error writing register 0x21", e.Message);
+            Assert.Equal(0, controller.Nvm[0x10]);
+            File.Delete(path);
+        }
+
+        [Fact]
         public void WriteRegister_BeforeUnlock_Fails()
         {
             Exception e = Assert.Throws<Exception>(() => Open(CONTROLLER_ACCESS.USB_TO_I2C_SEC).WriteRegister(0x10, new BitsData(new byte[] { 1 })));

@@ -182,7 +182,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             string pauseStr = pause;
 
-            double delay_ms = double.Parse(pauseStr) + 1;    // +1 for margin in ms
+            double delay_ms = double.Parse(pauseStr, CultureInfo.InvariantCulture) + 1;    // +1 for margin in ms
 
 
             Thread.Sleep((int)delay_ms);

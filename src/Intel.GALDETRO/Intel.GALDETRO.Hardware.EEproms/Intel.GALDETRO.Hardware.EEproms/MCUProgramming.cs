@@ -82,7 +82,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         public IHostInterface HostInterfaceHandle
         {
             get { return _hif; }
-            set { _hif = value; }
+            set { _hif = value; sinaiMcu = new VcdI2Cdevice(_hif); smbInterface = SmbusInterfaceFactory.OpenInterface(_hif); }
         }
 
         public ProgrammingMode PProgrammingMode
@@ -186,6 +186,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                                 _sendMessage.Invoke(string.Format("Error: Status indication error after erase: sector {0} , status value: {1:x8}", lastSector, (status & 0x0000FFFF)));
                                 _sendMessage.Invoke(string.Format("Attempting to erase sector {0} once again ...", lastSector));
                                 SendCommandToMCU(0xAB, lastSector);
+                                Sleep(1000);
                                 status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
                                 if ((status & 0x0000FFFF) != 0)
                                 {
@@ -551,7 +552,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 throw new Exception(string.Format("Error: can not find file: {0}", pathToFile));
             }
 
-            File.Copy(pathToFile, Path.GetFileName(pathToFile), true);
+            if (Path.GetFullPath(pathToFile) != Path.GetFullPath(Path.GetFileName(pathToFile)))
+            {
+                File.Copy(pathToFile, Path.GetFileName(pathToFile), true);
+            }
 
             pathToFile = Path.GetFileName(pathToFile);
 
@@ -600,7 +604,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             try
             {
-                File.Copy(pathToFile, Path.GetFileName(pathToFile), true);
+                if (Path.GetFullPath(pathToFile) != Path.GetFullPath(Path.GetFileName(pathToFile)))
+                {
+                    File.Copy(pathToFile, Path.GetFileName(pathToFile), true);
+                }
 
                 pathToFile = Path.GetFileName(pathToFile);
 

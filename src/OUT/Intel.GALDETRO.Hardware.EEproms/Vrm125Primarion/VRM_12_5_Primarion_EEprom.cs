@@ -88,7 +88,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 throw new Exception("Host can not be null or empty function: Vrm125Primarion");
             }
-            if (controllerAccess == CONTROLLER_ACCESS.USB_TO_I2C_SEC)
+            if (controllerAccess == CONTROLLER_ACCESS.USB_TO_I2C_SEC || controllerAccess == CONTROLLER_ACCESS.USB_TO_I2C_PRI)
             {
                 throw new Exception("Use overload for: Vrm125Primarion function");
             }
@@ -391,7 +391,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 return;
             }
-            unlocked = true;
             // first write access 1st
             for (int i = 0; i < this.MAX_RETRY; i++)
             {
@@ -412,6 +411,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     this.e = ex;
                     continue;
                 }
+                unlocked = true;
                 return;
             }
             // if here then failed
@@ -457,6 +457,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     this.e = ex;
                     continue;
                 }
+                unlocked = false;
                 return;
             }
             // if here then failed
@@ -515,15 +516,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     WriteRegister(offsetData[i].Offset, offsetData[i].Data);
                 }
                 if (e_UpdateProgressVal != null) e_UpdateProgressVal(offsetData.Count);
+                // store NVM here
+                LoadToNvm();
             }
             catch (Exception ex)
             {
                 throw ex;
-            }
-            finally
-            {
-                // store NVM here
-                LoadToNvm();
             }
         }
 
@@ -546,15 +544,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     WriteRegister(offsets[i], dataList[i]);
                 }
                 if (e_UpdateProgressVal != null) e_UpdateProgressVal(dataList.Count);
+                // store NVM here
+                LoadToNvm();
             }
             catch (Exception ex)
             {
                 throw ex;
-            }
-            finally
-            {
-                // store NVM here
-                LoadToNvm();
             }
         }
 

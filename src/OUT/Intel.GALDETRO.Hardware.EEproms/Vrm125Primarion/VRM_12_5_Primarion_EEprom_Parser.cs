@@ -83,7 +83,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 // file already loaded contents, no need to reload
                 return;
             }
-            loadedData = true;
             TextReader reader = new StreamReader(File.OpenRead(pathToFile));
             Char[] sep = { '\n' };
             try
@@ -92,6 +91,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 dataContent = reader.ReadToEnd();
                 // split lines
                 dataLines = dataContent.Split(sep);
+                loadedData = true;
             }
             catch (Exception ex)
             {
@@ -166,6 +166,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         // these should be either 2 or 3 lines
                         dataSplit = dataLines[i].Trim().Split('\t');
+                        seq = 0;
                         for (int j = 0; j < dataSplit.Length; ++j)
                         {
                             if (!String.IsNullOrEmpty(dataSplit[j]))
@@ -224,6 +225,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         // these should be either 2 or 3 lines
                         String[] dataSplit = dataLines[i].Trim().Split('\t');
+                        seq = 0;
                         // create offset data pair
                         pair = new VrmOffsetData();
                         // get offset
@@ -236,6 +238,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             // get data
                             for (int j = 0; j < dataSplit.Length; ++j)
                             {                                
+                                if (String.IsNullOrEmpty(dataSplit[j]))
+                                {
+                                    continue;
+                                }
                                 seq++;
                                 if (seq == 2)
                                 {

@@ -623,6 +623,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             byte[] returnBuf = null;
             try
             {
+                if (txBuffer.Length < 2 * buffer.Length + 2)
+                    txBuffer = new byte[2 * buffer.Length + 2];
                 txBuffer[txPacketLen++] = 0x01;
                 for (int i = 0; i < buffer.Length; i++)
                 {
