@@ -29,6 +29,9 @@ namespace Intel.GALDETRO.Services.Jtag
             Calls = new List<string>();
         }
 
+        /// <summary>No device drives TDO (the chain is absent or open): every TDO bit reads 0.</summary>
+        public bool TdoPulledLow { get; set; }
+
         /// <summary>Each call as the chain saw it: "IR|DR bits TDI-hex endState", "RUNTEST pulses", "BLOCK offset size".</summary>
         public List<string> Calls { get; private set; }
 
@@ -74,7 +77,7 @@ namespace Intel.GALDETRO.Services.Jtag
             for (int i = 0; i < size * 8; i++)
             {
                 fpgaPipe.Enqueue(Bit(tdi, tdiOffset * 8 + i));
-                if (fpgaPipe.Dequeue())
+                if (fpgaPipe.Dequeue() && !TdoPulledLow)
                 {
                     lastTdo[i / 8] |= (byte)(1 << (i % 8));
                 }
@@ -98,7 +101,7 @@ namespace Intel.GALDETRO.Services.Jtag
             for (int i = skip; i < sizeInBits; i++)
             {
                 bool bit = i >= pathBits ? Bit(tdi, i - pathBits) : ids && (deviceIds[i / 32] >> (i % 32) & 1) != 0;
-                if (bit)
+                if (bit && !TdoPulledLow)
                 {
                     tdo[(i - skip) / 8] |= (byte)(1 << ((i - skip) % 8));
                 }

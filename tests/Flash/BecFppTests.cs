@@ -35,6 +35,22 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
         }
 
         [Fact]
+        public void BurnEEprom_WordChangedBeforeVerify_Throws()
+        {
+            MemoryHost host = new MemoryHost();
+            Fcu2Controller fcu2 = new Fcu2Controller(host, Base);
+            string path;
+            EEpromChecks.TempImage(300 * 4, out path);
+            BecFpp fpp = new BecFpp(host, Base);
+            fpp.e_SendMessage += m => { if (m == "Verifying") fcu2.Flash.Words[5] ^= 0x1; };
+
+            Exception ex = Assert.Throws<Exception>(() => fpp.BurnEEprom(path));
+
+            Assert.StartsWith("Error: Verification failed", ex.Message);
+            File.Delete(path);
+        }
+
+        [Fact]
         public void Constructor_HostNotBar0_Throws()
         {
             Exception ex = Assert.Throws<Exception>(() => new BecFpp(new MemoryHost(HostInterfaceType.P4_KIT), Base));

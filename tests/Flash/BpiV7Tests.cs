@@ -35,5 +35,21 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             Assert.Equal(expected, bpi.FlashContent);
             File.Delete(path);
         }
+
+        [Fact]
+        public void LoadFlash_FlashReportsAnError_Throws()
+        {
+            // 128 KB blocks: every second one is never unlocked, so programming it sets the status error bits.
+            MemoryHost host = new MemoryHost();
+            host.Map(Base, 0x80000, new CommandFlash(Base, new int[] { 0x10000, 0x10000, 0x10000, 0x10000 }, 0xE9));
+            string path = HexText.WriteImage(new byte[16], 0);
+            BpiV7 bpi = new BpiV7(host, Base);
+            bpi.ISR_FLASH_SIZE = 0x80000;
+
+            Exception ex = Assert.Throws<Exception>(() => bpi.LoadFlash(path));
+
+            Assert.Equal("wait_flash_ready FAILED on:(0xd0)", ex.Message);
+            File.Delete(path);
+        }
     }
 }

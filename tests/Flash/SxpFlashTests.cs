@@ -10,7 +10,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
     {
         private static readonly string ToolFolder = Path.Combine(AppContext.BaseDirectory, "sxp", "programming");
 
-        /// <summary>Burns an .mcs file of two 16-byte records at 0x10000 (checksum of the last one spoiled when asked).</summary>
+        /// <summary>Burns an .mcs file of two 16-byte records at 0x10000 (checksum of the last one spoiled when asked: the tool then fails and the burn throws).</summary>
         private static string Burn(bool badChecksum, List<string> messages, List<string> errors)
         {
             string name = Guid.NewGuid() + ".mcs";
@@ -26,7 +26,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             {
                 sxp.ESendMessage += messages.Add;
                 sxp.ESendErrorMessage += errors.Add;
-                sxp.BurnEEprom(path);
+                Assert.Equal(badChecksum, Record.Exception(() => sxp.BurnEEprom(path)) != null);
             }
             Assert.False(File.Exists(Path.Combine(ToolFolder, name)));
             File.Delete(path);
@@ -55,6 +55,18 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
 
             Assert.Equal(new string[] { name + ": line 3 has a bad checksum" }, errors);
             Assert.DoesNotContain(messages, m => m.StartsWith("Burned"));
+        }
+
+        [Fact]
+        public void BurnEEprom_FileInTheToolFolder_IsKept()
+        {
+            string path = Path.Combine(ToolFolder, Guid.NewGuid() + ".mcs");
+            File.WriteAllLines(path, new string[] { HexText.Record(0, 0, new byte[16]), HexText.Record(0, 1, new byte[0]) });
+
+            new SxpFlash().BurnEEprom(path);
+
+            Assert.True(File.Exists(path));
+            File.Delete(path);
         }
 
         [Theory]

@@ -57,12 +57,15 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
                 chain.Calls.GetRange(5, chain.Calls.Count - 5));
         }
 
-        [Fact]
-        public void ProgramSvfFile_OverFtdi_WrongTdo_Throws()
+        [Theory]
+        [InlineData("TDO(96)", "TDO(A5)")]
+        [InlineData("TDO(96) MASK(FF)", "MASK(FF)\nTDO(A5)")]
+        [InlineData("TDO(96) MASK(FF)", "MASK(FF)\tTDO(A5)")]
+        public void ProgramSvfFile_OverFtdi_WrongTdo_Throws(string field, string wrongTdo)
         {
             JtagChain chain = new JtagChain(JtagInterfaceType.FTDI_JTAG, 0x1234ABCD, 0x0BADF00D);
 
-            Exception ex = Assert.Throws<Exception>(() => Run(chain, ".svf", FtdiSvf.Replace("TDO(96)", "TDO(A5)")));
+            Exception ex = Assert.Throws<Exception>(() => Run(chain, ".svf", FtdiSvf.Replace(field, wrongTdo)));
 
             Assert.StartsWith("Wrong TDO data! expected: 10100101 read: 10010110", ex.Message);
         }
@@ -119,12 +122,17 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             Assert.Equal(2u, bits);
         }
 
-        [Fact]
-        public void ProgramSvfFile_EmptyChain_Throws()
+        [Theory]
+        [InlineData(false, "Detected 0 devices on chain")]
+        [InlineData(true, "Detected -1 devices on chain")]
+        public void ProgramSvfFile_EmptyOrAbsentChain_Throws(bool tdoPulledLow, string error)
         {
-            Exception ex = Assert.Throws<Exception>(() => Run(new JtagChain(JtagInterfaceType.FTDI_JTAG), ".svf", FtdiSvf));
+            JtagChain chain = new JtagChain(JtagInterfaceType.FTDI_JTAG);
+            chain.TdoPulledLow = tdoPulledLow;
 
-            Assert.Equal("Detected 0 devices on chain", ex.Message);
+            Exception ex = Assert.Throws<Exception>(() => Run(chain, ".svf", FtdiSvf));
+
+            Assert.Equal(error, ex.Message);
         }
 
         [Theory]

@@ -342,7 +342,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     { 
                         continue; 
                     }
-                    while (!IsEnd(tmpStr))
+                    while (!IsEnd(tmpStr) && i + 1 < str.Length)
                     {
                         i++;
                         tmpStr = tmpStr + str[i].TrimStart(charsToTrim);

@@ -271,6 +271,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             this.SendMessage(string.Format("wait_flash_ready FAILED on:{0} (Last status={1:x8})", str, status));
             ResetBlock(block_base_addr);
+            throw new Exception(string.Format("wait_flash_ready FAILED on:{0}", str));
         }
 
         private void EraseBlock(uint block_base_addr)

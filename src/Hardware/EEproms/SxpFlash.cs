@@ -43,7 +43,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 ThreadPool.QueueUserWorkItem(new WaitCallback(RunProgressDummy), autoEvent);
                 Execute(progFile, "\"" + Path.GetFileName(path) + "\"");
 
-                File.Delete(fileFullNamePath);
+                if (fileFullNamePath.ToLower().Trim() != path.ToLower().Trim())
+                    File.Delete(fileFullNamePath);
+                if (P.ExitCode != 0)
+                    throw new Exception(string.Format("Burning file:{0} failed, exit code {1}", path, P.ExitCode));
             }
             catch (Exception ex)
             {
@@ -76,6 +79,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
+                if (P != null)
+                    P.Dispose();
                 P = new System.Diagnostics.Process();
                 DataReceivedEventHandler outhandler = new DataReceivedEventHandler(OnOutputDataReceivedMsg);
                 DataReceivedEventHandler errhandler = new DataReceivedEventHandler(OnOutputDataReceivedErrMsg);

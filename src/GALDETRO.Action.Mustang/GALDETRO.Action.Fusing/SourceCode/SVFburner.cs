@@ -742,7 +742,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     }
                     if (arr[i] == Names.SEC)
                     {
-                        runtest_count = (int)(TCK_FREQ * 1e6 * (Double.Parse(arr[i - 1])));
+                        runtest_count = (int)(TCK_FREQ * 1e6 * (Double.Parse(arr[i - 1], System.Globalization.CultureInfo.InvariantCulture)));
                     }
                 }
 
@@ -798,7 +798,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 if (Chain_Length > 20)
                     throw new Exception(String.Format("Too many devices detected on chain: {0}", Chain_Length));
 
-                if (Chain_Length == 0)
+                if (Chain_Length <= 0)
                     throw new Exception(String.Format("Detected {0} devices on chain", Chain_Length));
 
 
@@ -1244,7 +1244,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 input = System.Text.RegularExpressions.Regex.Replace(input, pattern, "");
                 input = System.Text.RegularExpressions.Regex.Replace(input, emptylines, "", RegexOptions.Multiline);
 
-                input = input.Replace("\r\n", string.Empty).Replace("\n", string.Empty).Replace("\r", string.Empty).Replace("\t", string.Empty);
+                input = Regex.Replace(input, @"\([^)]*\)|[\r\n\t]", m => m.Length > 1 ? Regex.Replace(m.Value, @"\s", string.Empty) : " "); // no white space inside (data); line breaks and tabs between fields become spaces
                 input = RemoveWhiteSpacesBetween(input, '(', ')'); // remove white spaces between parenthsys
                 svfLines = input.Split(';');
 

@@ -454,7 +454,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if (err_flag != write_buffer[(int)i])
                     {
                         SendMessage(string.Format("Error: Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", i, write_buffer[(int)i], err_flag));
-                        return;
+                        throw new Exception("Error: Verification failed");
                     }
 
                     read_addr += 2;
