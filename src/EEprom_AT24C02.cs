@@ -85,7 +85,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             {
                                 tran_arr[0] = offset;
                                 tran_arr[1] = data;
-                                smbInterface.BlockWrite((byte)0xF0, deviceAddress, tran_arr);
+                                smbInterface.BlockWrite(0xF0, deviceAddress, tran_arr);
                             }
                             catch (Exception ex)
                             {
@@ -114,18 +114,18 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             {
                                 try
                                 {
-                                    return_array = smbInterface.BlockProcess(mcuAddress, (byte)0x0C,
+                                    return_array = smbInterface.BlockProcess(mcuAddress, 0x0C,
                                             new byte[] 
                                             {   
                                                 secondaryBridgeAddress,
                                                 deviceAddress,
-                                                (byte)3,
+                                                3,
                                                 offset, 
                                                 data,
-                                                (byte)0
+                                                0
                                             });
 
-                                    return_array = smbInterface.BlockProcess(mcuAddress, (byte)0x0B, new byte[] { return_array[2] });
+                                    return_array = smbInterface.BlockProcess(mcuAddress, 0x0B, new byte[] { return_array[2] });
 
                                     if (return_array[1] != 0) throw new Exception("Can not write to EEprom AT24C02 method: SMBUS_SEC_MCUCARD_PROXY");
 
@@ -162,7 +162,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             {
                                 tran_arr[0] = offset;
                                 System.Buffer.BlockCopy(bytes, 0, tran_arr, 1, size);
-                                smbInterface.BlockWrite((byte)0xF0, deviceAddress, tran_arr);
+                                smbInterface.BlockWrite(0xF0, deviceAddress, tran_arr);
                             }
                             catch (Exception ex)
                             {
@@ -217,7 +217,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             try
                             {
                                 dataBytesR[0] = offset++;
-                                Data = smbInterface.BlockProcess((byte)0xF0, (byte)(this.deviceAddress | 1), dataBytesR);
+                                Data = smbInterface.BlockProcess(0xF0, (byte)(this.deviceAddress | 1), dataBytesR);
 
                                 if (Data[0] != 1)
                                 {
@@ -275,7 +275,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             for (int i = 0; i < size; i++)
                             {
                                 dataBytesR[0] = offset++;
-                                Data = smbInterface.BlockProcess((byte)0xF0, (byte)(this.deviceAddress | 1), dataBytesR);
+                                Data = smbInterface.BlockProcess(0xF0, (byte)(this.deviceAddress | 1), dataBytesR);
 
                                 if (Data[0] != 1)
                                 {
