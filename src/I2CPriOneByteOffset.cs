@@ -154,7 +154,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 for (int i = 0; i < readBuffer.Length; i++)
                 {
-                    if ((long)(i + offset) > 0xFF)
+                    if (i + offset > 0xFF)
                     {
                         SetPage(1);       
                     }
