@@ -41,20 +41,17 @@ namespace Intel.GALDETRO.Hardware.EEproms
         /// <param name="connector">I2C interface</param>
         public static IEEpromInterface OpenInterfaceAT24C02(byte deviceAddress, I2CInterface connector)
         {
-            IEEpromInterface EEpInterface = new EEprom_AT24C02(deviceAddress, connector);
-            return EEpInterface;
+            return new EEprom_AT24C02(deviceAddress, connector);
         }
 
         public static IEEpromInterface OpenInterfaceAT24C02(byte deviceAddress,IHostInterface hif)
         {
-            IEEpromInterface EEpInterface = new EEprom_AT24C02(deviceAddress, hif);
-            return EEpInterface;
+            return new EEprom_AT24C02(deviceAddress, hif);
         }
 
         public static IEEpromInterface OpenInterfaceAT24C256(byte deviceAddress, I2CInterface connector)
         {
-            IEEpromInterface EEpInterface = new EEprom_AT24C256(deviceAddress, connector);
-            return EEpInterface;
+            return new EEprom_AT24C256(deviceAddress, connector);
         }
 
 

@@ -256,8 +256,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 wrBuffer[0] = (byte)((offset & 0xFF00) >> 8);
                 wrBuffer[1] = (byte)((offset & 0xFF));
                 connector._SetDelayAfterOffsetWrite(10);
-                byte[] rdBuffer = connector.ReadBuffer(baseAddress, size, wrBuffer);
-                return rdBuffer;
+                return connector.ReadBuffer(baseAddress, size, wrBuffer);
             }
             catch (System.Exception ex)
             {
@@ -414,12 +413,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
         private byte[] OffseToByteBuffer(uint offset)
         {
-            byte[] wrBuffer = new byte[2] 
+            return new byte[2] 
             {
                 (byte)((offset & 0xFF00) >> 8), (byte)((offset & 0xFF))
             };
-
-            return wrBuffer;
         }
 
         private byte[] ReadEEpromProxyMode(uint offset, int len)

@@ -11,9 +11,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             where Tderived : T
         {
             Type typeToConstruct = typeof(Tderived);
-            T instance = (T)Activator.CreateInstance(typeToConstruct, args);
-
-            return instance;
+            return (T)Activator.CreateInstance(typeToConstruct, args);
         }
     }
 }
