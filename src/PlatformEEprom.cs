@@ -135,7 +135,7 @@ namespace Intel.GALDETRO.Hardware.EEproms {
         }
 
         public override void BurnEEprom(string path) {
-            int skipCounter = 10;
+            int progressStep = 10;
             FileStream fs=null;
             try {
                 if (!File.Exists(path)) {
@@ -151,16 +151,16 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                     i_SendMessage("Starting burn platfrom EEprom");
                 }
                 if (i_SetProgressMax != null) {
-                    i_SetProgressMax(fileArray.Length / skipCounter);
+                    i_SetProgressMax(fileArray.Length / progressStep);
                 }
                 
                 for (int i = 0; i < fileArray.Length; i++)
 				{
-					if (i % skipCounter == 0)
+					if (i % progressStep == 0)
 					{
 						if (i_UpdateProgressVal != null)
 						{
-							i_UpdateProgressVal(i / skipCounter);
+							i_UpdateProgressVal(i / progressStep);
 						}
 					}
 
@@ -180,19 +180,19 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                 }
 
                 if (i_UpdateProgressVal != null) {
-                    i_UpdateProgressVal(fileArray.Length / skipCounter);
+                    i_UpdateProgressVal(fileArray.Length / progressStep);
                 }
                 if  (i_SendMessage != null) {
                     i_SendMessage("Verification");
                 }
                 if (i_SetProgressMax != null) {
-                    i_SetProgressMax(fileArray.Length / skipCounter);
+                    i_SetProgressMax(fileArray.Length / progressStep);
                 }
                 byte readedByte=0;
                 for (int i = 0; i < fileArray.Length; i++) {
-                    if (i % skipCounter == 0) {
+                    if (i % progressStep == 0) {
                         if (i_UpdateProgressVal != null) {
-                            i_UpdateProgressVal(i / skipCounter);
+                            i_UpdateProgressVal(i / progressStep);
                         }
                     }
 
@@ -217,7 +217,7 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                     i_SendMessage("Verification PASSED!");
                 }
                 if (i_UpdateProgressVal != null) {
-                    i_UpdateProgressVal(fileArray.Length / skipCounter);
+                    i_UpdateProgressVal(fileArray.Length / progressStep);
                 }
             } catch (Exception e) {
                 throw e;
