@@ -457,7 +457,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             if (cnt > max_retry_cnt)
             {
-                if (_readBytes[1] == max_retry_cnt)
+                if (_readBytes[1] == 2)
                 {
                     throw new System.Exception("Packet mastered on the SMBus by the MCU was NACKed earlier than expected");
                 }
