@@ -151,7 +151,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 		{
 			int shift_bit = 16;
 
-			uint eeprom_bitmask = (uint)(PLX8000_EE_CMD_READ << shift_bit);
+			uint eeprom_bitmask = PLX8000_EE_CMD_READ << shift_bit;
 			uint status = hfi.HTreadUint(baseAddress + this.controllReg);
 			uint temp = status;
 			temp &= eeprom_bitmask;
@@ -174,9 +174,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
 			uint data;
 
 			uint ee_cntr_reg = hfi.HTreadUint(baseAddress + this.controllReg);
-			ee_cntr_reg = ee_cntr_reg & (0xFFFFFFFF - (uint)0xE000);
-			ee_cntr_reg = ee_cntr_reg & (0xFFFFFFFF - (uint)0x1000000);
-			ee_cntr_reg = ee_cntr_reg & (0xFFFFFFFF - (uint)0x70000000);
+			ee_cntr_reg = ee_cntr_reg & (0xFFFFFFFF - 0xE000);
+			ee_cntr_reg = ee_cntr_reg & (0xFFFFFFFF - 0x1000000);
+			ee_cntr_reg = ee_cntr_reg & (0xFFFFFFFF - 0x70000000);
 			ee_cntr_reg = ee_cntr_reg | PLX8000_EE_CMD_READ_STATUS << 13;
 
 			do
@@ -279,8 +279,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 uint ee_cntr_reg;
 
-                uint data = 0;
-
                 if (address >= 0x4000)
                 {
                     throw new Exception("Invalid offset");
@@ -300,9 +298,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 {
                     throw new Exception("Timeout. The EEprom is not ready");
                 }
-                data=ReadFromBuffer();
-
-                return data; 
+                return ReadFromBuffer();
             }
             catch (Exception e)
             {
@@ -353,9 +349,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 				{
 					for(int i=0; i< convertedUint.Length; i++)
 					{
-						uint temp = convertedUint[i];
-						
-						convertedUint[i] = SwapBytes(temp);
+						convertedUint[i] = SwapBytes(convertedUint[i]);
 					}
 				}
 				if (i_SendMessage != null)
