@@ -122,7 +122,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
           EepromSendCommand(PLX9000_EE_CMD_WRITE << CommandShift | (int)offset / 2, CommandLength);
 
           /* Get EEPROM control shadow */
-          tempReg = hfi.HTreadUint((ulong)(this.baseAddress + LCS_CNTRL));
+          tempReg = hfi.HTreadUint(this.baseAddress + LCS_CNTRL);
           tempReg = (uint)(tempReg & 0xFFFFFFFFF0FFFFFF); /* Mask off data */
           tempReg = tempReg & 0x7fffffff; /* Mask off read status */
           tempReg = tempReg | 0x2000000; /* Set data out enable */
@@ -131,9 +131,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
           for (int i = 15; i >= 0; i--)
           {
             if ((value16 & (1 << i)) != 0)
-              hfi.HTwriteUint((ulong)(this.baseAddress + LCS_CNTRL), (UInt32)(tempReg | 0x4000000));
+              hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, tempReg | 0x4000000);
             else
-              hfi.HTwriteUint((ulong)(this.baseAddress + LCS_CNTRL), tempReg);
+              hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, tempReg);
 
             EepromClock();
           }
@@ -142,10 +142,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
         }
 
         /* Clear EEPROM data out enable */
-        hfi.HTwriteUint((ulong)(this.baseAddress + LCS_CNTRL), (UInt32)(tempReg & 0xFFFFFFFFFDFFFFFF));
+        hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, (UInt32)(tempReg & 0xFFFFFFFFFDFFFFFF));
 
         /* Set EETI_nEN out (disable EEPROM write) */
-        hfi.HTwriteUint((ulong)(this.baseAddress + LCS_CNTRL), tempReg | 0x2000000);
+        hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, tempReg | 0x2000000);
 
         /* We exit active wait when the EEVld is asserted */
         int j = 0;
@@ -159,7 +159,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         EepromSendCommand(PLX9000_EE_CMD_WRITE_DISABLE << CommandShift, CommandLength);
 
         /* Finish */
-        hfi.HTwriteUint((ulong)(this.baseAddress + LCS_CNTRL), (UInt32)(tempReg & 0xFFFFFFFFF0FFFFFF));
+        hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, (UInt32)(tempReg & 0xFFFFFFFFF0FFFFFF));
       }
       catch (Exception ee)
       {
@@ -201,7 +201,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
 
           if ((EepromCommand & (1 << i)) != 0)
-            hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, (UInt32)(value | 0x4000000));
+            hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, value | 0x4000000);
           else
             hfi.HTwriteUint(this.baseAddress + LCS_CNTRL, value);
 
@@ -239,12 +239,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
     private UInt32 SwapData(UInt32 data)
     {
-      UInt32 value = 0;
       try
       {
-        value = data;
-        value = ((value & (0x0000FFFF)) << 16) | ((value & 0xFFFF0000) >> 16);
-        return value;
+        return ((data & (0x0000FFFF)) << 16) | ((data & 0xFFFF0000) >> 16);
       }
       catch (Exception ee)
       {
@@ -388,7 +385,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
     {
       try
       {
-        uint[] data32 = new uint[size]; ;
+        uint[] data32 = new uint[size];
 
         for (int i = 0; i < size; i++)
         {
