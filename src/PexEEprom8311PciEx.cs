@@ -57,7 +57,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
     {
       try
       {
-        UInt32 value = hfi.HTreadUint((ulong)(baseAddress + offset));
+        UInt32 value = hfi.HTreadUint(baseAddress + offset);
         if ((value & 0x200000) != 0)
         {
           // Return 0 if the EEPROM is 8 bit wide, 0x4XX is the register in byte (4*4=16)
@@ -89,7 +89,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         uint value;
         do
         {
-          value = hfi.HTreadUint((ulong)(baseAddress + offset));
+          value = hfi.HTreadUint(baseAddress + offset);
           if (value == 0xFFFFFFFF)
             return false;
           timeOut--;
@@ -119,7 +119,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         /* 5 << 16 = 0x50000; EEDO|EECS- out enable and chip select, 6<<16=0x60000*/
         UInt32 value = 5 << 16 | (data & 0xff);
 
-        hfi.HTwriteUint((ulong)(baseAddress + offset), value);
+        hfi.HTwriteUint(baseAddress + offset, value);
         if (!Plx8111_EepromWaitIdle())
           throw new Exception("Timeout. The eeprom is not ready");
         return true;
@@ -142,11 +142,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
         if (!Plx8111_EepromWaitIdle())
           throw new Exception("Timeout. The eeprom is not ready");
         UInt32 temp = 0x60000; /* 6 << 16 = 0x60000; EEDO|EECS- out enable and chip select */
-        hfi.HTwriteUint((ulong)(baseAddress + offset), temp);
+        hfi.HTwriteUint(baseAddress + offset, temp);
         bool res = Plx8111_EepromWaitIdle();
         if (res)
         {
-          temp = hfi.HTreadUint((ulong)(baseAddress + offset));
+          temp = hfi.HTreadUint(baseAddress + offset);
           value = (byte)(temp >> 8);
         }
         else
@@ -237,7 +237,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             data |= ((uint)temp8 << 8);
         }
 
-        hfi.HTwriteUint((ulong)(baseAddress + offset), 0x0); // Clear Chip Select 
+        hfi.HTwriteUint(baseAddress + offset, 0x0); // Clear Chip Select 
         return data;
       }
       catch (Exception ee)
@@ -409,7 +409,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         byte[] data8 = new byte[size];
         for (int i = 0; i < len16; i++)
         {
-          data32 = Plx8111_EepromReadByOffset_16((uint)(address + 2 * i)); //we need in increment in 1 because it is 16bit offset space
+          data32 = Plx8111_EepromReadByOffset_16((uint)(address + 2 * i)); //we need in increment in 2 because it is 16bit offset space
           data8[2 * i] = (byte)(data32 & 0x00FF);
           if (2 * i + 1 == size) // for odd values, in order to avoid catching data index exception
             break;
