@@ -401,9 +401,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         if (dataArr[i].Trim().StartsWith("0x"))
                         {
                             data = UInt32.Parse(Converter.Remove0x(dataArr[i].Trim()), System.Globalization.NumberStyles.HexNumber);
-                            TransactionsList.Add((UInt32)data & 0xFFFF);
-                            TransactionsList.Add((UInt32)(data & 0xFFFF0000)>>16);
-                            VerifyTransactionsList.Add((UInt32)data);
+                            TransactionsList.Add(data & 0xFFFF);
+                            TransactionsList.Add((data & 0xFFFF0000)>>16);
+                            VerifyTransactionsList.Add(data);
                         }                        
                     }                  
                 }
@@ -520,7 +520,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 UInt32 low = this.EepromReadByOffset(address, 4);
                 UInt32 high = this.EepromReadByOffset(address+4, 4);
 
-                return (((UInt64)high << 32) | (UInt64)low);
+                return (((UInt64)high << 32) | low);
             }
             catch (Exception e)
             {
