@@ -75,15 +75,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             try
             {
-                UInt64 tmpVal;
+                UInt64 readyValue;
                 int i=0;               
-                tmpVal = ReadRegister(this.ready);
-                if (tmpVal == 0xFFFFFFFF)
+                readyValue = ReadRegister(this.ready);
+                if (readyValue == 0xFFFFFFFF)
                 {
                     return false;
                 }
 
-                if (tmpVal == 0x1)
+                if (readyValue == 0x1)
                 {
                     return true;
                 }
@@ -93,13 +93,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         System.Threading.Thread.Sleep(50);
                         i++;
-                        tmpVal = ReadRegister(this.ready);
-                        if (tmpVal == 0xFFFFFFFF)
+                        readyValue = ReadRegister(this.ready);
+                        if (readyValue == 0xFFFFFFFF)
                         {
                             return false;
                         }
 
-                        if (tmpVal == 0x1)
+                        if (readyValue == 0x1)
                         {
                             return true;
                         }
@@ -168,12 +168,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
                 System.Threading.Thread.Sleep(5);
-                UInt32 tmp = this.ReadRegister(status);
-                if ((tmp & 0x40001800) != 0)
+                UInt32 statusValue = this.ReadRegister(status);
+                if ((statusValue & 0x40001800) != 0)
                 {
                     if (this.e_SendMessage != null)
                     {
-                        e_SendMessage("Error: I2C transaction error! " + tmp.ToString("X"));
+                        e_SendMessage("Error: I2C transaction error! " + statusValue.ToString("X"));
                     }
                     return false;
                 }
@@ -369,7 +369,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             TextReader tr=null;
             ArrayList TransactionsList=null;
             ArrayList VerifyTransactionsList=null;
-            char[] charsToTrim = { '\t' };
+            char[] separators = { '\t' };
             string currentLine;
             UInt32 data=0;
             try
@@ -394,7 +394,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         continue;
                     }
-                    string[] dataArr = currentLine.Split(charsToTrim);
+                    string[] dataArr = currentLine.Split(separators);
 
                     for (int i = 0; i < (this.data_row/2); i++)
                     {
