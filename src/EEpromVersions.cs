@@ -12,7 +12,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
                 UInt64 barAddress = SytemINIoperations.GetBarAsUlong(deviceID, 0);
-                return hif.HTreadUint(barAddress + (uint)0x8000);
+                return hif.HTreadUint(barAddress + 0x8000);
             }
             catch (Exception ex)
             {
@@ -24,7 +24,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                return hif.HTreadUint(baseAddress + (uint)0x8000);
+                return hif.HTreadUint(baseAddress + 0x8000);
             }
             catch (Exception ex)
             {
@@ -36,7 +36,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
                 UInt64 barAddress = SytemINIoperations.GetBarAsUlong(deviceID, 0);
-                return hif.HTreadUint(barAddress + (uint)0x1102C);
+                return hif.HTreadUint(barAddress + 0x1102C);
             }
             catch (Exception ex)
             {
@@ -47,7 +47,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                return hif.HTreadUint(baseAddress + (uint)0x1102C);
+                return hif.HTreadUint(baseAddress + 0x1102C);
             }
             catch (Exception ex)
             {
