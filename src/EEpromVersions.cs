@@ -60,7 +60,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             byte bus = 0;
             byte device = 0;
             byte function = 0;
-            UInt32 value = 0x2C;
+            UInt32 offset = 0x2C;
             try
             {
                 bus = (byte)SytemINIoperations.GetDeviceValue(deviceID, "Bus");
@@ -70,11 +70,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 if ((hif.GetInterfaceType() != HostInterfaceType.P4_KIT) && (hif.GetInterfaceType() != HostInterfaceType.UNIVERSAL_FRAMEWORK))
                 {
                     var hifr = HInterfaceFactory.OpenInterface(HostInterfaceType.UNIVERSAL_FRAMEWORK, HostInterfaceType.P4_KIT);
-                    return hifr.ReadPciDword(bus, device, function, value);
+                    return hifr.ReadPciDword(bus, device, function, offset);
                 }
                 else
                 {
-                    return hif.ReadPciDword(bus, device, function, value);
+                    return hif.ReadPciDword(bus, device, function, offset);
                 }
             }
             catch (Exception ex)
@@ -84,17 +84,17 @@ namespace Intel.GALDETRO.Hardware.EEproms
         }
         public static UInt32 Get82xxEEpromVersion(byte bus, byte device, byte function, IHostInterface hif)
         {
-            UInt32 value = 0x2C;
+            UInt32 offset = 0x2C;
             try
             {
                 if ((hif.GetInterfaceType() != HostInterfaceType.P4_KIT) && (hif.GetInterfaceType() != HostInterfaceType.UNIVERSAL_FRAMEWORK))
                 {
                     var hifr = HInterfaceFactory.OpenInterface(HostInterfaceType.UNIVERSAL_FRAMEWORK, HostInterfaceType.P4_KIT);
-                    return hifr.ReadPciDword(bus, device, function, value);
+                    return hifr.ReadPciDword(bus, device, function, offset);
                 }
                 else
                 {
-                    return hif.ReadPciDword(bus, device, function, value);
+                    return hif.ReadPciDword(bus, device, function, offset);
                 }
             }
             catch (Exception ex)
