@@ -27,8 +27,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             {
                 if (IntecInterfaceControl.IsNull(connector))
                 {
-                    Exception ex = new Exception("IIntecDevice parameter cannot be NULL");
-                    throw ex;
+                    throw new Exception("IIntecDevice parameter cannot be NULL");
                 }
 
                 for (int intecDevType = 0; intecDevType < IntecDeviceType.Length; intecDevType++)
