@@ -14,11 +14,11 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             List<IntecDevice> retList = new List<IntecDevice>();
             IntecUsbDeviceType[] IntecDeviceType = new IntecUsbDeviceType[3] { IntecUsbDeviceType.Pic32, IntecUsbDeviceType.Path, IntecUsbDeviceType.Main };
             
-            int num = 0;
+            int numOfDevices = 0;
             IntecDevice parentDevice = null;
             IntecDevice device = null;
 
-            long numOfSubDevices = 0;
+            long subDevicesMask = 0;
             int i;
             IntecPic32BootLoader intecUsbBootLoader = null;
             IntecDeviceOperationMode opMode = IntecDeviceOperationMode.Error;
@@ -33,8 +33,8 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                 for (int intecDevType = 0; intecDevType < IntecDeviceType.Length; intecDevType++)
                 {
                     connector.Open(IntecDeviceType[intecDevType]);
-                    num = connector.GetNumberOfConnectedDevices();
-                    for (int deviceIndex = 0; deviceIndex < num; deviceIndex++)
+                    numOfDevices = connector.GetNumberOfConnectedDevices();
+                    for (int deviceIndex = 0; deviceIndex < numOfDevices; deviceIndex++)
                     {
                         connector.SetDeviceIndex(deviceIndex);
                         opMode = (IntecDeviceOperationMode)connector.GetDeviceMode();
@@ -70,13 +70,13 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                         
 
                         /* Get devices connected to parent                         */
-                        numOfSubDevices = connector.GetNumOfSubDevices();
+                        subDevicesMask = connector.GetNumOfSubDevices();
 
                         /* Start Index for Sub devices is 2 - INTEC internal representation */
                         uint index = 2;
                         for (i = 1; i < 32; i++)
                         {
-                            if ((numOfSubDevices & index) > 0)
+                            if ((subDevicesMask & index) > 0)
                             {
                                 device = new IntecDevice();                                
                                 connector.SetSubDeviceIndex(i);
@@ -95,12 +95,12 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                                     if ((ret[0] & 0x20) == 0)
                                     {
                                         device.IsThConnected = true;
-                                        IntecDevice temp = new IntecDevice();
-                                        temp.DeviceIndex = i;
-                                        temp.Name = "Intec-TH";
-                                        temp.Parent = device;
-                                        temp.DeviceType = IntecUsbDeviceType.TH;
-                                        device.Childs.Add(temp);
+                                        IntecDevice thDevice = new IntecDevice();
+                                        thDevice.DeviceIndex = i;
+                                        thDevice.Name = "Intec-TH";
+                                        thDevice.Parent = device;
+                                        thDevice.DeviceType = IntecUsbDeviceType.TH;
+                                        device.Childs.Add(thDevice);
                                     }
                                     else
                                     {
@@ -125,16 +125,16 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                         }
 
                         /* Check TDAU device*/
-                        byte[] rr = connector.ReadDeviceByAddress((uint)(1 << (deviceIndex + 16) | 0x220), 4);
+                        byte[] tdauData = connector.ReadDeviceByAddress((uint)(1 << (deviceIndex + 16) | 0x220), 4);
 
-                        if ((rr[0] & 0x1) == 1)
+                        if ((tdauData[0] & 0x1) == 1)
                         {
                             IntecDevice tdauDevice = new IntecDevice();
                             tdauDevice.DeviceIndex = deviceIndex;
                             tdauDevice.Name = "TDAU";
                             tdauDevice.Parent = parentDevice;
                             tdauDevice.DeviceType = IntecUsbDeviceType.TDAU;
-                            tdauDevice.Version = ((BitConverter.ToUInt32(rr, 0) & 0xFFFF00) >> 8).ToString("X");
+                            tdauDevice.Version = ((BitConverter.ToUInt32(tdauData, 0) & 0xFFFF00) >> 8).ToString("X");
                             parentDevice.Childs.Add(tdauDevice);
                         }
                         
