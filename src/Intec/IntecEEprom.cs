@@ -192,7 +192,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
         {
             FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             BinaryReader binReader = new System.IO.BinaryReader(fs, System.Text.Encoding.Latin1);
-            ArrayList array = new ArrayList();
+            ArrayList fileData = new ArrayList();
             int progressStep = 10;
             int max_retry_cnt = 10;
 
@@ -200,7 +200,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             {
                 while (binReader.PeekChar() != -1)
                 {
-                    array.Add(binReader.ReadByte());
+                    fileData.Add(binReader.ReadByte());
                 }
 
                 if (fs != null)
@@ -221,22 +221,22 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
 
                 if (this.e_SetProgressMax != null)
                 {
-                    this.e_SetProgressMax(array.Count / progressStep);
+                    this.e_SetProgressMax(fileData.Count / progressStep);
                 }
 
-                for (int offset = 0; offset < array.Count; offset++)
+                for (int offset = 0; offset < fileData.Count; offset++)
                 {
                     if ((offset % progressStep == 0) && (this.e_UpdateProgressVal != null))
                     {
                         this.e_UpdateProgressVal(offset / progressStep);
                     }
 
-                    WriteByte((uint)offset, (byte)((byte)array[offset] & 0xFF));
+                    WriteByte((uint)offset, (byte)((byte)fileData[offset] & 0xFF));
                 }
 
                 if (this.e_UpdateProgressVal != null)
                 {
-                    this.e_UpdateProgressVal(array.Count / progressStep);
+                    this.e_UpdateProgressVal(fileData.Count / progressStep);
                 }
 
                 if (this.e_SendMessage != null)
@@ -246,13 +246,13 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
 
                 if (this.e_SetProgressMax != null)
                 {
-                    this.e_SetProgressMax(array.Count / progressStep);
+                    this.e_SetProgressMax(fileData.Count / progressStep);
                 }
 
                 byte data = 0;
                 int retries_cnt = 0;
 
-                for (int offset = 0; offset < array.Count; offset++)
+                for (int offset = 0; offset < fileData.Count; offset++)
                 {
                     if ((offset % progressStep == 0) && (this.e_UpdateProgressVal != null))
                     {
@@ -263,16 +263,16 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                     do
                     {
                         data = this.ReadByte((uint)offset);
-                        if ((data & 0xFF) == ((byte)array[offset] & 0xFF))
+                        if ((data & 0xFF) == ((byte)fileData[offset] & 0xFF))
                         {
                             break;
                         }
                     }
                     while (retries_cnt++ < max_retry_cnt);
 
-                    if ((data & 0xFF) != ((byte)array[offset] & 0xFF))
+                    if ((data & 0xFF) != ((byte)fileData[offset] & 0xFF))
                     {
-                        throw new System.Exception(string.Format("Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", offset, array[offset], data));
+                        throw new System.Exception(string.Format("Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", offset, fileData[offset], data));
                     }
                 }
 
@@ -283,7 +283,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
 
                 if (this.e_UpdateProgressVal != null)
                 {
-                    this.e_UpdateProgressVal((array.Count / progressStep));
+                    this.e_UpdateProgressVal((fileData.Count / progressStep));
                 }
             }
             catch (System.Exception ex)
