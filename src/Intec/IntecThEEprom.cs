@@ -205,7 +205,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                         size = fileBuffer.Length - index;
 
                     WriteBuffer((UInt32)index, fileBuffer, index, size);
-                    int forIndex = 0; string errorString = String.Empty;
+                    int attempt = 0; string errorString = String.Empty;
                     do
                     {
                         System.Threading.Thread.Sleep(30);
@@ -220,7 +220,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                                 break;
                             }
                         }
-                    } while (forIndex++ < 2);
+                    } while (attempt++ < 2);
                     if (errorString != String.Empty)
                         throw new Exception(errorString);
                 }
