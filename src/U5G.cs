@@ -75,15 +75,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             try
             {
-                UInt64 tmpVal;
+                UInt64 readyValue;
                 int i=0;               
-                tmpVal = ReadRegister(this.ready);
-                if (tmpVal == 0xFFFFFFFF)
+                readyValue = ReadRegister(this.ready);
+                if (readyValue == 0xFFFFFFFF)
                 {
                     return false;
                 }
 
-                if (tmpVal == 0x1)
+                if (readyValue == 0x1)
                 {
                     return true;
                 }
@@ -93,13 +93,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         System.Threading.Thread.Sleep(50);
                         i++;
-                        tmpVal = ReadRegister(this.ready);
-                        if (tmpVal == 0xFFFFFFFF)
+                        readyValue = ReadRegister(this.ready);
+                        if (readyValue == 0xFFFFFFFF)
                         {
                             return false;
                         }
 
-                        if (tmpVal == 0x1)
+                        if (readyValue == 0x1)
                         {
                             return true;
                         }
@@ -168,12 +168,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
                 System.Threading.Thread.Sleep(5);
-                UInt32 tmp = this.ReadRegister(status);
-                if ((tmp & 0x40001800) != 0)
+                UInt32 statusValue = this.ReadRegister(status);
+                if ((statusValue & 0x40001800) != 0)
                 {
                     if (this.e_SendMessage != null)
                     {
-                        e_SendMessage("Error: I2C transaction error! " + tmp.ToString("X"));
+                        e_SendMessage("Error: I2C transaction error! " + statusValue.ToString("X"));
                     }
                     return false;
                 }
@@ -369,7 +369,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             TextReader tr=null;
             ArrayList TransactionsList=null;
             ArrayList VerifyTransactionsList=null;
-            char[] charsToTrim = { '\t' };
+            char[] separators = { '\t' };
             string currentLine;
             UInt32 data=0;
             try
@@ -394,16 +394,16 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         continue;
                     }
-                    string[] dataArr = currentLine.Split(charsToTrim);
+                    string[] dataArr = currentLine.Split(separators);
 
                     for (int i = 0; i < (this.data_row/2); i++)
                     {
                         if (dataArr[i].Trim().StartsWith("0x"))
                         {
                             data = UInt32.Parse(Converter.Remove0x(dataArr[i].Trim()), System.Globalization.NumberStyles.HexNumber);
-                            TransactionsList.Add((UInt32)data & 0xFFFF);
-                            TransactionsList.Add((UInt32)(data & 0xFFFF0000)>>16);
-                            VerifyTransactionsList.Add((UInt32)data);
+                            TransactionsList.Add(data & 0xFFFF);
+                            TransactionsList.Add((data & 0xFFFF0000)>>16);
+                            VerifyTransactionsList.Add(data);
                         }                        
                     }                  
                 }
@@ -520,7 +520,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 UInt32 low = this.EepromReadByOffset(address, 4);
                 UInt32 high = this.EepromReadByOffset(address+4, 4);
 
-                return (((UInt64)high << 32) | (UInt64)low);
+                return (((UInt64)high << 32) | low);
             }
             catch (Exception e)
             {
