@@ -94,9 +94,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     case TinyLocation.PRIMARY:
                         smbInterface = SmbusInterfaceFactory.OpenInterface(hif);
                         // set mode
-                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes((Int32)1));
+                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes(1));
                         // set count
-                        smbInterface.BlockWrite(deviceAddress, 0x03, BitConverter.GetBytes((Int32)(totalSize / 4)));
+                        smbInterface.BlockWrite(deviceAddress, 0x03, BitConverter.GetBytes(totalSize / 4));
 
                         SetProgressMax(d.Count);
                         for (int j = 0; j < d.Count; j++)
@@ -109,7 +109,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                             UpdateProgress(j);
                         }
                         stat = smbInterface.BlockRead(deviceAddress, 0x0D);
-                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes((Int32)0xB0A2));
+                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes(0xB0A2));
                         break;
                     case TinyLocation.I2C:
                         // set mode
@@ -179,9 +179,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     case TinyLocation.PRIMARY:
                         smbInterface = SmbusInterfaceFactory.OpenInterface(hif);
                         // set mode
-                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes((Int32)1));
+                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes(1));
                         // set count
-                        smbInterface.BlockWrite(deviceAddress, 0x03, BitConverter.GetBytes((Int32)(totalSize / 4)));
+                        smbInterface.BlockWrite(deviceAddress, 0x03, BitConverter.GetBytes(totalSize / 4));
 
                         SetProgressMax(d.Count);
                         buffer = new byte[4];
@@ -196,9 +196,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         }
 
                         // set mode
-                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes((Int32)2));
+                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes(2));
                         // set count
-                        smbInterface.BlockWrite(deviceAddress, 0x03, BitConverter.GetBytes((Int32)(totalSize / 4)));
+                        smbInterface.BlockWrite(deviceAddress, 0x03, BitConverter.GetBytes(totalSize / 4));
 
                         for (int j = 0; j < d.Count; j++)
                         {
@@ -218,7 +218,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         {
                             throw new Exception(String.Format("Verify failed: status{0:x8}", status));
                         }
-                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes((Int32)0xB0A2));
+                        smbInterface.BlockWrite(deviceAddress, 0x10, BitConverter.GetBytes(0xB0A2));
                         break;
                     case TinyLocation.I2C:
                         // set mode
