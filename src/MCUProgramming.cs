@@ -154,13 +154,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     case ProgrammingMode.EDOM_MCU_DEVASYS:
                     default:
                         CreateBuffer();
-                        SendRAMPmodeCommand(0xf0, START_RAMP_MODE_DATA);
+                        SendRAMPmodeCommand((byte)MCU_COMMANDS.MCU_START_CMD, START_RAMP_MODE_DATA);
                         break;
                 }
 
 
                 Sleep(1000);
-                status = ReadCommandFromMCU(0xf4);
+                status = ReadCommandFromMCU((byte)MCU_COMMANDS.MCU_VERIFY_RAMP_MODE_CMD);
              
                 if (status != VERIFY_RAMP_MODE_EXPECTED_DATA)
                 {
@@ -178,14 +178,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         currentSector++; //sector that we are suppose to erase
                         if (address >= SECTOR_START)
                         {
-                            SendCommandToMCU(0xAB, lastSector);
+                            SendCommandToMCU((byte)MCU_COMMANDS.MCU_ERASE_SECTORE_CMD, lastSector);
                             Sleep(1000);
                             status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
                             if ((status & 0x0000FFFF) != 0)
                             {
                                 _sendMessage.Invoke(string.Format("Error: Status indication error after erase: sector {0} , status value: {1:x8}", lastSector, (status & 0x0000FFFF)));
                                 _sendMessage.Invoke(string.Format("Attempting to erase sector {0} once again ...", lastSector));
-                                SendCommandToMCU(0xAB, lastSector);
+                                SendCommandToMCU((byte)MCU_COMMANDS.MCU_ERASE_SECTORE_CMD, lastSector);
                                 Sleep(1000);
                                 status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
                                 if ((status & 0x0000FFFF) != 0)
@@ -253,7 +253,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 }
 
-                SendCommandToMCU(0xAC, 0);
+                SendCommandToMCU((byte)MCU_COMMANDS.MCU_FINISH_CMD, 0);
                 if (_programmingMode != ProgrammingMode.SINAI_MCU_PCIE)
                 {
                     System.Threading.Thread.Sleep(40 * 1000);
@@ -417,7 +417,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
                 byte[] ba;
-                ba = ba = System.BitConverter.GetBytes(data);
+                ba = System.BitConverter.GetBytes(data);
                 byte[] dataToSend;
                 switch (_programmingMode)
                 {
