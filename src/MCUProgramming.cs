@@ -125,14 +125,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
         public void BurnMCU()
         {
             int progressCount = 0;
-            int byteCount = 0;
+            int blockCount = 0;
             int currentSector = -1;
             UInt32 status;
             UInt32 sectorNumber;
             UInt32 address = SECTOR_START;
             UInt32 newSector = UInt32.MaxValue;
             UInt32 lastSector = UInt32.MaxValue;
-            UInt32 mostSignificantWord=0;
+            UInt32 sectorProgress=0;
             
             byte[] dataToSend;
             byte[] nextSector;
@@ -173,7 +173,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                    newSector = GetSectorNumber(address);
                     if (lastSector != newSector)
                     {
-                        _updateProgressVal.Invoke((int)(++mostSignificantWord));
+                        _updateProgressVal.Invoke((int)(++sectorProgress));
                         lastSector = newSector; //current sector that we burn
                         currentSector++; //sector that we are suppose to erase
                         if (address >= SECTOR_START)
@@ -233,7 +233,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if (progressCount % BLOCK == 0)
                     {
                         address += (BLOCK << 4);
-                        byteCount++;
+                        blockCount++;
                       
                         Sleep(2);
                         status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
