@@ -754,9 +754,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         bytesToSend[i] = _streamList[i];
 
                 }
-                if (_streamList.Count >= 0x10)
+                if (_streamList.Count >= BYTES_IN_LINE)
                 {
-                    _streamList.RemoveRange(0, 0x10);
+                    _streamList.RemoveRange(0, BYTES_IN_LINE);
 
                 }
                 else
