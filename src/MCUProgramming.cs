@@ -496,8 +496,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
 
             byte[] data = null;
-            byte[] data2;
-            uint[] tempArray=null;
+            byte[] wordBytes;
+            uint[] words=null;
             try
             {
                 switch (_programmingMode)
@@ -511,10 +511,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         break;
                     case ProgrammingMode.SINAI_MCU_PCIE:
                         _I2C_baseAddreess = MCU_BASEADDRESS_RAMP_MODE;
-                        tempArray =  sinaiMcu.ReadDeviceByOffset(offset, 0x05);
-                        data2 = Converter.UInt32ArrayToByteArray(tempArray);
+                        words =  sinaiMcu.ReadDeviceByOffset(offset, 0x05);
+                        wordBytes = Converter.UInt32ArrayToByteArray(words);
                         data = new byte[4];
-                        Buffer.BlockCopy(data2, 1, data, 0, data.Length);
+                        Buffer.BlockCopy(wordBytes, 1, data, 0, data.Length);
                         break;
 
 
@@ -597,8 +597,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             string pathToSinaiMcuBootLoader = Path.Combine(Paths.CurrentDirectory, "files", "SinaiMcu_loader.bin");
             byte[] byteToSend = null;
-            FileStream file1 = null;
-            FileStream file2 = null;
+            FileStream loaderFile = null;
+            FileStream firmwareFile = null;
             
             List<Byte> streamList = new List<Byte>();
 
@@ -621,13 +621,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     throw new Exception(string.Format("File:{0} does not exist!", pathToFile));
                 }
 
-                file1 = new FileStream(pathToSinaiMcuBootLoader, FileMode.Open, FileAccess.Read);
-                file2 = new FileStream(pathToFile, FileMode.Open, FileAccess.Read);
+                loaderFile = new FileStream(pathToSinaiMcuBootLoader, FileMode.Open, FileAccess.Read);
+                firmwareFile = new FileStream(pathToFile, FileMode.Open, FileAccess.Read);
 
-                byteToSend = new byte[0x38000 + file1.Length];
+                byteToSend = new byte[0x38000 + loaderFile.Length];
 
-                file2.Read(byteToSend, 0, (int)file2.Length);
-                file1.Read(byteToSend, 0x38000, (int)file1.Length);
+                firmwareFile.Read(byteToSend, 0, (int)firmwareFile.Length);
+                loaderFile.Read(byteToSend, 0x38000, (int)loaderFile.Length);
 
                
                 _streamList = new List<byte>();
@@ -646,10 +646,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
             finally
             {
-                if (file1 != null)
-                    file1.Close();
-                if (file2 != null)
-                    file2.Close();
+                if (loaderFile != null)
+                    loaderFile.Close();
+                if (firmwareFile != null)
+                    firmwareFile.Close();
  
             }
 
