@@ -625,15 +625,15 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             {
                 if (txBuffer.Length < 2 * buffer.Length + 2)
                     txBuffer = new byte[2 * buffer.Length + 2];
-                txBuffer[txPacketLen++] = 0x01;
+                txBuffer[txPacketLen++] = SOH;
                 for (int i = 0; i < buffer.Length; i++)
                 {
-                    if (buffer[i] == 0x4 || buffer[i] == 0x1 || buffer[i] == 0x10)
-                        txBuffer[txPacketLen++] = 0x10;
+                    if (buffer[i] == EOT || buffer[i] == SOH || buffer[i] == DLE)
+                        txBuffer[txPacketLen++] = DLE;
 
                     txBuffer[txPacketLen++] = buffer[i];
                 }
-                txBuffer[txPacketLen++] = 0x04;
+                txBuffer[txPacketLen++] = EOT;
 
                 returnBuf = new byte[txPacketLen];
                 Buffer.BlockCopy(txBuffer, 0, returnBuf, 0, txPacketLen);
