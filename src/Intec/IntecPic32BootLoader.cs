@@ -662,11 +662,11 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                 {
                     // First nibble
                     index = result >> 12 ^ (uint)(buffer[i] >> 4);
-                    result = (uint)(this.crc_table[index & 0xf] ^ (result << 4));
+                    result = this.crc_table[index & 0xf] ^ (result << 4);
 
                     // Second nibble
                     index = result >> 12 ^ buffer[i];
-                    result = (uint)((this.crc_table[index & 0xf] ^ (result << 4)));
+                    result = this.crc_table[index & 0xf] ^ (result << 4);
                 }
                 return (ushort)(result & 0xffff);
             }
