@@ -194,7 +194,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 try
                 {
-                    smbus.BlockWrite((byte)0xF0, deviceAddr, data);
+                    smbus.BlockWrite(0xF0, deviceAddr, data);
                 }
                 catch (Exception ex)
                 {
@@ -304,7 +304,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     
                     // read data
                     // first byte is filler byte, second is address byte
-                    data = this.smbus.Process((byte)0xF0, deviceAddr, 0x11, (byte)(offset & 0xFF));
+                    data = this.smbus.Process(0xF0, deviceAddr, 0x11, (byte)(offset & 0xFF));
                     
                 }
                 catch (Exception ex)
