@@ -229,8 +229,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         throw new Exception(String.Format("Unsupported offset {0:x4}",offset));
                     }
                     // read data
-                    byte[] readData = connector.ReadBuffer((byte)(deviceAddr | 0x01), 0x0002, data);
-                    return readData;
+                    return connector.ReadBuffer((byte)(deviceAddr | 0x01), 0x0002, data);
                 }
                 catch (Exception ex)
                 {
