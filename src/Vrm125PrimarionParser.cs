@@ -176,15 +176,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
                                 {
                                     seq = 0;
                                     // get data
-                                    UInt16 i2 = Convert.ToUInt16(dataSplit[j].Trim(), 2);
+                                    UInt16 registerValue = Convert.ToUInt16(dataSplit[j].Trim(), 2);
 
                                     if (dataSplit[j].Trim().Length > 8)
                                     {
-                                        data = new BitsData(i2);
+                                        data = new BitsData(registerValue);
                                     }
                                     else
                                     {
-                                        data = new BitsData(i2, 1);
+                                        data = new BitsData(registerValue, 1);
                                     }
                                     
                                     dataList.Add(data);
@@ -247,15 +247,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
                                 {
                                     seq = 0;
                                     // get data
-                                    UInt16 i2 = Convert.ToUInt16(dataSplit[j].Trim(), 2);
+                                    UInt16 registerValue = Convert.ToUInt16(dataSplit[j].Trim(), 2);
 
                                     if (dataSplit[j].Trim().Length > 8)
                                     {
-                                        data = new BitsData(i2);
+                                        data = new BitsData(registerValue);
                                     }
                                     else
                                     {
-                                        data = new BitsData(i2, 1);
+                                        data = new BitsData(registerValue, 1);
                                     }
                                     pair.Data = data;
                                     break; // break out of loop for j
