@@ -100,8 +100,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                CsvReader csvRead = new CsvReader(pathToCsvFile);
-                return csvRead;
+                return new CsvReader(pathToCsvFile);
             }
             catch (Exception ex)
             {
@@ -180,9 +179,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
         private void Pause(string pause)
         {
-            string pauseStr = pause;
 
-            double delay_ms = double.Parse(pauseStr, CultureInfo.InvariantCulture) + 1;    // +1 for margin in ms
+            double delay_ms = double.Parse(pause, CultureInfo.InvariantCulture) + 1;    // +1 for margin in ms
 
 
             Thread.Sleep((int)delay_ms);
