@@ -263,7 +263,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 tempArray = new byte[8];
                 tempArray[0] = deviceAddress;
                 tempArray[2] = CODE_BLOCK_WRITE;
-                tempArray[3] = (byte)0x04;
+                tempArray[3] = 0x04;
 
                 tempArray[4] = (byte)data;
                 tempArray[5] = (byte)(data >> 8);
@@ -319,7 +319,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     }
                     else
                     {
-                        WritePage(dataBuffer.Skip((int) i).Take(EEPROM_PAGE_SIZE).ToArray(), (ushort)(offset + i));
+                        WritePage(dataBuffer.Skip(i).Take(EEPROM_PAGE_SIZE).ToArray(), (ushort)(offset + i));
                     }
                 }
             }
@@ -384,7 +384,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     // Skipping reserved EEPROM addresses area
                     if ((ushort)(i + EEPROM_BASE_ADDRESS) < EEPROM_RESERVED_ADDRESS_START || (ushort)(i + EEPROM_BASE_ADDRESS) > EEPROM_RESERVED_ADDRESS_END)
                     {
-                        this.WritePage(buffer.Skip((int)i).Take(EEPROM_PAGE_SIZE).ToArray(), (ushort)(i + EEPROM_BASE_ADDRESS));
+                        this.WritePage(buffer.Skip(i).Take(EEPROM_PAGE_SIZE).ToArray(), (ushort)(i + EEPROM_BASE_ADDRESS));
                     }
                     base.UpdateProgressBar(i);
                 }
