@@ -86,12 +86,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                byte[] tempB = new byte[size];
-                for (uint i = 0; i < tempB.Length; i++)
+                byte[] data = new byte[size];
+                for (uint i = 0; i < data.Length; i++)
                 {
-                    tempB[i] = ReadByte(offset + i);
+                    data[i] = ReadByte(offset + i);
                 }
-                return tempB;
+                return data;
             }
             catch (Exception e)
             {
@@ -109,12 +109,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                uint[] tempB = new uint[size];
-                for (uint i = 0; i < tempB.Length; i++)
+                uint[] data = new uint[size];
+                for (uint i = 0; i < data.Length; i++)
                 {
-                    tempB[i] = ReadUint(offset + i * 4);
+                    data[i] = ReadUint(offset + i * 4);
                 }
-                return tempB;
+                return data;
             }
             catch (Exception e)
             {
