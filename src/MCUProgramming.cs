@@ -125,14 +125,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
         public void BurnMCU()
         {
             int progressCount = 0;
-            int byteCount = 0;
+            int blockCount = 0;
             int currentSector = -1;
             UInt32 status;
             UInt32 sectorNumber;
             UInt32 address = SECTOR_START;
             UInt32 newSector = UInt32.MaxValue;
             UInt32 lastSector = UInt32.MaxValue;
-            UInt32 mostSignificantWord=0;
+            UInt32 sectorProgress=0;
             
             byte[] dataToSend;
             byte[] nextSector;
@@ -154,13 +154,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     case ProgrammingMode.EDOM_MCU_DEVASYS:
                     default:
                         CreateBuffer();
-                        SendRAMPmodeCommand(0xf0, START_RAMP_MODE_DATA);
+                        SendRAMPmodeCommand((byte)MCU_COMMANDS.MCU_START_CMD, START_RAMP_MODE_DATA);
                         break;
                 }
 
 
                 Sleep(1000);
-                status = ReadCommandFromMCU(0xf4);
+                status = ReadCommandFromMCU((byte)MCU_COMMANDS.MCU_VERIFY_RAMP_MODE_CMD);
              
                 if (status != VERIFY_RAMP_MODE_EXPECTED_DATA)
                 {
@@ -173,19 +173,19 @@ namespace Intel.GALDETRO.Hardware.EEproms
                    newSector = GetSectorNumber(address);
                     if (lastSector != newSector)
                     {
-                        _updateProgressVal.Invoke((int)(++mostSignificantWord));
+                        _updateProgressVal.Invoke((int)(++sectorProgress));
                         lastSector = newSector; //current sector that we burn
                         currentSector++; //sector that we are suppose to erase
                         if (address >= SECTOR_START)
                         {
-                            SendCommandToMCU(0xAB, lastSector);
+                            SendCommandToMCU((byte)MCU_COMMANDS.MCU_ERASE_SECTORE_CMD, lastSector);
                             Sleep(1000);
                             status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
                             if ((status & 0x0000FFFF) != 0)
                             {
                                 _sendMessage.Invoke(string.Format("Error: Status indication error after erase: sector {0} , status value: {1:x8}", lastSector, (status & 0x0000FFFF)));
                                 _sendMessage.Invoke(string.Format("Attempting to erase sector {0} once again ...", lastSector));
-                                SendCommandToMCU(0xAB, lastSector);
+                                SendCommandToMCU((byte)MCU_COMMANDS.MCU_ERASE_SECTORE_CMD, lastSector);
                                 Sleep(1000);
                                 status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
                                 if ((status & 0x0000FFFF) != 0)
@@ -233,7 +233,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if (progressCount % BLOCK == 0)
                     {
                         address += (BLOCK << 4);
-                        byteCount++;
+                        blockCount++;
                       
                         Sleep(2);
                         status = ReadCommandFromMCU(((byte)STATUS_REGISTER));
@@ -253,7 +253,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 }
 
-                SendCommandToMCU(0xAC, 0);
+                SendCommandToMCU((byte)MCU_COMMANDS.MCU_FINISH_CMD, 0);
                 if (_programmingMode != ProgrammingMode.SINAI_MCU_PCIE)
                 {
                     System.Threading.Thread.Sleep(40 * 1000);
@@ -417,7 +417,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
                 byte[] ba;
-                ba = ba = System.BitConverter.GetBytes(data);
+                ba = System.BitConverter.GetBytes(data);
                 byte[] dataToSend;
                 switch (_programmingMode)
                 {
@@ -496,8 +496,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
 
             byte[] data = null;
-            byte[] data2;
-            uint[] tempArray=null;
+            byte[] wordBytes;
+            uint[] words=null;
             try
             {
                 switch (_programmingMode)
@@ -511,10 +511,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         break;
                     case ProgrammingMode.SINAI_MCU_PCIE:
                         _I2C_baseAddreess = MCU_BASEADDRESS_RAMP_MODE;
-                        tempArray =  sinaiMcu.ReadDeviceByOffset(offset, 0x05);
-                        data2 = Converter.UInt32ArrayToByteArray(tempArray);
+                        words =  sinaiMcu.ReadDeviceByOffset(offset, 0x05);
+                        wordBytes = Converter.UInt32ArrayToByteArray(words);
                         data = new byte[4];
-                        Buffer.BlockCopy(data2, 1, data, 0, data.Length);
+                        Buffer.BlockCopy(wordBytes, 1, data, 0, data.Length);
                         break;
 
 
@@ -597,8 +597,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             string pathToSinaiMcuBootLoader = Path.Combine(Paths.CurrentDirectory, "files", "SinaiMcu_loader.bin");
             byte[] byteToSend = null;
-            FileStream file1 = null;
-            FileStream file2 = null;
+            FileStream loaderFile = null;
+            FileStream firmwareFile = null;
             
             List<Byte> streamList = new List<Byte>();
 
@@ -621,13 +621,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     throw new Exception(string.Format("File:{0} does not exist!", pathToFile));
                 }
 
-                file1 = new FileStream(pathToSinaiMcuBootLoader, FileMode.Open, FileAccess.Read);
-                file2 = new FileStream(pathToFile, FileMode.Open, FileAccess.Read);
+                loaderFile = new FileStream(pathToSinaiMcuBootLoader, FileMode.Open, FileAccess.Read);
+                firmwareFile = new FileStream(pathToFile, FileMode.Open, FileAccess.Read);
 
-                byteToSend = new byte[0x38000 + file1.Length];
+                byteToSend = new byte[0x38000 + loaderFile.Length];
 
-                file2.Read(byteToSend, 0, (int)file2.Length);
-                file1.Read(byteToSend, 0x38000, (int)file1.Length);
+                firmwareFile.Read(byteToSend, 0, (int)firmwareFile.Length);
+                loaderFile.Read(byteToSend, 0x38000, (int)loaderFile.Length);
 
                
                 _streamList = new List<byte>();
@@ -646,10 +646,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
             finally
             {
-                if (file1 != null)
-                    file1.Close();
-                if (file2 != null)
-                    file2.Close();
+                if (loaderFile != null)
+                    loaderFile.Close();
+                if (firmwareFile != null)
+                    firmwareFile.Close();
  
             }
 
@@ -754,9 +754,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         bytesToSend[i] = _streamList[i];
 
                 }
-                if (_streamList.Count >= 0x10)
+                if (_streamList.Count >= BYTES_IN_LINE)
                 {
-                    _streamList.RemoveRange(0, 0x10);
+                    _streamList.RemoveRange(0, BYTES_IN_LINE);
 
                 }
                 else

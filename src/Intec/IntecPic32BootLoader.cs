@@ -625,15 +625,15 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
             {
                 if (txBuffer.Length < 2 * buffer.Length + 2)
                     txBuffer = new byte[2 * buffer.Length + 2];
-                txBuffer[txPacketLen++] = 0x01;
+                txBuffer[txPacketLen++] = SOH;
                 for (int i = 0; i < buffer.Length; i++)
                 {
-                    if (buffer[i] == 0x4 || buffer[i] == 0x1 || buffer[i] == 0x10)
-                        txBuffer[txPacketLen++] = 0x10;
+                    if (buffer[i] == EOT || buffer[i] == SOH || buffer[i] == DLE)
+                        txBuffer[txPacketLen++] = DLE;
 
                     txBuffer[txPacketLen++] = buffer[i];
                 }
-                txBuffer[txPacketLen++] = 0x04;
+                txBuffer[txPacketLen++] = EOT;
 
                 returnBuf = new byte[txPacketLen];
                 Buffer.BlockCopy(txBuffer, 0, returnBuf, 0, txPacketLen);
@@ -662,11 +662,11 @@ namespace Intel.GALDETRO.Hardware.EEproms.Intec
                 {
                     // First nibble
                     index = result >> 12 ^ (uint)(buffer[i] >> 4);
-                    result = (uint)(this.crc_table[index & 0xf] ^ (result << 4));
+                    result = this.crc_table[index & 0xf] ^ (result << 4);
 
                     // Second nibble
                     index = result >> 12 ^ buffer[i];
-                    result = (uint)((this.crc_table[index & 0xf] ^ (result << 4)));
+                    result = this.crc_table[index & 0xf] ^ (result << 4);
                 }
                 return (ushort)(result & 0xffff);
             }
