@@ -9,7 +9,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
     public class BpiV6
     {
         private enum PROG_CONTROL_COMMANDS :uint {READ = 0, WRITE = 1, ERASE = 2, SET_CONFIG = 3, BLOC_UNLOCK = 4};
-        private const uint PROG_CONTROL_START_BIT = (uint)0x00000001;
+        private const uint PROG_CONTROL_START_BIT = 0x00000001;
         private const int ALIGN_TO = 4;
          
         #region events
@@ -102,14 +102,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_addr), 0x0);
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0x50000B);
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, 0x0);
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x50000B);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0x70000B);
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x70000B);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0x70000D);
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x70000D);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0xFF000B);
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xFF000B);
                 WaitForReady(FlashOperations.ERR_CLEAR_FLOW);
                                 
                 ErrorHandlerMap err = ErrorsValidation();
@@ -135,7 +135,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             try
             {
 
-                status = HostInterface.HTreadUint((ulong)(BaseAddress + bpi_prog_status));
+                status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
                 if ((status & 0xFF0000) == 0x800000)
                 {
                     return ErrorHandlerMap.NO_ERRORS;
@@ -188,7 +188,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 retryCounter = 0;
                 while (retryCounter <= timeOut)
                 {
-                    status = HostInterface.HTreadUint((ulong)(BaseAddress + bpi_prog_status));
+                    status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
                     if ((status & 0x1) == 0x1)
                     {
                         return;
@@ -212,17 +212,17 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 for (int blocks = 0; blocks < numberOfBlocks; blocks++)
                 {
-                    HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_addr), (uint)(bpiBlockSizeValue * blocks + 4)); //Set block address
-                    HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0x0D09); //Send unlock block command
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, (uint)(bpiBlockSizeValue * blocks + 4)); //Set block address
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0x0D09); //Send unlock block command
                     WaitForReady(FlashOperations.UNBLOCK);
 
-                    status = HostInterface.HTreadUint((ulong)(BaseAddress + bpi_prog_status));
+                    status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
                     if ((status & 0xFFFF0000) != 0)
                         throw new Exception(string.Format("BlocksUnlock error for block {0} , status {1:x8}", blocks, status));
 
 
                 }
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0xFF000B); //Clear errors
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xFF000B); //Clear errors
                 WaitForReady(FlashOperations.UNBLOCK);
                 
             }
@@ -240,11 +240,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
             {
                 for (int blocks = 0; blocks < numberOfBlocks; blocks++)
                 {
-                    HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_addr), (uint)(bpiBlockSizeValue * blocks)); //Set block address
-                    HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0xD05); //Send erase command
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, (uint)(bpiBlockSizeValue * blocks)); //Set block address
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xD05); //Send erase command
                     WaitForReady(FlashOperations.ERASE);
 
-                    status = HostInterface.HTreadUint((ulong)(BaseAddress + bpi_prog_status));
+                    status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
                     if ((status & 0xFF0000) != 0x800000)
                     {
                         err = ErrorsValidation();
@@ -269,14 +269,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
             uint status;
             try
             {
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_addr), 0xA);  // Set wrapper address
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0xBBBF0037); // Send Set config command
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, 0xA);  // Set wrapper address
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xBBBF0037); // Send Set config command
                 WaitForReady(FlashOperations.READ_CONFIG);
 
-                HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), 0xFF000B); //Clear errors
+                HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, 0xFF000B); //Clear errors
                 WaitForReady(FlashOperations.READ_CONFIG);
 
-                status = HostInterface.HTreadUint((ulong)(BaseAddress + bpi_prog_status));
+                status = HostInterface.HTreadUint(BaseAddress + bpi_prog_status);
                 if ((status & 0xFFFF0000) != 0xbbbf0000)
                 {
                     throw new Exception("Async configuration error. config register != 0xbbbf0000");
@@ -291,19 +291,17 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
         private byte[] Read(uint progAddress, int sizeInBytes)
         {
-            uint status = 0;
+            uint command = 0;
             try
             {
-                HostInterface.HTwriteUint((ulong)(BaseAddress + BPI_PROG_ADDR), progAddress); //Wrapper address
+                HostInterface.HTwriteUint(BaseAddress + BPI_PROG_ADDR, progAddress); //Wrapper address
 
-                status |= PROG_CONTROL_START_BIT;     
-                status |= 0;
-                status |= (uint)((sizeInBytes - 2) << 16);                
-                HostInterface.HTwriteUint((ulong)(BaseAddress + BPI_PROG_CTRL), status); //Send read command
+                command |= PROG_CONTROL_START_BIT;     
+                command |= (uint)PROG_CONTROL_COMMANDS.READ << 1;
+                command |= (uint)((sizeInBytes - 2) << 16);                
+                HostInterface.HTwriteUint(BaseAddress + BPI_PROG_CTRL, command); //Send read command
                 WaitForReady(FlashOperations.READ); 
-                byte[] resBuffer = new byte[sizeInBytes];
-                resBuffer = HostInterface.HTreadBuffer((ulong)(BaseAddress + bpi_prog_buf_base), resBuffer.Length); 
-                return resBuffer;
+                return HostInterface.HTreadBuffer(BaseAddress + bpi_prog_buf_base, sizeInBytes); 
             }
             catch (Exception ex)
             {
@@ -322,12 +320,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 do
                 {
                     needRepeat = false;
-                    HostInterface.HTwriteBuffer((ulong)(BaseAddress + bpi_prog_buf_base), buffer);   //Set buffer
-                    HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_addr), progAddress); //Wrapper address                
+                    HostInterface.HTwriteBuffer(BaseAddress + bpi_prog_buf_base, buffer);   //Set buffer
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_addr, progAddress); //Wrapper address                
                     command |= PROG_CONTROL_START_BIT;
                     command |= (uint)PROG_CONTROL_COMMANDS.WRITE << 1;
                     command |= (uint)((buffer.Length - 2) << 16);                 
-                    HostInterface.HTwriteUint((ulong)(BaseAddress + bpi_prog_ctrl), command); //Send Wrattie command
+                    HostInterface.HTwriteUint(BaseAddress + bpi_prog_ctrl, command); //Send Wrattie command
                     WaitForReady(FlashOperations.WRITE);
 
                     err = ErrorsValidation();
@@ -372,20 +370,20 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 fileReader.Close();
 
                 SendMessage("Erasing BPI flash");
-                bpiBlockSizeValue = HostInterface.HTreadUint((ulong)(BaseAddress + (uint)BPI_BLOCKSIZE_ADDRESS));
+                bpiBlockSizeValue = HostInterface.HTreadUint(BaseAddress + BPI_BLOCKSIZE_ADDRESS);
                 if (bpiBlockSizeValue == 0)
                 {
                     throw new Exception("BPI block size value is 0x0");
                 }
-                numberOfBlocks = HostInterface.HTreadUint((ulong)(BaseAddress + (uint)BPI_NUM_BLOCKS_ADDRESS));
+                numberOfBlocks = HostInterface.HTreadUint(BaseAddress + BPI_NUM_BLOCKS_ADDRESS);
                 if (numberOfBlocks == 0)
                 {
                     throw new Exception("Number of blocks is 0");
                 }
 
-                timeoutValue = HostInterface.HTreadUint((ulong)(BaseAddress + BPI_FLASH_TIMEOUT_ADDRESS));
-                eraseTimeOut = (timeoutValue & (uint)0xffff);
-                writeTimeOut = (timeoutValue & (uint)0xFFFF0000) >> 16;
+                timeoutValue = HostInterface.HTreadUint(BaseAddress + BPI_FLASH_TIMEOUT_ADDRESS);
+                eraseTimeOut = (timeoutValue & 0xffff);
+                writeTimeOut = (timeoutValue & 0xFFFF0000) >> 16;
                 if (eraseTimeOut == 0)
                 {
                     throw new Exception("Erase timeout is 0x0");
@@ -412,7 +410,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     }
                     Buffer.BlockCopy(fileBuffer, i, buffToSend, 0, buffToSend.Length);
                     Write(buffToSend, (uint)i);
-                    buffRead = Read((uint)i, (int)buffExpected.Length);
+                    buffRead = Read((uint)i, buffExpected.Length);
                     VerifyFlashData(buffRead, buffToSend, (uint)i);
                 }
                
