@@ -108,7 +108,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                     if (i % ISR_BLOCK_SIZE == 0)
                         FlashWriteWord(i, 0xFF); // read array mode at every block's base
-                    ushort readWord = (ushort)FlashReadWord(i);
+                    ushort readWord = FlashReadWord(i);
                     flashContent[i] = (byte)((readWord) & 0xff);
                     flashContent[i + 1] = (byte)(((readWord) & 0xFF00) >> 8);
                 }
@@ -148,8 +148,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 for (uint i = 0; (i < DROP_SIZE * 2); i += 2)
                 {
-                    ushort ushBuffWord = (ushort)(((ushort)wrBuffer[block_base_addr + j]) + ((ushort)wrBuffer[block_base_addr + j + 1] * 0x100));
-                    FlashWriteWord(block_base_addr + j, (ushort)ushBuffWord);
+                    ushort ushBuffWord = (ushort)(wrBuffer[block_base_addr + j] + wrBuffer[block_base_addr + j + 1] * 0x100);
+                    FlashWriteWord(block_base_addr + j, ushBuffWord);
                     j = j + 2;
                 }
 
@@ -294,11 +294,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
         }
 
-        private void FlashWriteWord(uint addr, ushort ucval)
+        private void FlashWriteWord(uint addr, ushort value)
         {
             try
             {
-                HostInterface.HTwriteUshort((ulong)(BaseAddress + PCI_BPI_DATA_START + addr), ucval);
+                HostInterface.HTwriteUshort(BaseAddress + PCI_BPI_DATA_START + addr, value);
             }
             catch (Exception ex)
             {
@@ -310,7 +310,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                return HostInterface.HTreadUshort((ulong)(BaseAddress + PCI_BPI_DATA_START + addr));
+                return HostInterface.HTreadUshort(BaseAddress + PCI_BPI_DATA_START + addr);
             }
             catch (Exception ex)
             {
