@@ -170,8 +170,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             int ihexSize = 0;
             int ihexOffset = 0;
-            int kkk = 0;
-            int kk2 = 0;
+            int upperAddress = 0;
+            int recordType = 0;
 
             for (int i = 0; i < writeBuff.Length; i++)
             {
@@ -187,13 +187,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if (line == null)   // after last line read check if loop for all text lines 
                         break;
                     ihexSize = Convert.ToInt32(line.Substring(1,2),16) ;
-                    ihexOffset = kkk + Convert.ToInt32(line.Substring(3, 4), 16) ;
-                    kk2 = Convert.ToInt32(line.Substring(7, 2), 16) ;
-                    if (kk2 == 0x04)
+                    ihexOffset = upperAddress + Convert.ToInt32(line.Substring(3, 4), 16) ;
+                    recordType = Convert.ToInt32(line.Substring(7, 2), 16) ;
+                    if (recordType == 0x04)
                     {
-                        kkk = Convert.ToInt32(line.Substring(9, 4), 16) * 0x10000;
+                        upperAddress = Convert.ToInt32(line.Substring(9, 4), 16) * 0x10000;
                     }
-                    if (kk2 == 0x00)
+                    if (recordType == 0x00)
                     {
                         bitData = new BitsData(line.Substring(9, ihexSize * 2), true);
                         Buffer.BlockCopy(bitData.Data, 0, writeBuff, ihexOffset, bitData.Data.Length);
