@@ -62,17 +62,17 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
         public void ResetFlash()
         {
-            hif.HTwriteUint((ulong)(baseAddress + FLASH_CONTROL), FLASH_CONTROL_MASK | 0x1);
+            hif.HTwriteUint(baseAddress + FLASH_CONTROL, FLASH_CONTROL_MASK | 0x1);
             System.Threading.Thread.Sleep(10);
-            hif.HTwriteUint((ulong)(baseAddress + FLASH_CONTROL), FLASH_CONTROL_MASK);
+            hif.HTwriteUint(baseAddress + FLASH_CONTROL, FLASH_CONTROL_MASK);
             System.Threading.Thread.Sleep(1);
         }
 
         private uint GetBlockStartingAddr(uint block_idx)
         {
             if (block_idx < F_NUM_BOTTOM_BLOCKS)
-                return (uint)(block_idx * K16);
-            return (uint)((block_idx - 3) * K64);
+                return block_idx * K16;
+            return (block_idx - 3) * K64;
         }
 
         private void SetupWrite(uint addr_strobe)
@@ -82,28 +82,28 @@ namespace Intel.GALDETRO.Hardware.EEproms
             if (addr_strobe == 1)
             {
                 write_data = 0x04;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_ADV_TIMING, write_data);
                 write_data = 0x3e;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_CE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_CE_TIMING, write_data);
                 write_data = 0x00;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_OE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_OE_TIMING, write_data);
                 write_data = 0x10;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_WE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_WE_TIMING, write_data);
                 write_data = 0x06;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_SAMPLE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_SAMPLE_TIMING, write_data);
             }
             else
             {
                 write_data = 0xFF;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_ADV_TIMING, write_data);
                 write_data = 0x3c;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_CE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_CE_TIMING, write_data);
                 write_data = 0x00;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_OE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_OE_TIMING, write_data);
                 write_data = 0x18;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_WE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_WE_TIMING, write_data);
                 write_data = 0x06;
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_SAMPLE_TIMING), write_data);
+                hif.HTwriteUint(baseAddress + FCU2_SAMPLE_TIMING, write_data);
             }
 
         }
@@ -119,9 +119,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 SetupWrite(address_strobe);
             }
 
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADDR), addr);
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_WRITE_DATA), write_data);
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_CONTROL), 0x1);
+            hif.HTwriteUint(baseAddress + FCU2_ADDR, addr);
+            hif.HTwriteUint(baseAddress + FCU2_WRITE_DATA, write_data);
+            hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x1);
             for (int ic = 0; ic < 100000; ic++)
                 j++;
         }
@@ -130,15 +130,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             UInt32 write_data;
             write_data = 0xFF;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_ADV_TIMING, write_data);
             write_data = 0x7e;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_CE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_CE_TIMING, write_data);
             write_data = 0x7e;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_OE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_OE_TIMING, write_data);
             write_data = 0x00;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_WE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_WE_TIMING, write_data);
             write_data = 0x06;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_SAMPLE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_SAMPLE_TIMING, write_data);
         }
 
         private UInt32 Read(UInt32 addr)
@@ -150,12 +150,12 @@ namespace Intel.GALDETRO.Hardware.EEproms
             if (fcu2_mux_sel == 1)
                 SetupRead();
 
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADDR), addr);
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_WRITE_DATA), write_data);
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_CONTROL), 0x3);
+            hif.HTwriteUint(baseAddress + FCU2_ADDR, addr);
+            hif.HTwriteUint(baseAddress + FCU2_WRITE_DATA, write_data);
+            hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x3);
             for (int ic = 0; ic < 100000; ic++)
                 j++;
-            return hif.HTreadUint((ulong)(baseAddress + FCU2_READ_DATA));
+            return hif.HTreadUint(baseAddress + FCU2_READ_DATA);
         }
 
         private void Write(UInt32 addr, UInt32 write_data)
@@ -225,7 +225,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             for (i = 0; i < F_NUM_RELEVANT_BLOCKS; i++)
             {
-                addr = (uint)(GetBlockStartingAddr(i));
+                addr = GetBlockStartingAddr(i);
                 Write(addr, 0x20);
                 Write(addr, 0xd0);
                 if (polling_failure_exit == 1)
@@ -258,15 +258,15 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             UInt32 write_data;
             write_data = 0x06;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_ADV_TIMING, write_data);
             write_data = 0xFF;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_CE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_CE_TIMING, write_data);
             write_data = 0x00;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_OE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_OE_TIMING, write_data);
             write_data = 0x30;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_WE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_WE_TIMING, write_data);
             write_data = 0x06;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_SAMPLE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_SAMPLE_TIMING, write_data);
         }
 
         private void PollRsr(uint timeout, uint expected, string msg)
@@ -313,28 +313,28 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
             Write(initial_addr, ((size * 2 - 1)));
 
-            hif.HTwriteUint((ulong)(baseAddress + FLASH_CONTROL), 0);
+            hif.HTwriteUint(baseAddress + FLASH_CONTROL, 0);
             for (i = 0; i < 2; i++) { }
 
             SetupWriteFastClk();
 
             for (i = 0; i < size; i++)
             {
-                lo = (uint)(data[i]) & 0xFFFF;
-                hi = (uint)((data[i] >> 16) & 0xFFFF);
-                addr_lo = (uint)(initial_addr + 2 * i);
-                addr_hi = (uint)(initial_addr + 2 * i + 1);
+                lo = data[i] & 0xFFFF;
+                hi = (data[i] >> 16) & 0xFFFF;
+                addr_lo = initial_addr + 2 * i;
+                addr_hi = initial_addr + 2 * i + 1;
 
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_WRITE_DATA), lo);
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_ADDR), addr_lo);
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_CONTROL), 0x1);
+                hif.HTwriteUint(baseAddress + FCU2_WRITE_DATA, lo);
+                hif.HTwriteUint(baseAddress + FCU2_ADDR, addr_lo);
+                hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x1);
 
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_WRITE_DATA), hi);
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_ADDR), addr_hi);
-                hif.HTwriteUint((ulong)(baseAddress + FCU2_CONTROL), 0x1);
+                hif.HTwriteUint(baseAddress + FCU2_WRITE_DATA, hi);
+                hif.HTwriteUint(baseAddress + FCU2_ADDR, addr_hi);
+                hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x1);
             }
 
-            hif.HTwriteUint((ulong)(baseAddress + FLASH_CONTROL), FLASH_CONTROL_MASK);
+            hif.HTwriteUint(baseAddress + FLASH_CONTROL, FLASH_CONTROL_MASK);
 
             Write(initial_addr, 0xD0);
             PollRsr(1000, 0x80, "RSR timeout after Buffered Program Confirm command");
@@ -349,16 +349,16 @@ namespace Intel.GALDETRO.Hardware.EEproms
             // STEP  1 +
             UInt32 write_data;
             write_data = 0xFF;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_ADV_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_ADV_TIMING, write_data);
             write_data = 0xFE;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_CE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_CE_TIMING, write_data);
             write_data = 0xFE;
 
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_OE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_OE_TIMING, write_data);
             write_data = 0x00;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_WE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_WE_TIMING, write_data);
             write_data = 0x06;
-            hif.HTwriteUint((ulong)(baseAddress + FCU2_SAMPLE_TIMING), write_data);
+            hif.HTwriteUint(baseAddress + FCU2_SAMPLE_TIMING, write_data);
             // STEP  1 -
         }
 
@@ -441,14 +441,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         e_UpdateProgressVal((int)(i / flash_write_size));
 
                     err_flag = 0;
-                    hif.HTwriteUint((ulong)(baseAddress + FCU2_ADDR), read_addr);
-                    hif.HTwriteUint((ulong)(baseAddress + FCU2_CONTROL), 0x3);
-                    read_data = hif.HTreadUint((ulong)(baseAddress + FCU2_READ_DATA));
+                    hif.HTwriteUint(baseAddress + FCU2_ADDR, read_addr);
+                    hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x3);
+                    read_data = hif.HTreadUint(baseAddress + FCU2_READ_DATA);
                     err_flag |= (read_data & 0xFFFF);
 
-                    hif.HTwriteUint((ulong)(baseAddress + FCU2_ADDR), read_addr + 1);
-                    hif.HTwriteUint((ulong)(baseAddress + FCU2_CONTROL), 0x3);
-                    read_data = hif.HTreadUint((ulong)(baseAddress + FCU2_READ_DATA));
+                    hif.HTwriteUint(baseAddress + FCU2_ADDR, read_addr + 1);
+                    hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x3);
+                    read_data = hif.HTreadUint(baseAddress + FCU2_READ_DATA);
                     err_flag |= ((read_data & 0xFFFF) << 16);
 
                     if (err_flag != write_buffer[(int)i])
