@@ -369,7 +369,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
             List<UInt32> write_buffer = new List<uint>();
             try
             {
-                UInt32[] temp_buffer;
+                UInt32[] next_dwords;
                 // Size of the flash we are writing to...
                 int flash_write_size = 256;
 
@@ -413,13 +413,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 if (e_SetProgressMax != null)
                     e_SetProgressMax(write_buffer.Count / flash_write_size);
                 // Fast write to the flash...
-                while ((temp_buffer = GetNextDwords(write_buffer, buf_index, flash_write_size)) != null)
+                while ((next_dwords = GetNextDwords(write_buffer, buf_index, flash_write_size)) != null)
                 {
                     if (e_UpdateProgressVal != null)
                         e_UpdateProgressVal(callback_counter++);
-                    buf_index += 256;
-                    BufferedProgram(temp_buffer, initial_addr, (UInt32)temp_buffer.Length);
-                    initial_addr += (uint)(temp_buffer.Length * 2);
+                    buf_index += flash_write_size;
+                    BufferedProgram(next_dwords, initial_addr, (UInt32)next_dwords.Length);
+                    initial_addr += (uint)(next_dwords.Length * 2);
                 }
                 SendMessage("Flash has been programmed!");
 
@@ -433,27 +433,27 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     e_SetProgressMax(write_buffer.Count / flash_write_size);
                 UInt32 read_data = 0;
                 UInt32 read_addr = 0;
-                UInt32 err_flag = 0;
+                UInt32 read_dword = 0;
 
                 for (UInt32 i = 0; i < write_buffer.Count; i++)
                 {
                     if ((i % flash_write_size == 0) && (e_UpdateProgressVal != null))
                         e_UpdateProgressVal((int)(i / flash_write_size));
 
-                    err_flag = 0;
+                    read_dword = 0;
                     hif.HTwriteUint(baseAddress + FCU2_ADDR, read_addr);
                     hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x3);
                     read_data = hif.HTreadUint(baseAddress + FCU2_READ_DATA);
-                    err_flag |= (read_data & 0xFFFF);
+                    read_dword |= (read_data & 0xFFFF);
 
                     hif.HTwriteUint(baseAddress + FCU2_ADDR, read_addr + 1);
                     hif.HTwriteUint(baseAddress + FCU2_CONTROL, 0x3);
                     read_data = hif.HTreadUint(baseAddress + FCU2_READ_DATA);
-                    err_flag |= ((read_data & 0xFFFF) << 16);
+                    read_dword |= ((read_data & 0xFFFF) << 16);
 
-                    if (err_flag != write_buffer[(int)i])
+                    if (read_dword != write_buffer[(int)i])
                     {
-                        SendMessage(string.Format("Error: Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", i, write_buffer[(int)i], err_flag));
+                        SendMessage(string.Format("Error: Verification failed: Address: {0:x8} ,Expected data: {1:x8} ,Read data {2:x8} ", i, write_buffer[(int)i], read_dword));
                         throw new Exception("Error: Verification failed");
                     }
 
