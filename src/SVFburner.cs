@@ -918,7 +918,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
         /// <returns></returns>
         public int CountChainLengthFtdi(IJtagInterface _interfcae)
         {
-            int Chain_Length = 0;
             int i;
             int j = 0;
 
@@ -967,8 +966,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         if (((ReadTdoBuffer[i] >> j) % 2) != 0)
                         {
-                            Chain_Length = 8 * i + j;
-                            return Chain_Length;
+                            return 8 * i + j;
                         }
                     }
                 }
@@ -997,7 +995,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 }
 
                 SendMessage("Programming in process");
-                _SetProgressBarMax((int)(buffSaver.TdiBuffer.Length / WRITE_BUFFER_SIZE + 1) / PROGRESS_MULTIPLIER);
+                _SetProgressBarMax((buffSaver.TdiBuffer.Length / WRITE_BUFFER_SIZE + 1) / PROGRESS_MULTIPLIER);
                 int j = 0;
                 for (i = 0; i < buffSaver.TdiBuffer.Length / WRITE_BUFFER_SIZE + 1; i++)
                 {
@@ -1011,7 +1009,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         break;
                     }
 
-                    jtagInterface.JtagWrite(buffSaver.TdiBuffer, buffSaver.TmsBuffer, i * WRITE_BUFFER_SIZE, i * WRITE_BUFFER_SIZE, (int)WRITE_BUFFER_SIZE, WRITE_BUFFER_SIZE);
+                    jtagInterface.JtagWrite(buffSaver.TdiBuffer, buffSaver.TmsBuffer, i * WRITE_BUFFER_SIZE, i * WRITE_BUFFER_SIZE, WRITE_BUFFER_SIZE, WRITE_BUFFER_SIZE);
 
                     if (i == 0)
                     {
@@ -1094,7 +1092,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     loc = (int)buffSaver.TdoLocationsAndSize[i];
                     size = (int)buffSaver.TdoLocationsAndSize[i + 1];
                     //the infomration must be sent in one block of data through the jtag chain
-                    if ((loc + size) >= (WRITE_BUFFER_SIZE * 8))
+                    if ((loc + size) >= (WRITE_BUFFER_SIZE * BITS_IN_BYTE))
                         break; //error in size! all information should be sent at once instead of buffers
 
                     string expected = String.Empty;
