@@ -881,8 +881,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
             int j = 0;
             int id_bits_to_read = 1024 * 8;
             byte[] deviceId = new byte[1024];
-            byte[] n = new byte[1024];
-            uint d = 0;
+            byte[] shiftPattern = new byte[1024];
+            uint bytesRead = 0;
             TDO_SHIFT_MODE shiftMode;
             _interfcae.GetShiftDetails(out shiftMode, out bytesWritten);
             // settig tdo mode
@@ -891,14 +891,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             for (; j < 1024; j++)
             {
-                n[j] = 255;
+                shiftPattern[j] = 255;
             }
 
             //preparing for reading id
-            _interfcae.JtagWrite(true, n, 16, 1);
+            _interfcae.JtagWrite(true, shiftPattern, 16, 1);
 
             //reading id from all the devices
-            deviceId = _interfcae.JtagWriteRead(false, n, id_bits_to_read, ref d, 2);
+            deviceId = _interfcae.JtagWriteRead(false, shiftPattern, id_bits_to_read, ref bytesRead, 2);
             j = 0;
             for (; j < chain_length; j++)
             {
