@@ -895,10 +895,10 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
 
             //preparing for reading id
-            _interfcae.JtagWrite(true, shiftPattern, 16, 1);
+            _interfcae.JtagWrite(true, shiftPattern, 16, (uint)FtdiDataStructure.DWTapControllerState.TEST_LOGIC_STATE);
 
             //reading id from all the devices
-            deviceId = _interfcae.JtagWriteRead(false, shiftPattern, id_bits_to_read, ref bytesRead, 2);
+            deviceId = _interfcae.JtagWriteRead(false, shiftPattern, id_bits_to_read, ref bytesRead, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
             j = 0;
             for (; j < chain_length; j++)
             {
@@ -944,21 +944,21 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     ShiftPattern[i] = 0xFF;
 
 
-                _interfcae.JtagWrite(true, ShiftPattern, (int)bitSizeOfAckBuf, 2);
+                _interfcae.JtagWrite(true, ShiftPattern, (int)bitSizeOfAckBuf, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
 
 
                 for (i = 0; i < 127; i++)
                     ShiftPattern[i] = 0x0;
 
 
-                _interfcae.JtagWrite(false, ShiftPattern, (int)bitSizeOfAckBuf, 2);
+                _interfcae.JtagWrite(false, ShiftPattern, (int)bitSizeOfAckBuf, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
 
 
 
                 for (i = 0; i < 127; i++)
                     ShiftPattern[i] = 0x11;
 
-                ReadTdoBuffer = _interfcae.JtagWriteRead(false, ShiftPattern, (int)bitSizeOfAckBuf, ref byteRead, 2);
+                ReadTdoBuffer = _interfcae.JtagWriteRead(false, ShiftPattern, (int)bitSizeOfAckBuf, ref byteRead, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
 
                 for (i = 0; i < 127; i++)
                 {
