@@ -132,7 +132,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                                                   byte[] STdo, byte[] STdoMask, 
                                                   BufferSaver bufferSaver)
          {
-             int padding = 0;
+             int tmsMarkerPosn = 0;
              bool bIRDRScan = false;
              int TdoSizeInBits = 0, FirstSetBitLocation = -1;
 
@@ -233,7 +233,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             if (0 == T_size)
             {
-                padding = posn - 1; /* save end of bit for TMS marker */
+                tmsMarkerPosn = posn - 1; /* save end of bit for TMS marker */
             }
             bufferSaver.T_Size = S_size + bufferSaver.T_Size;
 
@@ -264,13 +264,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
             if (0 != T_size)
             {
-                padding = posn - 1; /* save end of bit for TMS marker*/
+                tmsMarkerPosn = posn - 1; /* save end of bit for TMS marker*/
             }
             bufferSaver.T_Size = T_size + bufferSaver.T_Size;
 
             /* Write a TMS to bufferSaver.for and of tokkens to move to next state */
             
-            bufferSaver.TmsBuffer[padding / 8] |= (byte)(1 << (padding % 8));
+            bufferSaver.TmsBuffer[tmsMarkerPosn / 8] |= (byte)(1 << (tmsMarkerPosn % 8));
             bufferSaver.FtdiDataStructureList.Add(ftdiDataStruct);
             return bufferSaver;
          }
