@@ -325,69 +325,69 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             char[] charsToTrim = { '\n' };
             char[] charsToTrimComm = { '\n', ';' };
-            string tmpStr;
+            string statement;
             long bufferSize = 0;
             char[] splitBy = {' '};
             try
             {
-                string[] tmpStrArray;
+                string[] tokens;
                 for (int i = 0; i < str.Length; i++)
                 {
-                    tmpStr = str[i].TrimStart(charsToTrim);
-                    if (tmpStr.StartsWith("//") || tmpStr == "" )
+                    statement = str[i].TrimStart(charsToTrim);
+                    if (statement.StartsWith("//") || statement == "" )
                     {
                         continue;
                     }
-                    if (tmpStr.StartsWith("!")) 
+                    if (statement.StartsWith("!")) 
                     { 
                         continue; 
                     }
-                    while (!IsEnd(tmpStr) && i + 1 < str.Length)
+                    while (!IsEnd(statement) && i + 1 < str.Length)
                     {
                         i++;
-                        tmpStr = tmpStr + str[i].TrimStart(charsToTrim);
+                        statement = statement + str[i].TrimStart(charsToTrim);
                     }
-                    tmpStrArray = tmpStr.Trim(charsToTrimComm).Split(splitBy);
-                    if (tmpStr.StartsWith(Names.HIR))
+                    tokens = statement.Trim(charsToTrimComm).Split(splitBy);
+                    if (statement.StartsWith(Names.HIR))
                     {
-                        bufferSize = bufferSize + int.Parse(tmpStrArray[1]);
+                        bufferSize = bufferSize + int.Parse(tokens[1]);
                     }
-                    else if (tmpStr.StartsWith(Names.SIR))
+                    else if (statement.StartsWith(Names.SIR))
                     {
-                        bufferSize = bufferSize + int.Parse(tmpStrArray[1]);
+                        bufferSize = bufferSize + int.Parse(tokens[1]);
                         bufferSize = bufferSize + 8;
                     }
-                    else if (tmpStr.StartsWith(Names.TIR))
+                    else if (statement.StartsWith(Names.TIR))
                     {
-                        bufferSize = bufferSize + int.Parse(tmpStrArray[1]);
+                        bufferSize = bufferSize + int.Parse(tokens[1]);
                     }
-                    else if (tmpStr.StartsWith(Names.RUNTEST))
+                    else if (statement.StartsWith(Names.RUNTEST))
                     {
-                        for (int m = 0; m < tmpStrArray.Length; m++)
+                        for (int m = 0; m < tokens.Length; m++)
                         {
 
-                            if (tmpStrArray[m].StartsWith(Names.TCK))
+                            if (tokens[m].StartsWith(Names.TCK))
                             {
-                                bufferSize = bufferSize + int.Parse(tmpStrArray[m - 1]);
+                                bufferSize = bufferSize + int.Parse(tokens[m - 1]);
                                 break;
                             }
                         }
 
                     }
-                    else if (tmpStr.StartsWith(Names.HDR))
+                    else if (statement.StartsWith(Names.HDR))
                     {
-                        bufferSize = bufferSize + int.Parse(tmpStrArray[1]);
+                        bufferSize = bufferSize + int.Parse(tokens[1]);
                     }
-                    else if (tmpStr.StartsWith(Names.SDR))
+                    else if (statement.StartsWith(Names.SDR))
                     {
-                        bufferSize = bufferSize + int.Parse(tmpStrArray[1]);
+                        bufferSize = bufferSize + int.Parse(tokens[1]);
                         bufferSize = bufferSize + 8;
                     }
-                    else if (tmpStr.StartsWith(Names.TDR))
+                    else if (statement.StartsWith(Names.TDR))
                     {
-                        bufferSize = bufferSize + int.Parse(tmpStrArray[1]);
+                        bufferSize = bufferSize + int.Parse(tokens[1]);
                     }
-                    else if (tmpStr.StartsWith(Names.STATE))
+                    else if (statement.StartsWith(Names.STATE))
                     {
                         //Make place for single TMS
                         bufferSize = bufferSize + 8;
