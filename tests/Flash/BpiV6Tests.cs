@@ -45,7 +45,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             MemoryHost host = new MemoryHost();
             new BpiV6Programmer(host, Base, 0x0, 0x1000, 0x1004, 0x1008, 0x1000, 2);
             string path;
-            byte[] image = EEpromChecks.TempImage(0x2000, out path);
+            EEpromChecks.TempImage(0x2000, out path);
 
             Exception ex = Assert.Throws<Exception>(() => Burner(host, 0x1000, 1, 0x00050005).BurnEEprom(path));
 
@@ -64,7 +64,7 @@ namespace Intel.GALDETRO.Hardware.EEproms.Tests
             MemoryHost host = new MemoryHost();
             new BpiV6Programmer(host, Base, 0x0, 0x1000, 0x1004, 0x1008, 0x2000, 2);
             string path;
-            byte[] image = EEpromChecks.TempImage(64, out path);
+            EEpromChecks.TempImage(64, out path);
 
             Exception ex = Assert.Throws<Exception>(() => Burner(host, blockSize, blocks, timeouts).BurnEEprom(path));
 
