@@ -108,7 +108,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                     if (i % ISR_BLOCK_SIZE == 0)
                         FlashWriteWord(i, 0xFF); // read array mode at every block's base
-                    ushort readWord = (ushort)FlashReadWord(i);
+                    ushort readWord = FlashReadWord(i);
                     flashContent[i] = (byte)((readWord) & 0xff);
                     flashContent[i + 1] = (byte)(((readWord) & 0xFF00) >> 8);
                 }
@@ -148,8 +148,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
                 for (uint i = 0; (i < DROP_SIZE * 2); i += 2)
                 {
-                    ushort ushBuffWord = (ushort)(((ushort)wrBuffer[block_base_addr + j]) + ((ushort)wrBuffer[block_base_addr + j + 1] * 0x100));
-                    FlashWriteWord(block_base_addr + j, (ushort)ushBuffWord);
+                    ushort ushBuffWord = (ushort)(wrBuffer[block_base_addr + j] + wrBuffer[block_base_addr + j + 1] * 0x100);
+                    FlashWriteWord(block_base_addr + j, ushBuffWord);
                     j = j + 2;
                 }
 
@@ -170,8 +170,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             int ihexSize = 0;
             int ihexOffset = 0;
-            int kkk = 0;
-            int kk2 = 0;
+            int upperAddress = 0;
+            int recordType = 0;
 
             for (int i = 0; i < writeBuff.Length; i++)
             {
@@ -187,13 +187,13 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     if (line == null)   // after last line read check if loop for all text lines 
                         break;
                     ihexSize = Convert.ToInt32(line.Substring(1,2),16) ;
-                    ihexOffset = kkk + Convert.ToInt32(line.Substring(3, 4), 16) ;
-                    kk2 = Convert.ToInt32(line.Substring(7, 2), 16) ;
-                    if (kk2 == 0x04)
+                    ihexOffset = upperAddress + Convert.ToInt32(line.Substring(3, 4), 16) ;
+                    recordType = Convert.ToInt32(line.Substring(7, 2), 16) ;
+                    if (recordType == 0x04)
                     {
-                        kkk = Convert.ToInt32(line.Substring(9, 4), 16) * 0x10000;
+                        upperAddress = Convert.ToInt32(line.Substring(9, 4), 16) * 0x10000;
                     }
-                    if (kk2 == 0x00)
+                    if (recordType == 0x00)
                     {
                         bitData = new BitsData(line.Substring(9, ihexSize * 2), true);
                         Buffer.BlockCopy(bitData.Data, 0, writeBuff, ihexOffset, bitData.Data.Length);
@@ -294,11 +294,11 @@ namespace Intel.GALDETRO.Hardware.EEproms
             }
         }
 
-        private void FlashWriteWord(uint addr, ushort ucval)
+        private void FlashWriteWord(uint addr, ushort value)
         {
             try
             {
-                HostInterface.HTwriteUshort((ulong)(BaseAddress + PCI_BPI_DATA_START + addr), ucval);
+                HostInterface.HTwriteUshort(BaseAddress + PCI_BPI_DATA_START + addr, value);
             }
             catch (Exception ex)
             {
@@ -310,7 +310,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
         {
             try
             {
-                return HostInterface.HTreadUshort((ulong)(BaseAddress + PCI_BPI_DATA_START + addr));
+                return HostInterface.HTreadUshort(BaseAddress + PCI_BPI_DATA_START + addr);
             }
             catch (Exception ex)
             {

@@ -881,8 +881,8 @@ namespace Intel.GALDETRO.Hardware.EEproms
             int j = 0;
             int id_bits_to_read = 1024 * 8;
             byte[] deviceId = new byte[1024];
-            byte[] n = new byte[1024];
-            uint d = 0;
+            byte[] shiftPattern = new byte[1024];
+            uint bytesRead = 0;
             TDO_SHIFT_MODE shiftMode;
             _interfcae.GetShiftDetails(out shiftMode, out bytesWritten);
             // settig tdo mode
@@ -891,14 +891,14 @@ namespace Intel.GALDETRO.Hardware.EEproms
 
             for (; j < 1024; j++)
             {
-                n[j] = 255;
+                shiftPattern[j] = 255;
             }
 
             //preparing for reading id
-            _interfcae.JtagWrite(true, n, 16, 1);
+            _interfcae.JtagWrite(true, shiftPattern, 16, (uint)FtdiDataStructure.DWTapControllerState.TEST_LOGIC_STATE);
 
             //reading id from all the devices
-            deviceId = _interfcae.JtagWriteRead(false, n, id_bits_to_read, ref d, 2);
+            deviceId = _interfcae.JtagWriteRead(false, shiftPattern, id_bits_to_read, ref bytesRead, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
             j = 0;
             for (; j < chain_length; j++)
             {
@@ -918,7 +918,6 @@ namespace Intel.GALDETRO.Hardware.EEproms
         /// <returns></returns>
         public int CountChainLengthFtdi(IJtagInterface _interfcae)
         {
-            int Chain_Length = 0;
             int i;
             int j = 0;
 
@@ -945,21 +944,21 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     ShiftPattern[i] = 0xFF;
 
 
-                _interfcae.JtagWrite(true, ShiftPattern, (int)bitSizeOfAckBuf, 2);
+                _interfcae.JtagWrite(true, ShiftPattern, (int)bitSizeOfAckBuf, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
 
 
                 for (i = 0; i < 127; i++)
                     ShiftPattern[i] = 0x0;
 
 
-                _interfcae.JtagWrite(false, ShiftPattern, (int)bitSizeOfAckBuf, 2);
+                _interfcae.JtagWrite(false, ShiftPattern, (int)bitSizeOfAckBuf, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
 
 
 
                 for (i = 0; i < 127; i++)
                     ShiftPattern[i] = 0x11;
 
-                ReadTdoBuffer = _interfcae.JtagWriteRead(false, ShiftPattern, (int)bitSizeOfAckBuf, ref byteRead, 2);
+                ReadTdoBuffer = _interfcae.JtagWriteRead(false, ShiftPattern, (int)bitSizeOfAckBuf, ref byteRead, (uint)FtdiDataStructure.DWTapControllerState.RUN_TEST_IDLE_STATE);
 
                 for (i = 0; i < 127; i++)
                 {
@@ -967,8 +966,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     {
                         if (((ReadTdoBuffer[i] >> j) % 2) != 0)
                         {
-                            Chain_Length = 8 * i + j;
-                            return Chain_Length;
+                            return 8 * i + j;
                         }
                     }
                 }
@@ -997,7 +995,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                 }
 
                 SendMessage("Programming in process");
-                _SetProgressBarMax((int)(buffSaver.TdiBuffer.Length / WRITE_BUFFER_SIZE + 1) / PROGRESS_MULTIPLIER);
+                _SetProgressBarMax((buffSaver.TdiBuffer.Length / WRITE_BUFFER_SIZE + 1) / PROGRESS_MULTIPLIER);
                 int j = 0;
                 for (i = 0; i < buffSaver.TdiBuffer.Length / WRITE_BUFFER_SIZE + 1; i++)
                 {
@@ -1011,7 +1009,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                         break;
                     }
 
-                    jtagInterface.JtagWrite(buffSaver.TdiBuffer, buffSaver.TmsBuffer, i * WRITE_BUFFER_SIZE, i * WRITE_BUFFER_SIZE, (int)WRITE_BUFFER_SIZE, WRITE_BUFFER_SIZE);
+                    jtagInterface.JtagWrite(buffSaver.TdiBuffer, buffSaver.TmsBuffer, i * WRITE_BUFFER_SIZE, i * WRITE_BUFFER_SIZE, WRITE_BUFFER_SIZE, WRITE_BUFFER_SIZE);
 
                     if (i == 0)
                     {
@@ -1094,7 +1092,7 @@ namespace Intel.GALDETRO.Hardware.EEproms
                     loc = (int)buffSaver.TdoLocationsAndSize[i];
                     size = (int)buffSaver.TdoLocationsAndSize[i + 1];
                     //the infomration must be sent in one block of data through the jtag chain
-                    if ((loc + size) >= (WRITE_BUFFER_SIZE * 8))
+                    if ((loc + size) >= (WRITE_BUFFER_SIZE * BITS_IN_BYTE))
                         break; //error in size! all information should be sent at once instead of buffers
 
                     string expected = String.Empty;
