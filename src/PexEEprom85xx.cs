@@ -13,87 +13,9 @@ namespace Intel.GALDETRO.Hardware.EEproms
 		private EncodingMode enMode = EncodingMode.BIG_ENDIAN;
 		private const int MAX_RETRY = 20;  
 
-		private SetProgressBar i_SetProgressMax;
-		private UpdateProgressBar i_UpdateProgressVal;
-		private SendMessage i_SendMessage;
-		
-		public event SetProgressBar e_SetProgressMax
-		{
-			add
-			{
-				var handler = this.i_SetProgressMax;
-				SetProgressBar x;
-				do
-				{
-					x = handler;
-					var y = (SetProgressBar)Delegate.Combine(x, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref this.i_SetProgressMax, y, x);
-				} while (handler != x);
-			}
-			remove
-			{
-				var handler = this.i_SetProgressMax;
-				SetProgressBar x;
-				do
-				{
-					x = handler;
-					var y = (SetProgressBar)Delegate.Remove(x, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref this.i_SetProgressMax, y, x);
-				} while (handler != x);
-			}
-		}
-
-		public event UpdateProgressBar e_UpdateProgressVal
-		{
-			add
-			{
-				var handler = this.i_UpdateProgressVal;
-				UpdateProgressBar x;
-				do
-				{
-					x = handler;
-					var y = (UpdateProgressBar)Delegate.Combine(x, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref this.i_UpdateProgressVal, y, x);
-				} while (handler != x);
-			}
-			remove
-			{
-				var handler = this.i_UpdateProgressVal;
-				UpdateProgressBar x;
-				do
-				{
-					x = handler;
-					var y = (UpdateProgressBar)Delegate.Remove(x, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref this.i_UpdateProgressVal, y, x);
-				} while (handler != x);
-			}
-		}
-
-		public event SendMessage e_SendMessage
-		{
-			add
-			{
-				var handler = this.i_SendMessage;
-				SendMessage x;
-				do
-				{
-					x = handler;
-					var y = (SendMessage)Delegate.Combine(x, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref this.i_SendMessage, y, x);
-				} while (handler != x);
-			}
-			remove
-			{
-				var handler = this.i_SendMessage;
-				SendMessage x;
-				do
-				{
-					x = handler;
-					var y = (SendMessage)Delegate.Remove(x, value);
-					handler = System.Threading.Interlocked.CompareExchange(ref this.i_SendMessage, y, x);
-				} while (handler != x);
-			}
-		}
+		public event SetProgressBar e_SetProgressMax;
+		public event UpdateProgressBar e_UpdateProgressVal;
+		public event SendMessage e_SendMessage;
 
 		public EncodingMode EncMode
 		{ 
@@ -352,23 +274,23 @@ namespace Intel.GALDETRO.Hardware.EEproms
 						convertedUint[i] = SwapBytes(convertedUint[i]);
 					}
 				}
-				if (i_SendMessage != null)
+				if (e_SendMessage != null)
 				{
-				    i_SendMessage("Start burning PLX EEPROM PCIe (8518)");
+				    e_SendMessage("Start burning PLX EEPROM PCIe (8518)");
 				}
                 int skipFactor = 10;
-				if (i_SetProgressMax != null)
+				if (e_SetProgressMax != null)
 				{
-					i_SetProgressMax(convertedUint.Length/skipFactor);
+					e_SetProgressMax(convertedUint.Length/skipFactor);
 				}
 				
 				for (int i = 0; i < convertedUint.Length; i++)
 				{
 				    if (i%skipFactor==0)
 				    {
-				        if (i_UpdateProgressVal!=null)
+				        if (e_UpdateProgressVal!=null)
 				        {
-				                i_UpdateProgressVal(i/skipFactor);
+				                e_UpdateProgressVal(i/skipFactor);
 				        }
 				    }
 					Plx8000_EepromWriteByOffset((uint) i, convertedUint[i]);
@@ -380,17 +302,17 @@ namespace Intel.GALDETRO.Hardware.EEproms
 							"Expected data: {1:x8} , Read data: {2:x8}", i, convertedUint[i], verify));
 					}
 				}
-				if (i_UpdateProgressVal!=null)
+				if (e_UpdateProgressVal!=null)
 				{
-					i_UpdateProgressVal(convertedUint.Length/skipFactor);
+					e_UpdateProgressVal(convertedUint.Length/skipFactor);
 				}
-				if (i_SendMessage!=null)
+				if (e_SendMessage!=null)
 				{
-				    i_SendMessage("Programming and Verification PASSED!");
+				    e_SendMessage("Programming and Verification PASSED!");
 				}
-				if (i_UpdateProgressVal != null)
+				if (e_UpdateProgressVal != null)
 				{
-					i_UpdateProgressVal(convertedUint.Length/skipFactor);
+					e_UpdateProgressVal(convertedUint.Length/skipFactor);
 				}
 			}
 			catch (Exception e)

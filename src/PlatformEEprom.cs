@@ -9,77 +9,9 @@ using System.Threading;
 
 namespace Intel.GALDETRO.Hardware.EEproms {
     public class PlatformEEprom : BaseEEprom {
-        private SetProgressBar i_SetProgressMax;
-        public event SetProgressBar e_SetProgressMax {
-            add {
-                SetProgressBar handler = this.i_SetProgressMax;
-                SetProgressBar newHandler;
-                do {
-                    newHandler = handler;
-                    SetProgressBar processedHandler = (SetProgressBar)Delegate.Combine(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<SetProgressBar>(ref this.i_SetProgressMax, processedHandler, newHandler);
-                }
-                while (handler != newHandler);
-            }
-            remove {
-                SetProgressBar handler = this.i_SetProgressMax;
-                SetProgressBar newHandler;
-                do {
-                    newHandler = handler;
-                    var processedHandler = (SetProgressBar)Delegate.Remove(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<SetProgressBar>(ref this.i_SetProgressMax, processedHandler, newHandler);
-                }
-                while (handler != newHandler);
-            }
-        }
-
-        private UpdateProgressBar i_UpdateProgressVal;
-        public event UpdateProgressBar e_UpdateProgressVal {
-            add {
-                UpdateProgressBar handler = this.i_UpdateProgressVal;
-                UpdateProgressBar newHandler;
-                do {
-                    newHandler = handler;
-                    UpdateProgressBar processedHandler = (UpdateProgressBar)Delegate.Combine(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<UpdateProgressBar>(ref this.i_UpdateProgressVal, processedHandler, newHandler);
-                }
-                while (handler != newHandler);
-            }
-            remove {
-                UpdateProgressBar handler = this.i_UpdateProgressVal;
-                UpdateProgressBar newHandler;
-                do {
-                    newHandler = handler;
-                    UpdateProgressBar processedHandler = (UpdateProgressBar)Delegate.Remove(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<UpdateProgressBar>(ref this.i_UpdateProgressVal, processedHandler, newHandler);
-                }
-                while (handler != newHandler);
-            }
-        }
-
-        private SendMessage i_SendMessage;
-        public event SendMessage e_SendMessage {
-            add {
-                SendMessage handler = this.i_SendMessage;
-                SendMessage newHandler;
-                do {
-                    newHandler = handler;
-                    SendMessage processedHandler = (SendMessage) Delegate.Combine(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<SendMessage>(ref this.i_SendMessage, processedHandler, newHandler);
-                }
-                while (handler != newHandler);
-            }
-            remove {
-                SendMessage handler = this.i_SendMessage;
-                SendMessage newHandler;
-                do {
-                    newHandler = handler;
-                    SendMessage processedHandler = (SendMessage)Delegate.Remove(newHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange<SendMessage>(ref this.i_SendMessage, processedHandler, newHandler);
-                }
-                while (handler != newHandler);
-            }
-        }
+        public event SetProgressBar e_SetProgressMax;
+        public event UpdateProgressBar e_UpdateProgressVal;
+        public event SendMessage e_SendMessage;
         private byte firstEEpromAddress;
         private byte secondEEpromAddress;
         EEprom_AT24C256 eep;
@@ -147,20 +79,20 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                 if (fs != null) {
                     fs.Close();
                 }
-                if  (i_SendMessage != null) {
-                    i_SendMessage("Starting burn platfrom EEprom");
+                if  (e_SendMessage != null) {
+                    e_SendMessage("Starting burn platfrom EEprom");
                 }
-                if (i_SetProgressMax != null) {
-                    i_SetProgressMax(fileArray.Length / progressStep);
+                if (e_SetProgressMax != null) {
+                    e_SetProgressMax(fileArray.Length / progressStep);
                 }
                 
                 for (int i = 0; i < fileArray.Length; i++)
 				{
 					if (i % progressStep == 0)
 					{
-						if (i_UpdateProgressVal != null)
+						if (e_UpdateProgressVal != null)
 						{
-							i_UpdateProgressVal(i / progressStep);
+							e_UpdateProgressVal(i / progressStep);
 						}
 					}
 
@@ -179,20 +111,20 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                     Thread.Sleep(5);
                 }
 
-                if (i_UpdateProgressVal != null) {
-                    i_UpdateProgressVal(fileArray.Length / progressStep);
+                if (e_UpdateProgressVal != null) {
+                    e_UpdateProgressVal(fileArray.Length / progressStep);
                 }
-                if  (i_SendMessage != null) {
-                    i_SendMessage("Verification");
+                if  (e_SendMessage != null) {
+                    e_SendMessage("Verification");
                 }
-                if (i_SetProgressMax != null) {
-                    i_SetProgressMax(fileArray.Length / progressStep);
+                if (e_SetProgressMax != null) {
+                    e_SetProgressMax(fileArray.Length / progressStep);
                 }
                 byte readedByte=0;
                 for (int i = 0; i < fileArray.Length; i++) {
                     if (i % progressStep == 0) {
-                        if (i_UpdateProgressVal != null) {
-                            i_UpdateProgressVal(i / progressStep);
+                        if (e_UpdateProgressVal != null) {
+                            e_UpdateProgressVal(i / progressStep);
                         }
                     }
 
@@ -213,11 +145,11 @@ namespace Intel.GALDETRO.Hardware.EEproms {
                     }
                 }
 
-                if (i_SendMessage != null) {
-                    i_SendMessage("Verification PASSED!");
+                if (e_SendMessage != null) {
+                    e_SendMessage("Verification PASSED!");
                 }
-                if (i_UpdateProgressVal != null) {
-                    i_UpdateProgressVal(fileArray.Length / progressStep);
+                if (e_UpdateProgressVal != null) {
+                    e_UpdateProgressVal(fileArray.Length / progressStep);
                 }
             } catch (Exception e) {
                 throw e;
